@@ -1,0 +1,97 @@
+using FinalDays.Common.Extensions;
+using FinalDays.Common.Services.Logging;
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework.Audio;
+
+namespace FinalDays.Client.Services.Audio
+{
+    internal static class SoundPool
+    {
+        private static readonly List<SoundEffectInstance> AvailableInstances = new List<SoundEffectInstance>();
+        private static readonly List<SoundEffectInstance> UsedInstances = new List<SoundEffectInstance>();
+        private static readonly object LockObject = new object();
+
+        private static readonly Action<SoundEffectInstance> RecycleInstanceAction = delegate (SoundEffectInstance instance)
+        {
+            instance.Tag = null;
+            AvailableInstances.Add(instance);
+        };
+
+        public static SoundEffectInstance GetInstance(SoundEffect soundEffect, object tag)
+        {
+            lock (LockObject)
+            {
+                // find an existing instance
+                SoundEffectInstance instance = null;
+                for (var i = AvailableInstances.Count - 1; i >= 0; i--)
+                {
+                    if (soundEffect.TryAssignToInstance(AvailableInstances[i]))
+                    {
+                        instance = AvailableInstances[i];
+                        AvailableInstances.RemoveAt(i);
+                        break;
+                    }
+                }
+                if (instance == null)
+                    // if no existing instance available then create one
+                    instance = soundEffect.CreateInstance();
+                instance.Tag = tag;
+                UsedInstances.Add(instance);
+                return instance;
+            }
+        }
+
+        public static void RecycleInstances()
+        {
+            lock (LockObject)
+            {
+                // move stopped instances back to the available pool for re-use
+                UsedInstances.RemoveAndAct((instance) => instance.State == SoundState.Stopped, RecycleInstanceAction);
+            }
+        }
+
+        public static void StopAllFrom(object tag)
+        {
+            InternalStopAll(tag);
+        }
+
+        public static void StopAll()
+        {
+            InternalStopAll(null);
+        }
+        private static void InternalStopAll(object tag)
+        {
+            lock (LockObject)
+            {
+                foreach (var instance in UsedInstances)
+                {
+                    // if no tag is specified (i.e. this is StopAll() call) or tag matches
+                    if (tag == null || instance.Tag == tag)
+                    {
+                        if (instance.State != SoundState.Stopped)
+                            instance.Stop();
+                        instance.Tag = null;
+                    }
+                }
+            }
+        }
+
+        public static void Dispose()
+        {
+            lock (LockObject)
+            {
+                var count = UsedInstances.Count + AvailableInstances.Count;
+                if (count == 0)
+                    return;
+                Logger.Instance.Debug(string.Format("Disposing sound pool ({0} instances)", count));
+                foreach (var instance in UsedInstances)
+                    instance.Dispose();
+                UsedInstances.Clear();
+                foreach (var instance in AvailableInstances)
+                    instance.Dispose();
+                AvailableInstances.Clear();
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace FinalDays.Client.Services.FormattedText
+{
+    enum ColumnAlignment
+    {
+        Left,
+        Right
+    }
+}

@@ -1,0 +1,7 @@
+namespace FinalDays.Common.Definitions
+{
+    public enum CommonPacketType : byte
+    {
+        PhysicsUpdates = 1
+    }
+}

@@ -1,0 +1,10 @@
+namespace FinalDays.Common.Definitions
+{
+    public enum DifficultyType
+    {
+        Recruit,
+        Veteran,
+        Elite,
+        Suicidal
+    }
+}

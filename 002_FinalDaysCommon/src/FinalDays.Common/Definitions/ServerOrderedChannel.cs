@@ -1,0 +1,10 @@
+namespace FinalDays.Common.Definitions
+{
+    public enum ServerOrderedChannel
+    {
+        Chat,
+        StageEvents,
+        Weapons,
+        ObjectEvents
+    }
+}

@@ -1,0 +1,39 @@
+namespace FinalDays.Common.Definitions
+{
+    public enum ServerPacketType : byte
+    {
+        CreateObjects,
+        PhysicsUpdates,
+        Map,
+        RemoveObjects,
+        Splats,
+        OtherPlayerVitals,
+        PlayerVitals,
+        SpectatorJoin,
+        Sounds,
+        PlayerSpawns,
+        ChatMessages,
+        PlayerStats,
+        ShowRankings,
+        GameInfo,
+        StageEvent,
+        ObjectStates,
+        PlayerKilled,
+        ResetWeapons,
+        GiveAmmo,
+        UpdateTiles,
+        ReliableObjectEvents,
+        SetAmbientLightLevel,
+        CanRespawn,
+        Pause,
+        UpdateStageDetails,
+        ConfirmDrag,
+        GiveBomb,
+        ApplyKnockback,
+        PlayerScore,
+        SpecialBonuses,
+        Stats,
+        MapChanging,
+        DisableAllPlayers
+    }
+}

@@ -1,0 +1,9 @@
+namespace FinalDays.Common.Definitions
+{
+    public enum ServerVisibilityType
+    {
+        Public,
+        Lan,
+        Private
+    }
+}

@@ -1,0 +1,14 @@
+namespace FinalDays.Common.Definitions
+{
+    public enum GameModeType
+    {
+        None = -2,
+        Any = -1,
+        LastStand,
+        Eradication = 2,
+        Exhibit,
+        Campaign,
+        Training,
+        Demo
+    }
+}

@@ -1,0 +1,8 @@
+namespace FinalDays.Common.Models.GameObjects
+{
+    public enum BoxType
+    {
+        Standard,
+        Health
+    }
+}

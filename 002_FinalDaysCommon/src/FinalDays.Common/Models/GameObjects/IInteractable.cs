@@ -1,0 +1,7 @@
+namespace FinalDays.Common.Models.GameObjects
+{
+    public interface IInteractable
+    {
+        void Interact(GameObject interacter);
+    }
+}

@@ -1,0 +1,12 @@
+namespace FinalDays.Common.Models
+{
+    public enum LightingEffect
+    {
+        RandomFlicker = -1,
+        Static,
+        Flicker,
+        Pulse,
+        PulseOffset,
+        Strobe
+    }
+}

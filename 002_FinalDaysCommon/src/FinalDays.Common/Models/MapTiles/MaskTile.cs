@@ -1,0 +1,14 @@
+using FarseerPhysics.Dynamics;
+using Microsoft.Xna.Framework;
+
+namespace FinalDays.Common.Models.MapTiles
+{
+    public class MaskTile : PhysicsTile, ILightOccluder
+    {
+        public MaskTile(byte tileId, World physicsWorld, Vector2 position, bool willCreateBody) 
+            : base(tileId, physicsWorld, position, Category.Cat30, willCreateBody)
+        {
+            // DO NOTHING
+        }
+    }
+}

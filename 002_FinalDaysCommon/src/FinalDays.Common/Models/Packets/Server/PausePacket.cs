@@ -1,0 +1,30 @@
+using Lidgren.Network;
+
+namespace FinalDays.Common.Models.Packets.Server
+{
+    public class PausePacket : IPacket
+    {
+        public byte PacketTypeId => (byte)ServerPacketType.Pause;
+        public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableSequenced;
+        public int SequenceChannel => GameChannel.Pause;
+
+        public bool IsPaused { get; }
+
+        public PausePacket(bool isPaused)
+        {
+            IsPaused = isPaused;
+        }
+
+        public PausePacket(NetIncomingMessage msg)
+        {
+            IsPaused = msg.ReadBoolean();
+        }
+
+        public void Write(NetOutgoingMessage msg)
+        {
+            msg.Write(IsPaused);
+        }
+
+        public int RequiredCapacity => 1;
+    }
+}

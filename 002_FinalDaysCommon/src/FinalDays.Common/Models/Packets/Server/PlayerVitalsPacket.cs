@@ -1,0 +1,47 @@
+using FinalDays.Common.Extensions;
+using FinalDays.Common.Models.GameObjects;
+using Lidgren.Network;
+using System;
+
+namespace FinalDays.Common.Models.Packets.Server
+{
+    public class PlayerVitalsPacket : IPacket
+    {
+        public byte PacketTypeId => (byte)PacketTypes.PlayerVitals;
+        public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableSequenced;
+        public int SequenceChannel => 0;
+
+        // Should all be bytes; no need for floating point
+        public int Health { get; }
+        public int Armour { get; }
+        public float SoloBonus { get; }
+
+        private const float BonusMultiplier = 20f;
+
+        public PlayerVitalsPacket(Player player)
+        {
+            Health = player.Health;
+            Armour = player.Armour;
+            SoloBonus = player.SoloBonus;
+        }
+
+        public PlayerVitalsPacket(NetIncomingMessage msg)
+        {
+            Health = msg.ReadByte();
+            Armour = msg.ReadByte();
+            SoloBonus = (float)msg.ReadVariableUInt32(LidgrenNetworkExtensions.NibbleCodeSize) / BonusMultiplier;
+        }
+
+        public void Write(NetOutgoingMessage msg)
+        {
+            msg.Write((byte)Health);
+            msg.Write((byte)Armour);
+            // scale up the bonus for variable int encoding - see BonusMultiplier
+            msg.WriteVariableInt(Convert.ToUInt32(SoloBonus * BonusMultiplier), LidgrenNetworkExtensions.NibbleCodeSize);
+        }
+
+        public int RequiredCapacity =>
+            // 3 bytes: 1 for health, 1 for armour and 1 for soloBonus
+            3;
+    }
+}

@@ -1,0 +1,10 @@
+namespace FinalDays.Common.Models.Packets.Server
+{
+    public enum RankingsType : byte
+    {
+        None,
+        Normal,
+        Final,
+        GlobalLeaderboards
+    }
+}

@@ -1,0 +1,11 @@
+namespace FinalDays.Common.Models.Perks
+{
+    public enum PerkType
+    {
+        Normal,
+        Commando,
+        Scout,
+        Marksman,
+        CombatEngineer
+    }
+}

@@ -1,0 +1,8 @@
+namespace FinalDays.Common.Models.Stats
+{
+    public enum StatValueType
+    {
+        AbsoluteIncrementOnly,
+        RelativeIncrementOnly
+    }
+}

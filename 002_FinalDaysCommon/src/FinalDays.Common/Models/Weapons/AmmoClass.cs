@@ -1,0 +1,9 @@
+namespace FinalDays.Common.Models.Weapons
+{
+    public enum AmmoClass
+    {
+        Standard,
+        Explosive,
+        Incendiary
+    }
+}

@@ -1,0 +1,7 @@
+namespace FinalDays.Common.Services.PhysicsCorrector
+{
+    public interface ICorrectablePhysics
+    {
+        IPhysicsCorrector PhysicsCorrector { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace FinalDays.Common.Services.ProgressRepository
+{
+    public enum GoreLevelType
+    {
+        None,
+        GreenBlood,
+        BloodOnly,
+        BloodAndGore
+    }
+}

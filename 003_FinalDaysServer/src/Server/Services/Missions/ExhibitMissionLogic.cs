@@ -1,0 +1,52 @@
+using FinalDays.Common.Models.GameObjects.PowerUps;
+using FinalDays.Common.Models.Missions;
+using FinalDays.Server.Models.GameObjects;
+using System.Collections.Generic;
+
+namespace FinalDays.Server.Services.Missions
+{
+    internal sealed class ExhibitMissionLogic : LastStandBaseMissionLogic
+    {
+        private readonly ExhibitMissionDetail _missonDetail;
+        public override DropRateHandler CustomEnemyDropHandler { get; }
+
+        private int _mapIndex = 0;
+
+        public ExhibitMissionLogic(StageManager stageManager, ExhibitMissionDetail missonDetail)
+            : base(stageManager, missonDetail.Maps[0])
+        {
+            _missonDetail = missonDetail;
+
+            CustomEnemyDropHandler = new DropRateHandler(StageManager);
+            CustomEnemyDropHandler.Add(PowerUpType.Ammo, 100, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.Armor, 35, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.Bomb, 45, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.Health, 75, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.Mine, 40, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.Sandbags, 25, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.Turret, 30, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.Gunpowder, 12, 1);
+        }
+
+        public override int GetContinueStage()
+        {
+            CycleToNextMap();
+
+            return 1;
+        }
+
+        public override void OnStageCompleted(List<ServerPlayer> players)
+        {
+            base.OnStageCompleted(players);
+
+            if (WaveMinor == WaveCount)
+                CycleToNextMap();
+        }
+
+        private void CycleToNextMap()
+        {
+            _mapIndex = (_mapIndex + 1) % _missonDetail.Maps.Count;
+            MapFile = _missonDetail.Maps[_mapIndex];
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FinalDays.Server.Models.GameObjects
+{
+    interface IDamageable
+    {
+        void Damage(DamageDetail damageDetail);
+    }
+}

@@ -1,0 +1,9 @@
+namespace FinalDays.Server.Models.GameObjects
+{
+    interface IDraggable
+    {
+        int Id { get; }
+
+        ServerPlayer Dragger { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace FinalDays.Server.Models.GameObjects
+{
+    interface IFlammable
+    {
+        bool CanBurn { get; }
+    }
+}

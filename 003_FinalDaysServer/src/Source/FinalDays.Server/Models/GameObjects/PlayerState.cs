@@ -1,0 +1,10 @@
+namespace FinalDays.Server.Models.GameObjects
+{
+    enum PlayerState
+    {
+        Active,
+        RespawnDelay,
+        ReadyToRespawn,
+        WaitingForSpawn
+    }
+}

@@ -1,0 +1,7 @@
+namespace FinalDays.Server.Services.GameObjects.AuthorityManager
+{
+    interface IManageableAuthority
+    {
+        IAuthorityManager AuthorityManager { get; }
+    }
+}

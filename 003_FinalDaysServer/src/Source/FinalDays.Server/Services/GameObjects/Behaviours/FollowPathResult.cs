@@ -1,0 +1,10 @@
+namespace FinalDays.Server.Services.GameObjects.Behaviours
+{
+    enum FollowPathResult
+    {
+        Following,
+        Finished,
+        Failed,
+        NoPath
+    }
+}
