@@ -8,7 +8,7 @@ using FinalDays.Common.Helpers;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
-namespace FinalDays.Common.Services {
+namespace FinalDays.Common.Services.Input {
     /// <summary>
     /// Game component handling keyboard, mouse, and gamepad input for all games.
     /// </summary>
@@ -58,7 +58,18 @@ namespace FinalDays.Common.Services {
         /// </summary>
         public static TriggersState[] TriggersStates { get; private set; }
 
+        /// <summary>
+        /// An array of the current thumbsticks, read as direction buttons, for each possible gamepad index.
+        /// </summary>
+        public static ThumbstickButtonsState[] ThumbstickButtonsStates { get; private set; }
+
+        /// <summary>
+        /// Whether the mouse is trapped at the center of the viewport while it is not visible.
+        /// </summary>
+        public static bool IsMouseTrappingEnabled { get; set; }
+
         private static Game _game;
+        private static DateTime _ignoreInputPressesUntil;
 
         private static KeyboardState _keyboardState;
         private static KeyboardState _lastKeyboardState;
@@ -84,17 +95,9 @@ namespace FinalDays.Common.Services {
         private static GamePadState[] _lastGamePadStates;
 
         /// <summary>
-        /// Delegate called during the input update to determine whether a controller is in use. While it returns
-        /// false and the mouse is not visible, the mouse is trapped at the center of the viewport. Defaults to always
-        /// returning false. This is a delegate and not an event because the client always only requires exactly
-        /// 0 or 1 clients here.
-        /// </summary>
-        public static Func<bool> IsUsingController = () => false;
-
-        /// <summary>
         /// Sets the game component up. This game component requires a <see cref="Game"/> instance.
         /// </summary>
-        public InputHandler(Game game) : base(game) {
+        public InputHandler(Game game, WindowManager windowManager) : base(game) {
             _game = game;
 
             game.Window.TextInput += OnTextInput;
@@ -103,9 +106,11 @@ namespace FinalDays.Common.Services {
             _gamePadStates = new GamePadState[MaxGamePads];
             _lastGamePadStates = new GamePadState[MaxGamePads];
             TriggersStates = new TriggersState[MaxGamePads];
+            ThumbstickButtonsStates = new ThumbstickButtonsState[MaxGamePads];
 
             for (var i = 0; i < MaxGamePads; ++i) {
                 TriggersStates[i] = new TriggersState();
+                ThumbstickButtonsStates[i] = new ThumbstickButtonsState();
             }
 
             SetCurrentInputStates();
@@ -118,6 +123,9 @@ namespace FinalDays.Common.Services {
         public override void Update(GameTime gameTime) {
             SetLastInputStates();
             SetCurrentInputStates();
+            if (DateTime.UtcNow < _ignoreInputPressesUntil) {
+                SetLastInputStates();
+            }
 
             _inputtedText = _newInputtedText;
             _newInputtedText = "";
@@ -146,7 +154,7 @@ namespace FinalDays.Common.Services {
         }
 
         private static void SetCurrentInputStates() {
-            var isGamePadMouse = !IsUsingController() && !_game.IsMouseVisible;
+            var isGamePadMouse = IsMouseTrappingEnabled && !_game.IsMouseVisible;
 
             if (isGamePadMouse != _wasMouseTrapped) {
                 var mousePosition = isGamePadMouse
@@ -164,6 +172,7 @@ namespace FinalDays.Common.Services {
                 var state = GamePad.GetState(i, GamePadDeadZone.Circular);
                 _gamePadStates[i] = state;
                 TriggersStates[i].Update(state.Triggers);
+                ThumbstickButtonsStates[i].Update(state.ThumbSticks);
             }
 
             if (isGamePadMouse) {
@@ -206,6 +215,13 @@ namespace FinalDays.Common.Services {
         /// </summary>
         public static void ForceMouseWindowPosition(Point position) {
             MouseWindowPosition = position;
+        }
+
+        /// <summary>
+        /// Treats nothing as newly pressed for the given time, e.g. while an overlay closes.
+        /// </summary>
+        public static void IgnoreInputPressesFor(int milliseconds) {
+            _ignoreInputPressesUntil = DateTime.UtcNow.AddMilliseconds(milliseconds);
         }
 
         /// <summary>
@@ -393,6 +409,67 @@ namespace FinalDays.Common.Services {
         public static bool WasRightButtonPressed() {
             return (_mouseState.RightButton == ButtonState.Pressed) && 
                 (_lastMouseState.RightButton == ButtonState.Released);
+        }
+
+        /// <summary>
+        /// Whether a mouse button (or a scroll wheel direction) was just pressed.
+        /// </summary>
+        public static bool WasMouseButtonPressed(MouseButton button) {
+            switch (button) {
+                case MouseButton.ScrollWheelUp: return WasWheelScrolledUp();
+                case MouseButton.ScrollWheelDown: return WasWheelScrolledDown();
+                default: return GetButtonState(_mouseState, button) == ButtonState.Pressed &&
+                    GetButtonState(_lastMouseState, button) == ButtonState.Released;
+            }
+        }
+
+        /// <summary>
+        /// Whether a mouse button is currently pressed; a scroll wheel direction counts while it scrolls.
+        /// </summary>
+        public static bool IsMouseButtonDown(MouseButton button) {
+            switch (button) {
+                case MouseButton.ScrollWheelUp: return WasWheelScrolledUp();
+                case MouseButton.ScrollWheelDown: return WasWheelScrolledDown();
+                default: return GetButtonState(_mouseState, button) == ButtonState.Pressed;
+            }
+        }
+
+        /// <summary>
+        /// Gets the mouse buttons and scroll wheel directions that were pressed this update.
+        /// </summary>
+        public static IEnumerable<MouseButton> GetPressedMouseButtons() {
+            return EnumExtensions.GetValues<MouseButton>().Where(b => b != MouseButton.None && WasMouseButtonPressed(b));
+        }
+
+        private static ButtonState GetButtonState(MouseState state, MouseButton button) {
+            switch (button) {
+                case MouseButton.LeftButton: return state.LeftButton;
+                case MouseButton.MiddleButton: return state.MiddleButton;
+                case MouseButton.RightButton: return state.RightButton;
+                case MouseButton.X1Button: return state.XButton1;
+                case MouseButton.X2Button: return state.XButton2;
+                default: return ButtonState.Released;
+            }
+        }
+
+        /// <summary>
+        /// Maps a thumbstick position from the square that gamepads report to the unit circle.
+        /// </summary>
+        public static Vector2 ConvertSquareToCircular(Vector2 value) {
+            return new Vector2(
+                value.X * (float)Math.Sqrt(1 - value.Y * value.Y / 2),
+                value.Y * (float)Math.Sqrt(1 - value.X * value.X / 2));
+        }
+
+        /// <summary>
+        /// Zeroes a thumbstick position inside the dead zone and rescales the rest to start from zero at its edge.
+        /// </summary>
+        public static Vector2 ExcludeCircularDeadZone(Vector2 value, float deadZone) {
+            float length = value.Length();
+            if (length <= deadZone) {
+                return Vector2.Zero;
+            }
+            return value * (Math.Min(1f, (length - deadZone) / (1 - deadZone)) / length);
         }
 
         /// <summary>

@@ -84,7 +84,7 @@ namespace FinalDays.Server.Services.Maps
 
         public static Prefab FromFile(string assetName)
         {
-            string filename = "Content\\Maps\\Prefabs\\" + assetName + ".tmx";
+            string filename = Path.Combine("Content", "Maps", "Prefabs", assetName + ".tmx");
             Logger.Instance.Debug("Load prefab from file: " + filename);
             if (!File.Exists(filename)) {
                 throw new ContentLoadException("Prefab file '" + filename + "' is missing!");

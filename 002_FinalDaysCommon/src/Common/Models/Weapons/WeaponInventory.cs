@@ -1,6 +1,7 @@
 using System;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Helpers;
+using FinalDays.Common.Services.Logging;
 using FinalDays.Common.Models.Perks;
 using Microsoft.Xna.Framework;
 

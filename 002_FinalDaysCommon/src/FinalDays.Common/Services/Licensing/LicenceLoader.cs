@@ -1,4 +1,5 @@
 using FinalDays.Common.Helpers;
+using FinalDays.Common.Services.Logging;
 using System.IO;
 
 namespace FinalDays.Common.Services.Licensing

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
-using System.Windows.Forms;
 using FinalDays.Common.Helpers;
 using log4net;
 using log4net.Appender;
@@ -12,7 +11,6 @@ using log4net.Core;
 using log4net.Layout;
 using log4net.Repository.Hierarchy;
 using Microsoft.Xna.Framework;
-using SystemInformation = System.Windows.Forms.SystemInformation;
 
 namespace FinalDays.Common.Services.Logging
 {
@@ -217,9 +215,7 @@ namespace FinalDays.Common.Services.Logging
 			if (isVerbose)
 			{
 				info += "\r\n" +
-				$"Processor count: {Environment.ProcessorCount}\r\n" +
-				$"Terminal server session: {SystemInformation.TerminalServerSession}\r\n" +
-				$"Boot mode: {SystemInformation.BootMode}";
+				$"Processor count: {Environment.ProcessorCount}";
 			}
 			return info;
 		}
@@ -337,10 +333,9 @@ namespace FinalDays.Common.Services.Logging
 
 		private static void ShowCrashMessage(string crashReporterMessage)
 		{
-			MessageBox.Show("Final Days has crashed! Sorry for any inconvenience.\n\n" +
+			Instance.Fatal("Final Days has crashed! Sorry for any inconvenience.\n\n" +
 				crashReporterMessage + "\n\nSo to help get this fixed, please e-mail: support@gamestudio.example" +
-				"\n\nThanks for your patience and understanding!",
-				"Final Days has crashed!", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				"\n\nThanks for your patience and understanding!");
 			Environment.Exit(-1);
 		}
 	}

@@ -72,7 +72,7 @@ namespace FinalDays.Server.Services.Maps
                 if (!gameObject.IsEnabled)
                     continue;
 
-                if ((gameObject.Body.FixtureList[0].CollisionCategories & (FarseerPhysics.Enums.Category.Cat3 | FarseerPhysics.Enums.Category.Cat6)) == 0)
+                if ((gameObject.Body.FixtureList[0].CollisionCategories & (FarseerPhysics.Dynamics.Category.Cat3 | FarseerPhysics.Dynamics.Category.Cat6)) == 0)
                     continue;
 
                 if (gameObject is ServerEnemy enemy)

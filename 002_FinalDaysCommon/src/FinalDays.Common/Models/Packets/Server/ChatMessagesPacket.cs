@@ -5,6 +5,7 @@ using FinalDays.Common.Extensions;
 using System;
 using FinalDays.Common.Models.GameObjects;
 using Microsoft.Xna.Framework;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -13,7 +14,7 @@ namespace FinalDays.Common.Models.Packets.Server
     /// </summary>
     public class ChatMessagesPacket : IPacket
     {
-        public byte PacketTypeId => (byte)PacketTypes.ChatMessages;
+        public byte PacketTypeId => (byte)ServerPacketType.ChatMessages;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
         public int SequenceChannel => 0;
 

@@ -10,7 +10,7 @@ namespace FinalDays.Common.Models.Packets.Server
 {
     public class CreateObjectsPacket : IPacket
     {
-        public byte PacketTypeId => (byte)PacketTypes.CreateObjects;
+        public byte PacketTypeId => (byte)ServerPacketType.CreateObjects;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
 

@@ -144,9 +144,9 @@ namespace FinalDays.Common.Models.Packets.Server
             msg.Write(_oldFullMissionName);
 
             // Bits: demo, difficulty, <leftovers>
-            int difficulty = (int?)_difficulty ?? (int)DifficultyType.Easy;
+            int difficulty = (int?)_difficulty ?? (int)DifficultyType.Recruit;
             if (difficulty < 0 || difficulty > 3)
-                difficulty = (int)DifficultyType.Easy;
+                difficulty = (int)DifficultyType.Recruit;
 
             byte miscBits = (byte)((_isDemo ? 1 : 0) + (difficulty << 1));
             msg.Write(miscBits);

@@ -1,6 +1,7 @@
 using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.Weapons;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -8,7 +9,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.GiveAmmo;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => GameChannel.Equipment;
+        public int SequenceChannel => (int)ServerOrderedChannel.Weapons;
 
         public WeaponType AmmoType { get; }
         public int AmmoCount { get; }

@@ -1,5 +1,6 @@
 using FinalDays.Common.Models.GameObjects;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -7,7 +8,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.GiveBomb;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => GameChannel.Equipment;
+        public int SequenceChannel => (int)ServerOrderedChannel.Weapons;
 
         public int PowerUpId { get; }
 

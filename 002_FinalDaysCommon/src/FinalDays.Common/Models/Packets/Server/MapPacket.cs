@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using FinalDays.Common.Utils;
 using Lidgren.Network;
 using FinalDays.Common.Models.MapTiles;
 using FinalDays.Common.Models.Packets.Server.CreateObjectSubpackets;
@@ -8,15 +7,16 @@ using FinalDays.Common.Extensions;
 using System;
 using Microsoft.Xna.Framework;
 using FinalDays.Common.Models.GameObjects;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
     public class MapPacket : IPacket
     {
-        public byte PacketTypeId => (byte)PacketTypes.Map;
+        public byte PacketTypeId => (byte)ServerPacketType.Map;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => (int)SequenceChannels.WorldVisualData;
+        public int SequenceChannel => (int)ServerOrderedChannel.StageEvents;
         
         // Map Information
         public int MapId { get; }

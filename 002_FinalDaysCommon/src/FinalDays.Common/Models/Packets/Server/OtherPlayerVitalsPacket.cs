@@ -5,6 +5,7 @@ using FinalDays.Common.Extensions;
 using Lidgren.Network;
 using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.Packets.Server.CreateObjectSubpackets;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -13,9 +14,9 @@ namespace FinalDays.Common.Models.Packets.Server
     /// </summary>
     public class OtherPlayerVitalsPacket : IPacket
     {
-        public byte PacketTypeId => (byte)PacketTypes.OtherPlayerVitals;
+        public byte PacketTypeId => (byte)ServerPacketType.OtherPlayerVitals;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableSequenced;
-        public int SequenceChannel => (int)SequenceChannels.OtherPlayersStatuses;
+        public int SequenceChannel => (int)ServerSequencedChannel.OtherPlayerVitals;
 
         public IList<OtherPlayerVitalsSubpacket> Vitals { get; }
 

@@ -1,4 +1,5 @@
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -6,7 +7,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.Pause;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableSequenced;
-        public int SequenceChannel => GameChannel.Pause;
+        public int SequenceChannel => (int)ServerSequencedChannel.Pause;
 
         public bool IsPaused { get; }
 

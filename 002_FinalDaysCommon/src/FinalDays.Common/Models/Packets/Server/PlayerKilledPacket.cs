@@ -1,5 +1,6 @@
 using FinalDays.Common.Models.GameObjects;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -7,7 +8,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.PlayerKilled;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
-        public int SequenceChannel => GameChannel.Level;
+        public int SequenceChannel => 0;
 
         public int ObjectId { get; }
 

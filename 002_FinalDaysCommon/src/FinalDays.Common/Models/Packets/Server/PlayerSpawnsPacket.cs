@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -9,9 +10,9 @@ namespace FinalDays.Common.Models.Packets.Server
     /// </summary>
     public class PlayerSpawnsPacket : IPacket
     {
-        public byte PacketTypeId => (byte)PacketTypes.PlayerSpawns;
+        public byte PacketTypeId => (byte)ServerPacketType.PlayerSpawns;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => (int)SequenceChannels.WorldVisualData;
+        public int SequenceChannel => (int)ServerOrderedChannel.StageEvents;
         
 
         public List<PlayerSpawnSubpacket> PlayerSpawns { get; }

@@ -4,6 +4,7 @@ using System.Linq;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Models.GameObjects;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -13,7 +14,7 @@ namespace FinalDays.Common.Models.Packets.Server
 
         public byte PacketTypeId
         {
-            get { return (byte)PacketType.PlayerStats; }
+            get { return (byte)ServerPacketType.PlayerStats; }
         }
 
         public NetDeliveryMethod DeliveryMethod

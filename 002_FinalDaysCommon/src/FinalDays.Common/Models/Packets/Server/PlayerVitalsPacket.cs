@@ -2,12 +2,13 @@ using FinalDays.Common.Extensions;
 using FinalDays.Common.Models.GameObjects;
 using Lidgren.Network;
 using System;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
     public class PlayerVitalsPacket : IPacket
     {
-        public byte PacketTypeId => (byte)PacketTypes.PlayerVitals;
+        public byte PacketTypeId => (byte)ServerPacketType.PlayerVitals;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableSequenced;
         public int SequenceChannel => 0;
 

@@ -2,6 +2,7 @@ using FinalDays.Common.Extensions;
 using Lidgren.Network;
 using System;
 using System.Collections.Generic;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -9,7 +10,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.ReliableObjectEvents;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => GameChannel.Stored;
+        public int SequenceChannel => (int)ServerOrderedChannel.ObjectEvents;
 
         public List<ReliableObjectEventSubpacket> Events { get; }
 

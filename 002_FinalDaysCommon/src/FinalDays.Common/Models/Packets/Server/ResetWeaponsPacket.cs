@@ -3,6 +3,7 @@ using FinalDays.Common.Models.Weapons;
 using Lidgren.Network;
 using System.Collections.Generic;
 using System.Linq;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -10,7 +11,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.ResetWeapons;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => GameChannel.Equipment;
+        public int SequenceChannel => (int)ServerOrderedChannel.Weapons;
 
         public WeaponType[] Weapons { get; }
 

@@ -1,5 +1,6 @@
 using FinalDays.Common.Extensions;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -7,7 +8,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.SetAmbientLightLevel;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
-        public int SequenceChannel => GameChannel.Level;
+        public int SequenceChannel => 0;
 
         public float AmbientLightLevel { get; }
 

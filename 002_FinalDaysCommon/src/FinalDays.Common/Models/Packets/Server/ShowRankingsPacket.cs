@@ -1,4 +1,5 @@
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -6,7 +7,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId
         {
-            get { return (byte)PacketType.ShowRankings; }
+            get { return (byte)ServerPacketType.ShowRankings; }
         }
 
         public NetDeliveryMethod DeliveryMethod

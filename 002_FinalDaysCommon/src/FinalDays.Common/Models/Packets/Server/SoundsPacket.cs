@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using FinalDays.Common.Extensions;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -10,7 +11,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId
         {
-            get { return (byte)PacketType.Sounds; }
+            get { return (byte)ServerPacketType.Sounds; }
         }
 
         public NetDeliveryMethod DeliveryMethod

@@ -1,6 +1,7 @@
 using FinalDays.Common.Extensions;
 using Microsoft.Xna.Framework;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -8,7 +9,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.SpectatorJoin;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => GameChannel.Movement;
+        public int SequenceChannel => (int)ServerOrderedChannel.StageEvents;
 
         public Vector2 Position { get; }
         public float SecondsUntilSpawn { get; }

@@ -5,12 +5,13 @@ using Lidgren.Network;
 using System;
 using FinalDays.Common.Models.Packets.Server.SplatSubpackets;
 using Microsoft.Xna.Framework;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
     public class SplatsPacket : IPacket
     {
-        public byte PacketTypeId => (byte)PacketTypes.Splats;
+        public byte PacketTypeId => (byte)ServerPacketType.Splats;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
 

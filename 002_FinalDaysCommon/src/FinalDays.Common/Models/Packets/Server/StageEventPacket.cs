@@ -1,5 +1,6 @@
 using FinalDays.Common.Extensions;
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -7,7 +8,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId
         {
-            get { return (byte)PacketType.StageEvent; }
+            get { return (byte)ServerPacketType.StageEvent; }
         }
 
         public NetDeliveryMethod DeliveryMethod

@@ -1,4 +1,5 @@
 using Lidgren.Network;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -6,7 +7,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.UpdateStageDetails;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableSequenced;
-        public int SequenceChannel => GameChannel.Equipment;
+        public int SequenceChannel => (int)ServerSequencedChannel.StageDetails;
 
         public int EnemiesRemaining { get; }
 

@@ -3,6 +3,7 @@ using FinalDays.Common.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
@@ -10,7 +11,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.UpdateTiles;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
-        public int SequenceChannel => GameChannel.Level;
+        public int SequenceChannel => 0;
 
         public int MapId { get; }
         public List<int> RemovedWalls { get; }

@@ -4,7 +4,6 @@ using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Models.GameObjects.PowerUps;
-using FinalDays.Common.Models.Maps;
 using FinalDays.Common.Models.Perks;
 using FinalDays.Common.Models.Weapons;
 using FinalDays.Common.Services.Logging;
@@ -149,16 +148,16 @@ namespace FinalDays.Common.Models.GameObjects
       Body.LinearDamping = 5;
       Body.AngularDamping = 5;
       Body.FixedRotation = true;
-      Body.CollisionCategories = ProjectCategory.Player;
+      Body.CollisionCategories = CollisionCategory.Players;
       Body.CollidesWith = ~Body.CollisionCategories;
 
       var fixture = Body.CreateFixture(ArmsShape);
-      fixture.CollisionCategories = ProjectCategory.Player;
-      fixture.CollidesWith = ProjectCategory.Wall;
+      fixture.CollisionCategories = CollisionCategory.Players;
+      fixture.CollidesWith = CollisionCategory.Walls;
 
       var sensor = Body.CreateFixture(SensorShape);
       sensor.IsSensor = true;
-      sensor.CollidesWith = ProjectCategory.Wall | ProjectCategory.Player | ProjectCategory.Crate | ProjectCategory.Interactable;
+      sensor.CollidesWith = CollisionCategory.Walls | CollisionCategory.Players | CollisionCategory.Objects | CollisionCategory.Doors;
 
       PerkDetail = PerkDetails.Get(perkType);
       Health = PerkDetail.MaxHealth;

@@ -1,3 +1,4 @@
+using System;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Models.Weapons;
 using Microsoft.Xna.Framework;

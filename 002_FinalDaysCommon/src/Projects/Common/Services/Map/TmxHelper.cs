@@ -105,7 +105,7 @@ namespace FinalDays.Common.Services.Map
         /// <summary>
         /// Converts an object's map position to simulation units, taking its rotation into account.
         /// </summary>
-        public static Vector2 ConvertMapPositionToSimUnits(TmxObject mapObject, TmxMap tmxMap)
+        public static Vector2 ConvertMapPositionToSimUnits(this TmxObject mapObject, TmxMap tmxMap)
         {
             var unitMapOffset = new Vector2((float)(mapObject.Width / 2), (float)(mapObject.Height / 2));
             if (mapObject.ObjectType == TmxObjectType.Tile)
@@ -125,7 +125,7 @@ namespace FinalDays.Common.Services.Map
         /// <summary>
         /// Converts an object's map size to simulation units.
         /// </summary>
-        public static Vector2 ConvertMapSizeToSimUnits(TmxObject mapObject, TmxMap tmxMap)
+        public static Vector2 ConvertMapSizeToSimUnits(this TmxObject mapObject, TmxMap tmxMap)
         {
             return new Vector2((float)mapObject.Width / (float)tmxMap.TileWidth, (float)mapObject.Height / (float)tmxMap.TileHeight);
         }

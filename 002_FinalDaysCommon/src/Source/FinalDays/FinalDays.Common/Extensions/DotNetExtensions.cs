@@ -261,6 +261,11 @@ namespace FinalDays.Common.Extensions
 			return stringBuilder.Append(value1).Append(value2).Append(value3).Append(value4).Append(value5);
 		}
 
+		public static StringBuilder Append(this StringBuilder stringBuilder, string value1, string value2, string value3, string value4, string value5, string value6)
+		{
+			return stringBuilder.Append(value1).Append(value2).Append(value3).Append(value4).Append(value5).Append(value6);
+		}
+
 		public static int LineCount(this StringBuilder stringBuilder)
 		{
 			if (stringBuilder.Length == 0)

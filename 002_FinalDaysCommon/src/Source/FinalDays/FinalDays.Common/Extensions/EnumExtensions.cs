@@ -1,4 +1,5 @@
 using System;
+using FinalDays.Common.Definitions;
 
 namespace FinalDays.Common.Extensions
 {
@@ -35,6 +36,11 @@ namespace FinalDays.Common.Extensions
 		public static bool IsDefined<T>(T value)
 		{
 			return Enum.IsDefined(typeof(T), value);
+		}
+
+		public static bool FastHasFlag(this PlayerInputs value, PlayerInputs flag)
+		{
+			return (value & flag) == flag;
 		}
 	}
 }

@@ -16,11 +16,11 @@ namespace FinalDays.Common.Models.Packets.Server.SplatSubpackets
             _netMessageStrategy = new Dictionary<SplatType, Func<NetIncomingMessage, Vector2?, SplatSubpacket>>
             {
                 { SplatType.Blood, (msg, relativeTo) => new BloodSplatSubpacket(msg, relativeTo) },
-                { SplatType.Angled, (msg, relativeTo) => new AngledSplatSubpacket(msg, relativeTo) },
+                { SplatType.Wood, (msg, relativeTo) => new AngledSplatSubpacket(msg, relativeTo) },
                 { SplatType.Score, (msg, relativeTo) => new ScoreSplatSubpacket(msg, relativeTo) },
                 { SplatType.Explosion, (msg, relativeTo) => new ExplosionSplatSubpacket(msg, relativeTo) },
                 { SplatType.Fire, (msg, relativeTo) => new FireSplatSubpacket(msg, relativeTo) },
-                { SplatType.Unknown, (msg, relativeTo) => new SplatSubpacket(msg, relativeTo) }
+                { SplatType.Flash, (msg, relativeTo) => new SplatSubpacket(msg, relativeTo) }
             };
         }
 

@@ -7,6 +7,7 @@ namespace FinalDays.Common.Models.Packets.Server.SplatSubpackets
         Score,
         Explosion,
         Fire,
-        Flash
+        Flash,
+        BloodAlt = Wood
     }
 }

@@ -1,0 +1,9 @@
+namespace FinalDays.Common.Models
+{
+    /// <summary>
+    /// Marks objects that block light and line of sight.
+    /// </summary>
+    public interface ILightOccluder
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace FinalDays.Common.Models
+{
+    /// <summary>
+    /// Marks objects that bullets hit.
+    /// </summary>
+    public interface IShootable
+    {
+    }
+}

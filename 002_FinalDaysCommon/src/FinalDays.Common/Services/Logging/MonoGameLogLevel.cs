@@ -1,0 +1,10 @@
+namespace FinalDays.Common.Services.Logging
+{
+    public enum MonoGameLogLevel
+    {
+        Error,
+        Warn,
+        Info,
+        Debug
+    }
+}
