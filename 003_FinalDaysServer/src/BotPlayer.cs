@@ -116,10 +116,8 @@ namespace FinalDays.Server.Models.GameObjects {
             _doesBlockEvadeFunc = DoesBlockEvade;
 
             CanPickUpPowerUpStrategy[PowerUpType.Health] = p => Health <= PerkDetail.MaxHealth - 20 && IsHealthOldEnough(p);
-            CanPickUpPowerUpStrategy[PowerUpType.Vest] = p => Armour <= PerkDetail.MaxArmour - 10 && IsHealthOldEnough(p);
-            CanPickUpPowerUpStrategy[PowerUpType.Holster] = p => false;
-            CanPickUpPowerUpStrategy[PowerUpType.Grenade] = p => false;
-            CanPickUpPowerUpStrategy[PowerUpType.Turret] = p => false;
+            CanPickUpPowerUpStrategy[PowerUpType.Armour] = p => Armour <= PerkDetail.MaxArmour - 10 && IsHealthOldEnough(p);
+            CanPickUpPowerUpStrategy[PowerUpType.PipeBomb] = p => false;
 
             ReadyToJoin();
             if (SteamServerHelper.IsInitialised) {
@@ -654,7 +652,7 @@ namespace FinalDays.Server.Models.GameObjects {
             _firingDelayCounter = 0;
             _reloadManager.Reset();
             _aimingAccuracyManager.ApplyAmmoSwitchPenalty();
-            Server.GameObjects.NotifyOfStateChange(this, ObjectState.CurrentWeaponDetail);
+            Server.GameObjects.NotifyOfStateChange(this, ObjectState.PlayerSwitchedGun);
         }
 
         private void TryReload() {
@@ -678,7 +676,7 @@ namespace FinalDays.Server.Models.GameObjects {
             }
 
             _reloadManager.Start();
-            Server.NotifyOfSound(SoundEffectType.MagazineClick, this);
+            Server.NotifyOfSound(SoundEffectType.PistolReload, this);
             Server.GameObjects.NotifyOfStateChange(this, _reloadManager.GetObjectState());
         }
 
@@ -754,7 +752,7 @@ namespace FinalDays.Server.Models.GameObjects {
                 seekVelocity.Normalize();
                 var avoidanceVector = _avoidanceSteerer.GetAvoidanceVector(1f, seekVelocity);
                 var combinedVelocity = seekVelocity + avoidanceVector;
-                var inputs = seekDistance > 0.9f ? PlayerInputs.MoveForward : PlayerInputs.None;
+                var inputs = seekDistance > 0.9f ? PlayerInputs.Run : PlayerInputs.None;
                 var speed = GetSpeedFromInputs(inputs, combinedVelocity);
                 var resizedVelocity = combinedVelocity.Resized(speed);
                 Body.ApplyConstantLinearVelocity(resizedVelocity);

@@ -32,7 +32,7 @@ namespace FinalDays.Client
             Load();
 
             DebugUnlockFrameRate = false;
-            DebugDisplay = DebugDisplayType.Off;
+            DebugDisplay = DebugDisplayType.None;
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace FinalDays.Client
         static GoreLevelType GoreLevel => GameSaveHelper.PersistentOptions.GoreLevel;
         public static bool IsBloodDisabled => GoreLevel == GoreLevelType.None;
         public static Microsoft.Xna.Framework.Color BloodColor => GoreLevel <= GoreLevelType.GreenBlood ? Microsoft.Xna.Framework.Color.Green : RedBloodColor;
-        public static bool AreGibsDisabled => GoreLevel < GoreLevelType.Full;
+        public static bool AreGibsDisabled => GoreLevel < GoreLevelType.BloodAndGore;
 
         static int _mouseSensitivity;
         public static int MouseSensitivity

@@ -5,17 +5,14 @@ using System.Linq;
 using System.Runtime;
 using System.Text;
 using FinalDays.Common.Extensions;
-using FinalDays.Common.Graphics;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Models;
-using FinalDays.Common.Properties;
 using FinalDays.Common.Services;
 using FinalDays.Common.Services.Input;
 using FinalDays.Common.Services.Logging;
 using FinalDays.Common.Services.ValueMeasurers;
 using FinalDays.Client.Graphics;
 using FinalDays.Client.Graphics.DynamicFont;
-using FinalDays.Client.Graphics.Particles;
 using FinalDays.Client.Models;
 using FinalDays.Client.Models.Screens;
 using FinalDays.Client.Services;
@@ -106,8 +103,7 @@ namespace FinalDays.Client
             Logger.Instance.Debug("Available displays:");
             foreach (GraphicsAdapter defaultAdapter in GraphicsAdapter.Adapters)
             {
-                Logger.Instance.Debug(defaultAdapter.DeviceName + " (" + defaultAdapter.Description + ")" + (defaultAdapter.IsDefaultAdapter ? " (DEFAULT)" : ""));
-                Logger.Instance.Debug("  DesktopBounds: (" + defaultAdapter.DesktopBounds.Left + ", " + defaultAdapter.DesktopBounds.Top + ") - (" + (defaultAdapter.DesktopBounds.Right - 1) + ", " + (defaultAdapter.DesktopBounds.Bottom - 1) + ")");
+                Logger.Instance.Debug(defaultAdapter.Description + (defaultAdapter == GraphicsAdapter.DefaultAdapter ? " (DEFAULT)" : ""));
                 Logger.Instance.Debug("  CurrentDisplayMode: " + defaultAdapter.CurrentDisplayMode.Width + 'x' + defaultAdapter.CurrentDisplayMode.Height + ' ' + defaultAdapter.CurrentDisplayMode.Format);
             }
 
@@ -131,11 +127,7 @@ namespace FinalDays.Client
         {
             base.Initialize();
 
-            Window.GetForm().Icon = Resources.FinalDaysIcon;
-
             Logger.Instance.Debug("Graphics device adapter: " + GraphicsDevice.Adapter.Description);
-            var device = (SharpDX.Direct3D11.Device)GraphicsDevice.Handle;
-            Logger.Instance.Debug("Graphics device Direct3D feature level: " + device.FeatureLevel);
 
             _updateTimer.Initialise();
         }
@@ -178,7 +170,7 @@ namespace FinalDays.Client
             var fsAdapter = GraphicsAdapter.DefaultAdapter;
             foreach (GraphicsAdapter adapter in GraphicsAdapter.Adapters)
             {
-                if (!string.Equals(adapter.DeviceName.Trim(), GameOptions.DisplayName.Trim(), StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(adapter.Description.Trim(), GameOptions.DisplayName.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -187,7 +179,7 @@ namespace FinalDays.Client
                 break;
             }
 
-            GameOptions.DisplayName = fsAdapter.DeviceName;
+            GameOptions.DisplayName = fsAdapter.Description;
             Logger.Instance.Debug("Selected fullscreen display: " + GameOptions.DisplayName);
 
             var desktopResolution = fsAdapter.CurrentDisplayMode;
@@ -236,7 +228,6 @@ namespace FinalDays.Client
             _graphics.PreferredBackBufferHeight = desktopResolution.Height;
 
             Logger.Instance.Debug("Enabling fullscreen mode");
-            Window.Position = fsAdapter.DesktopBounds.Location;
             _graphics.IsFullScreen = true;
             _graphics.ApplyChanges();
         }
@@ -331,7 +322,7 @@ namespace FinalDays.Client
         {
             if (InputHandler.WasKeyPressed(Keys.F3))
             {
-                GameOptions.DebugDisplay = GameOptions.DebugDisplay.SelectNext();
+                GameOptions.DebugDisplay = EnumExtensions.SelectNext(GameOptions.DebugDisplay);
             }
             if (InputHandler.WasKeyPressed(Keys.F4))
             {
@@ -469,7 +460,7 @@ namespace FinalDays.Client
             }
         }
 
-        protected override void OnExiting(object sender, EventArgs args)
+        protected override void OnExiting(object sender, ExitingEventArgs args)
         {
             SongManager.Instance.Dispose();
             SoundPool.Dispose();

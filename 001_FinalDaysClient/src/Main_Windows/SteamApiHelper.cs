@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 using FinalDays.Client.Steam;
 using FinalDays.Client.Services.Score;
 using FinalDays.Common.Extensions;
@@ -267,7 +266,7 @@ namespace FinalDays.Client
 
         static void ShowFailedPrompt()
         {
-            MessageBox.Show("Failed to initialise Steam integration!", "Steam Init Failed", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            Logger.Instance.Error("Steam Init Failed: Failed to initialise Steam integration!");
         }
 
         public static void Update()

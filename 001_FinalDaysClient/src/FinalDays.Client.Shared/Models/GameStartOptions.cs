@@ -48,9 +48,9 @@ namespace FinalDays.Client.Models
     {
       ServerPort = 30205;
 
-      PerkType = PerkType.None;
+      PerkType = PerkType.Normal;
 
-      Difficulty = DifficultyType.Normal;
+      Difficulty = DifficultyType.Veteran;
 
       WillSkipPortCheck = false;
       IsTrainingMode = false;
@@ -79,7 +79,7 @@ namespace FinalDays.Client.Models
 
           ServerPort = 0,
 
-          Visibility = ServerVisibilityType.FriendsOnly,
+          Visibility = ServerVisibilityType.Lan,
           IsServerHidden = true
         };
     }

@@ -249,7 +249,7 @@ namespace FinalDays.Client.Models
       if (missionName.StartsWithIgnoreCase("Campaign:")) return GameModeType.Campaign;
       if (missionName.StartsWithIgnoreCase("Last Stand:")) return GameModeType.LastStand;
       if (missionName.StartsWithIgnoreCase("Eradication:")) return GameModeType.Eradication;
-      return GameModeType.Other;
+      return GameModeType.None;
     }
 
     private static IPAddress FindIpAddress(string host)

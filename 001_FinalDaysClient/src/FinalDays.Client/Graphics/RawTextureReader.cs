@@ -1,35 +1,29 @@
 using System.IO;
-using SharpDX.WIC;
-using PixelFormat = SharpDX.WIC.PixelFormat;
+using StbImageSharp;
 
 namespace FinalDays.Client.Graphics
 {
     public static class RawTextureReader
     {
-        private static ImagingFactory _factory;
-
         /// <summary>
         /// Reads the raw texture.
         /// </summary>
         /// <param name="stream">The stream.</param>
         public static RawTexture ReadRawTexture(Stream stream)
         {
-            if (_factory == null)
+            // Decoded to RGBA, then premultiplied as WIC's Format32bppPRGBA was
+            ImageResult image = ImageResult.FromStream(stream, ColorComponents.RedGreenBlueAlpha);
+            var width = image.Width;
+            var height = image.Height;
+            var data = image.Data;
+            for (var i = 0; i < data.Length; i += 4)
             {
-                _factory = new ImagingFactory();
+                var alpha = data[i + 3];
+                data[i] = (byte)((data[i] * alpha + 127) / 255);
+                data[i + 1] = (byte)((data[i + 1] * alpha + 127) / 255);
+                data[i + 2] = (byte)((data[i + 2] * alpha + 127) / 255);
             }
-            using (BitmapDecoder decoder = new BitmapDecoder(_factory, stream, DecodeOptions.CacheOnDemand))
-            using (BitmapFrameDecode frame = decoder.GetFrame(0))
-            using (FormatConverter converter = new FormatConverter(_factory))
-            {
-                converter.Initialize(frame, PixelFormat.Format32bppPRGBA);
-                var width = converter.Size.Width;
-                var height = converter.Size.Height;
-                var dataSize = width * height * 4;
-                var data = new byte[dataSize];
-                converter.CopyPixels(data, width * 4);
-                return new RawTexture(width, height, data);
-            }
+            return new RawTexture(width, height, data);
         }
     }
 }

@@ -1,5 +1,5 @@
-using System.Drawing;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 
 namespace FinalDays.Client.Graphics
 {
@@ -12,23 +12,18 @@ namespace FinalDays.Client.Graphics
         /// <param name="filename">The filename.</param>
         public static void SaveScreenshot(Game game, string filename)
         {
-            var clientBounds = game.Window.ClientBounds;
+            // The screen is read back from the graphics device (portable; the Windows build copied it from the desktop).
+            var graphicsDevice = game.GraphicsDevice;
+            int width = graphicsDevice.PresentationParameters.BackBufferWidth;
+            int height = graphicsDevice.PresentationParameters.BackBufferHeight;
+            var data = new Color[width * height];
+            graphicsDevice.GetBackBufferData(data);
 
-            using (var bitmap = new Bitmap(clientBounds.Width, clientBounds.Height))
+            using (var texture = new Texture2D(graphicsDevice, width, height))
+            using (var stream = System.IO.File.Create(filename))
             {
-                using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
-                {
-                    graphics.CopyFromScreen(
-                        new System.Drawing.Point(clientBounds.Left, clientBounds.Top),
-                        System.Drawing.Point.Empty,
-                        new Size(clientBounds.Width, clientBounds.Height)
-                        );
-                }
-
-                bitmap.Save(
-                    filename,
-                    System.Drawing.Imaging.ImageFormat.Png
-                    );
+                texture.SetData(data);
+                texture.SaveAsPng(stream, width, height);
             }
         }
     }

@@ -26,5 +26,10 @@ namespace FinalDays.Common.Extensions
         {
             return vector.LengthSquared() > maxLength * maxLength ? vector.Resized(maxLength) : vector;
         }
+
+        public static Vector2 Normalized(this Vector2 vector)
+        {
+            return Vector2.Normalize(vector);
+        }
     }
 }

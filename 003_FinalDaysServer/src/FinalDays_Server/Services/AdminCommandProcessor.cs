@@ -181,11 +181,11 @@ namespace FinalDays.Server.Services
                     float probability = MyRandom.Instance.NextSingle();
 
                     if (probability < 0.5f)
-                        type = NpcType.Donut;
+                        type = NpcType.Zombie;
                     else if (probability < 0.8f)
-                        type = NpcType.Dodger;
+                        type = NpcType.Darter;
                     else
-                        type = NpcType.Splitter;
+                        type = NpcType.Bloat;
                 }
 
                 float distanceFromPlayer = MyRandom.Instance.NextSingleInclusive(1f, 2f);
@@ -204,7 +204,7 @@ namespace FinalDays.Server.Services
             LogCommand(player, $"spawned {count} crate(s)");
 
             for (int i = 0; i < count; i++)
-                _server.GameObjects.Add(new ServerBox(_server, GetObjectSpawnPosition(player), 0f, BoxType.Normal, null));
+                _server.GameObjects.Add(new ServerBox(_server, GetObjectSpawnPosition(player), 0f, BoxType.Standard, null));
 
             return true;
         }
@@ -256,7 +256,7 @@ namespace FinalDays.Server.Services
             {
                 LogCommand(player, "gave themself all ammo types");
 
-                foreach (WeaponType type in EnumExtensions.GetValues<WeaponType>().Where(t => t != WeaponType.SawnOff))
+                foreach (WeaponType type in EnumExtensions.GetValues<WeaponType>().Where(t => t != WeaponType.Standard))
                     player.PickUpWeapon(null, type);
 
                 return true;
@@ -304,7 +304,7 @@ namespace FinalDays.Server.Services
         {
             Logger.Instance.Info($"Player #{player.Id} " + message);
 
-            _server.SendMessageToAllPlayers($"'{player.Name}' " + message, ChatMessageType.CommandReceived);
+            _server.SendMessageToAllPlayers($"'{player.Name}' " + message, ChatMessageType.TrivialMessage);
         }
     }
 }

@@ -8,7 +8,6 @@ using FinalDays.Common.Models.Packets.Server.SplatSubpackets;
 using FinalDays.Common.Models.Stats;
 using FinalDays.Common.Models.Weapons;
 using FinalDays.Common.Services.Logging;
-using FinalDays.Server.Helpers;
 using FinalDays.Server.Models;
 using FinalDays.Server.Models.GameObjects;
 using FinalDays.Server.Models.MapTiles;
@@ -85,81 +84,81 @@ namespace FinalDays.Server.Services
                 // Count enemies killed by the player's grenade
                 if (isGrenade && enemyKillCount > 0)
                 {
-                    explodedBy.UpdateStat(StatType.GrenadeEnemyKills, enemyKillCount);
-                    explodedBy.UpdateStat(StatType.GrenadeEnemyKillsReverse, enemyKillCount);
+                    explodedBy.UpdateStat(StatType.TotalKillsPipeBombs, enemyKillCount);
+                    explodedBy.UpdateStat(StatType.MaxSinglePipeBombKills, enemyKillCount);
                 }
 
                 // Grenade detonation that killed at least 10 enemies
                 if (isGrenade && enemyKillCount >= 10)
                 {
-                    explodedBy.SetAchievement(AchievementType.GrenadeLiner);
+                    explodedBy.SetAchievement(AchievementType.FireInTheHole);
                 }
 
                 // Grenade detonation that killed at least 20 enemies
                 if (isGrenade && enemyKillCount >= 20)
                 {
-                    explodedBy.SetAchievement(AchievementType.GrenadeMassacre);
+                    explodedBy.SetAchievement(AchievementType.BangForBuck);
                 }
 
                 // Grenade killed enemies after the player had already died
                 if (isGrenade && !isPlayerAlive && enemyKillCount > 0)
                 {
-                    explodedBy.SetAchievement(AchievementType.Afterlifer);
+                    explodedBy.SetAchievement(AchievementType.RevengeFromTheGrave);
                 }
 
                 // Player killed themself while also killing enemies
                 if (isPlayerAlive && playerKilled && enemyKillCount > 0)
                 {
-                    explodedBy.SetAchievement(AchievementType.Kamikaze);
+                    explodedBy.SetAchievement(AchievementType.ImTakingYouWithMe);
                 }
 
                 // Count enemies killed by a barrel the player set off
                 if (isBarrel && enemyKillCount > 0)
                 {
-                    explodedBy.UpdateStat(StatType.BarrelEnemyKills, enemyKillCount);
-                    explodedBy.UpdateStat(StatType.BarrelEnemyKillsReverse, enemyKillCount);
+                    explodedBy.UpdateStat(StatType.TotalKillsBarrels, enemyKillCount);
+                    explodedBy.UpdateStat(StatType.MaxSingleBarrelKills, enemyKillCount);
                 }
 
                 // Barrel explosion that killed at least 1 enemy
                 if (isBarrel && enemyKillCount > 0)
                 {
-                    explodedBy.SetAchievement(AchievementType.SupposedlyNoldorsFault);
+                    explodedBy.SetAchievement(AchievementType.ThinkingOutsideTheBarrel);
                 }
 
                 // Barrel explosion that killed at least 5 enemies
                 if (isBarrel && enemyKillCount >= 5)
                 {
-                    explodedBy.SetAchievement(AchievementType.LineBreaker);
+                    explodedBy.SetAchievement(AchievementType.BarrelOFun);
                 }
 
                 // Barrel explosion that killed at least 10 enemies
                 if (isBarrel && enemyKillCount >= 10)
                 {
-                    explodedBy.SetAchievement(AchievementType.BarrelForce5);
+                    explodedBy.SetAchievement(AchievementType.BarrelOfDoom);
                 }
 
                 // Achievement: destroyed a tile with explosive
                 if (tilesDestroyedCount > 0)
                 {
-                    explodedBy.SetAchievement(AchievementType.Demolitionist);
+                    explodedBy.SetAchievement(AchievementType.Remodelling);
                 }
 
                 // If a flamethrower was used
-                if (explosionDetail.AssociatedWeapon == WeaponType.FlameThrower && _enemiesIgnited > 0)
+                if (explosionDetail.AssociatedWeapon == WeaponType.HotShot && _enemiesIgnited > 0)
                 {
-                    explodedBy.UpdateStat(StatType.EnemiesIgnited, _enemiesIgnited);
+                    explodedBy.UpdateStat(StatType.MaxSingleHotShotIgnitions, _enemiesIgnited);
                 }
 
                 // Achievement: Ignited at least 10 enemies with flamethrower
-                if (explosionDetail.AssociatedWeapon == WeaponType.FlameThrower && _enemiesIgnited >= 10)
+                if (explosionDetail.AssociatedWeapon == WeaponType.HotShot && _enemiesIgnited >= 10)
                 {
-                    explodedBy.SetAchievement(AchievementType.EffectiveTorch);
+                    explodedBy.SetAchievement(AchievementType.Toasty);
                 }
 
                 // Achievement: Ignited at least 20 enemies with flamethrower
-                if (explosionDetail.AssociatedWeapon == WeaponType.FlameThrower && _enemiesIgnited >= 20)
+                if (explosionDetail.AssociatedWeapon == WeaponType.HotShot && _enemiesIgnited >= 20)
                 {
-                    explodedBy.SetAchievement(AchievementType.EfficientTorch);
+                    explodedBy.SetAchievement(AchievementType.BarbecuePit);
                 }
             }
 

@@ -43,7 +43,7 @@ namespace FinalDays.Server.Services.Bot
             string dummyName = DummyNames[_nextDummyNameIndex];
             _nextDummyNameIndex = (_nextDummyNameIndex + 1) % DummyNames.Length;
 
-            HailMessage hailMessage = new HailMessage(dummyName, Common.Models.Perks.PerkType.None, false, _client.UniqueIdentifier);
+            HailMessage hailMessage = new HailMessage(dummyName, Common.Models.Perks.PerkType.Normal, false, _client.UniqueIdentifier);
             _client.Connect("127.0.0.1", serverPort, hailMessage.CreateMessage(_client));
         }
 

@@ -88,7 +88,7 @@ namespace FinalDays.Server.Services.Maps
             }
 
             Placeholders = mapDetail.Placeholders;
-            int numDoors = Placeholders[MapPlaceholderType.Doors].Count + Placeholders[MapPlaceholderType.OpenDoors].Count;
+            int numDoors = Placeholders[MapPlaceholderType.ClosedDoor].Count + Placeholders[MapPlaceholderType.OpenDoor].Count;
             Logger.Instance.Debug($"Map areas: total={Width * Height}, playable={OpenArea + numWalls}, open={OpenArea}, walls={numWalls}, doors={numDoors}");
                 
             Properties = mapDetail.Properties;

@@ -180,13 +180,13 @@ namespace FinalDays.Server.Services.Maps
         private void CreateDoors()
         {
             // Closed doors
-            foreach (Vector2 position in Map.Placeholders[MapPlaceholderType.Doors])
+            foreach (Vector2 position in Map.Placeholders[MapPlaceholderType.ClosedDoor])
             {
                 CreateDoor(position, false);
             }
             
             // Open doors
-            foreach (Vector2 position in Map.Placeholders[MapPlaceholderType.OpenDoors])
+            foreach (Vector2 position in Map.Placeholders[MapPlaceholderType.OpenDoor])
             {
                 CreateDoor(position, true);
             }

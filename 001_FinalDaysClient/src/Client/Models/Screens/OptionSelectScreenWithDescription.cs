@@ -8,7 +8,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace FinalDays.Client.Models.Screens
 {
-    internal class OptionSelectScreenWithDescription<T> : MenuScreen
+    internal partial class OptionSelectScreenWithDescription<T> : MenuScreen
     {
         public event EventHandler<T> OptionSelected;
         public event EventHandler Cancelled;

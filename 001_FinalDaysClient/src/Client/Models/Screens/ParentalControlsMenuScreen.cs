@@ -13,8 +13,8 @@ namespace FinalDays.Client.Models.Screens
             {
                 [GoreLevelType.None] = "None",
                 [GoreLevelType.GreenBlood] = "Green Blood",
-                [GoreLevelType.RedBlood] = "Blood Only",
-                [GoreLevelType.GoryGore] = "Blood & Gore"
+                [GoreLevelType.BloodOnly] = "Blood Only",
+                [GoreLevelType.BloodAndGore] = "Blood & Gore"
             };
 
         private readonly MenuEntry _passwordMenuEntry;

@@ -21,7 +21,7 @@ namespace FinalDays.Client.Models.Screens
         {
             _soundEffectManager = new SoundEffectManager();
             _allSoundEffects = EnumExtensions.GetValues<SoundEffectType>()
-                                             .Where(s => s != SoundEffectType.RestartGameInHunger)
+                                             .Where(s => s != SoundEffectType.None)
                                              .OrderBy(s => s.ToString())
                                              .ToArray();
 
@@ -63,15 +63,11 @@ namespace FinalDays.Client.Models.Screens
 
             SoundEffectType[] testSounds =
             {
-                SoundEffectType.AmbientGeneric01, SoundEffectType.AmbientGeneric02, SoundEffectType.AmbientGeneric03, SoundEffectType.AmbientGeneric04,
-                SoundEffectType.FootstepConcrete01, SoundEffectType.FootstepConcrete02, SoundEffectType.FootstepConcrete03, SoundEffectType.FootstepConcrete04,
-                SoundEffectType.FootstepMetal01, SoundEffectType.FootstepMetal02, SoundEffectType.FootstepMetal03, SoundEffectType.FootstepMetal04,
-                SoundEffectType.FootstepGrass01, SoundEffectType.FootstepGrass02, SoundEffectType.FootstepGrass03, SoundEffectType.FootstepGrass04,
-                SoundEffectType.FootstepWater01, SoundEffectType.FootstepWater02, SoundEffectType.FootstepWater03, SoundEffectType.FootstepWater04,
-                SoundEffectType.FootstepGravel01, SoundEffectType.FootstepGravel02, SoundEffectType.FootstepGravel03, SoundEffectType.FootstepGravel04,
-                SoundEffectType.FootstepWood01, SoundEffectType.FootstepWood02, SoundEffectType.FootstepWood03, SoundEffectType.FootstepWood04,
-                SoundEffectType.FootstepDirt01, SoundEffectType.FootstepDirt02, SoundEffectType.FootstepDirt03, SoundEffectType.FootstepDirt04,
-                SoundEffectType.FootstepSand01, SoundEffectType.FootstepSand02, SoundEffectType.FootstepSand03, SoundEffectType.FootstepSand04
+                SoundEffectType.WalkerIdle1, SoundEffectType.WalkerIdle2, SoundEffectType.WalkerSnarl1, SoundEffectType.WalkerSnarl2,
+                SoundEffectType.BloatIdle1, SoundEffectType.BloatIdle2, SoundEffectType.BloatSnarl1, SoundEffectType.BloatSnarl2,
+                SoundEffectType.DarterIdle1, SoundEffectType.DarterIdle2, SoundEffectType.DarterSnarl1, SoundEffectType.DarterSnarl2,
+                SoundEffectType.StalkerIdle1, SoundEffectType.StalkerIdle2, SoundEffectType.StalkerSnarl1, SoundEffectType.StalkerSnarl2,
+                SoundEffectType.WalkerBossIdle1, SoundEffectType.WalkerBossIdle2, SoundEffectType.WalkerBossSnarl1, SoundEffectType.WalkerBossSnarl2
             };
             foreach (SoundEffectType sound in testSounds)
             {

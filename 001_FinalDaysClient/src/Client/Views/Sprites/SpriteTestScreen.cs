@@ -33,7 +33,7 @@ namespace FinalDays.Client.Models.Screens
 
         public SpriteTestScreen()
         {
-            _npcDetail = NpcDetails.Get(NpcType.Vip);
+            _npcDetail = NpcDetails.Get(NpcType.Zombie);
             _npcTorsoColors = _npcDetail.GetTorsoColorsInstance();
             _npcLegsColors = _npcDetail.GetLegsColorsInstance(_npcTorsoColors);
             _npcHeadColors = _npcDetail.GetHeadColorsInstance(_npcTorsoColors);

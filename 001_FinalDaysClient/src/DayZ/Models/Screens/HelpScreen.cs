@@ -154,7 +154,7 @@ namespace FinalDays.Client.Models.Screens
             spriteBatch.Begin();
 
             float currentY = viewCenter.Y - (viewSize.Y * 0.5f) * viewScale;
-            spriteBatch.Draw(_gamepadImage, new Vector2(viewCenter.X, currentY), null, null, new Vector2(_gamepadImage.Width / 2f, _gamepadImage.Height / 2f), 0.0f, new Vector2(gamepadImageScale, gamepadImageScale), Color.White * TransitionAlpha);
+            spriteBatch.Draw(_gamepadImage, new Vector2(viewCenter.X, currentY), null, Color.White * TransitionAlpha, 0.0f, new Vector2(_gamepadImage.Width / 2f, _gamepadImage.Height / 2f), new Vector2(gamepadImageScale, gamepadImageScale), SpriteEffects.None, 0f);
 
             float currentX = (viewPort.Width - viewSize.X) / 2;
             currentY += (_gamepadImage.Height / 2f) * gamepadImageScale;

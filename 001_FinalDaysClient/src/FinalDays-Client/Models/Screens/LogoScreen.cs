@@ -193,7 +193,7 @@ namespace FinalDays.Client.Models.Screens
 
             // Draw logo
             spriteBatch.Draw(_logo, new Vector2(viewport.Width / 2f, viewport.Height / 2f),
-                             null, null, new Vector2(_logo.Width / 2f, _logo.Height / 2f), 0f);
+                             null, Color.White, 0f, new Vector2(_logo.Width / 2f, _logo.Height / 2f), 1f, SpriteEffects.None, 0f);
 
             // Draw the little bit of extra text underneath the logo
             var measure = ContentProvider.MediumFont.MeasureString(UrlText);
@@ -232,7 +232,7 @@ namespace FinalDays.Client.Models.Screens
             var sprite = ContentProvider.SpriteSheet["BigZombie/idle#0"];
             var rotatedSprite = ContentProvider.SpriteSheet["BigStalker/walk_a2#0"];
             var layeredSprite = ContentProvider.SpriteSheet.GetLayersFor("BigZombie/idle");
-            var colors = NpcDetails.Get(NpcType.Teen).GetTorsoColorsInstance();
+            var colors = NpcDetails.Get(NpcType.Zombie).GetTorsoColorsInstance();
             int count = 4000000; // 4m
             int layeredCount = count / 5;
             int rotationTolerationCount = 3;

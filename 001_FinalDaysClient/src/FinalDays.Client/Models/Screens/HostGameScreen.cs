@@ -48,7 +48,7 @@ namespace FinalDays.Client.Models.Screens
 
             _gameOptionsMenuProvider = GameOptionsMenuProvider.Create(this);
 
-            if (GameOptions.ServerGameType != ServerVisibilityType.Friends)
+            if (GameOptions.ServerGameType != ServerVisibilityType.Lan)
             {
                 GameOptions.ServerGameType = ServerVisibilityType.Public;
             }
@@ -137,7 +137,7 @@ namespace FinalDays.Client.Models.Screens
         void GameTypeMenuEntryChanged(object sender, OptionChangedEventArgs e)
         {
             GameOptions.ServerGameType = GameOptions.ServerGameType == ServerVisibilityType.Public
-                ? ServerVisibilityType.Friends
+                ? ServerVisibilityType.Lan
                 : ServerVisibilityType.Public;
 
             SetGameTypeMenuEntryState();
@@ -145,7 +145,7 @@ namespace FinalDays.Client.Models.Screens
 
         void SetGameTypeMenuEntryState()
         {
-            bool isHosting = GameOptions.ServerGameType != ServerVisibilityType.Offline;
+            bool isHosting = GameOptions.ServerGameType != ServerVisibilityType.Private;
 
             _maxPlayersMenuEntry.Visible = isHosting;
             _bandwidthMenuEntry.Visible = isHosting;
@@ -298,7 +298,7 @@ namespace FinalDays.Client.Models.Screens
             }
             else
             {
-                options.PerkType = Common.Models.Perks.PerkType.None;
+                options.PerkType = Common.Models.Perks.PerkType.Normal;
                 LoadingScreen.Load(ScreenManager, false, playerIndex, new GameplayScreen(options));
             }
         }
@@ -338,7 +338,7 @@ namespace FinalDays.Client.Models.Screens
                 "-map \"" + mission.DisplayId + "\"" +
                 $" -difficulty {(int) GameOptions.ServerDifficulty}" +
                 $" -players {GameOptions.ServerMaxPlayers}" +
-                " -lan " + (GameOptions.ServerGameType == ServerVisibilityType.Friends ? "1" : "0") +
+                " -lan " + (GameOptions.ServerGameType == ServerVisibilityType.Lan ? "1" : "0") +
                 $" -level {GameOptions.ServerStartLevel}" +
                 $" -bots {GameOptions.ServerBots}";
 

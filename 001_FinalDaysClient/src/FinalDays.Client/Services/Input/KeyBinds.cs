@@ -76,16 +76,16 @@ namespace FinalDays.Client.Services.Input
             { ActionInputType.InGameDigitalMoveWalk, KeyboardInputHelper.GetInputCode(Keys.LeftShift) },
 
             { ActionInputType.InGameZoomToggle, KeyboardInputHelper.GetInputCode(Keys.LeftControl) },
-            { ActionInputType.InGameFire, KeyboardInputHelper.GetInputCode(MouseButton.Left) },
-            { ActionInputType.InGameMelee, KeyboardInputHelper.GetInputCode(MouseButton.Right) },
+            { ActionInputType.InGameFire, KeyboardInputHelper.GetInputCode(MouseButton.LeftButton) },
+            { ActionInputType.InGameMelee, KeyboardInputHelper.GetInputCode(MouseButton.RightButton) },
             { ActionInputType.InGameGrenade, KeyboardInputHelper.GetInputCode(Keys.G) },
             { ActionInputType.InGameReload, KeyboardInputHelper.GetInputCode(Keys.R) },
 
             { ActionInputType.InGameDropAmmo, KeyboardInputHelper.GetInputCode(Keys.Back) },
             { ActionInputType.InGameUse, KeyboardInputHelper.GetInputCode(Keys.E) },
 
-            { ActionInputType.InGameNextWeapon, KeyboardInputHelper.GetInputCode(MouseButton.ExtraButton2) },
-            { ActionInputType.InGamePrevWeapon, KeyboardInputHelper.GetInputCode(MouseButton.ExtraButton1) },
+            { ActionInputType.InGameNextWeapon, KeyboardInputHelper.GetInputCode(MouseButton.X2Button) },
+            { ActionInputType.InGamePrevWeapon, KeyboardInputHelper.GetInputCode(MouseButton.X1Button) },
             { ActionInputType.InGameLastWeapon, KeyboardInputHelper.GetInputCode(Keys.Q) },
             { ActionInputType.InGameSelectWeapon1, KeyboardInputHelper.GetInputCode(Keys.D1) },
             { ActionInputType.InGameSelectWeapon2, KeyboardInputHelper.GetInputCode(Keys.D2) },
@@ -103,10 +103,10 @@ namespace FinalDays.Client.Services.Input
 
         public static readonly Dictionary<ActionInputType, int> Azerty = new Dictionary<ActionInputType, int>(Qwerty)
         {
-            { ActionInputType.InGameDigitalMoveUp, KeyboardInputHelper.GetInputCode(Keys.Z) },
-            { ActionInputType.InGameDigitalMoveLeft, KeyboardInputHelper.GetInputCode(Keys.Q) },
+            [ActionInputType.InGameDigitalMoveUp] = KeyboardInputHelper.GetInputCode(Keys.Z),
+            [ActionInputType.InGameDigitalMoveLeft] = KeyboardInputHelper.GetInputCode(Keys.Q),
 
-            { ActionInputType.InGameLastWeapon, KeyboardInputHelper.GetInputCode(Keys.A) }
+            [ActionInputType.InGameLastWeapon] = KeyboardInputHelper.GetInputCode(Keys.A)
         };
 
         public static readonly Dictionary<ActionInputType, int> Custom = new Dictionary<ActionInputType, int>(Qwerty)

@@ -181,7 +181,7 @@ namespace FinalDays.Client.Services.Input
         {
             foreach (var pressableButton in PressableButtons)
             {
-                if ( InputHandler.WasButtonPressed(pressableButton, Id) )
+                if ( InputHandler.WasButtonPressed(pressableButton, (PlayerIndex)Id) )
                     return true;
             }
 
@@ -247,12 +247,12 @@ namespace FinalDays.Client.Services.Input
 
         private bool WasButtonPressed(Buttons button)
         {
-            return InputHandler.WasButtonPressed(button, Id);
+            return InputHandler.WasButtonPressed(button, (PlayerIndex)Id);
         }
 
         private bool IsButtonDown(Buttons button)
         {
-            return InputHandler.IsButtonDown(button, Id);
+            return InputHandler.IsButtonDown(button, (PlayerIndex)Id);
         }
 
         private bool WasThumbstickButtonPressed(Buttons button)

@@ -135,24 +135,24 @@ namespace FinalDays.Client.Services.Input
 
         private static readonly Dictionary<MouseButton, string> ShortMouseButtonDescriptions = new Dictionary<MouseButton, string>
         {
-            { MouseButton.Left, "LMB" },
-            { MouseButton.Middle, "MMB" },
-            { MouseButton.Right, "RMB" },
-            { MouseButton.X1, "X1MB" },
-            { MouseButton.X2, "X2MB" },
-            { MouseButton.WheelUp, "Wheel ↑" },
-            { MouseButton.WheelDown, "Wheel ↓" },
+            { MouseButton.LeftButton, "LMB" },
+            { MouseButton.MiddleButton, "MMB" },
+            { MouseButton.RightButton, "RMB" },
+            { MouseButton.X1Button, "X1MB" },
+            { MouseButton.X2Button, "X2MB" },
+            { MouseButton.ScrollWheelUp, "Wheel ↑" },
+            { MouseButton.ScrollWheelDown, "Wheel ↓" },
         };
 
         private static readonly Dictionary<MouseButton, string> LongMouseButtonDescriptions = new Dictionary<MouseButton, string>
         {
-            { MouseButton.Left, "Left Mouse Button" },
-            { MouseButton.Middle, "Middle Mouse Button" },
-            { MouseButton.Right, "Right Mouse Button" },
-            { MouseButton.X1, "X1 Mouse Button" },
-            { MouseButton.X2, "X2 Mouse Button" },
-            { MouseButton.WheelUp, "Mouse Wheel Up" },
-            { MouseButton.WheelDown, "Mouse Wheel Down" },
+            { MouseButton.LeftButton, "Left Mouse Button" },
+            { MouseButton.MiddleButton, "Middle Mouse Button" },
+            { MouseButton.RightButton, "Right Mouse Button" },
+            { MouseButton.X1Button, "X1 Mouse Button" },
+            { MouseButton.X2Button, "X2 Mouse Button" },
+            { MouseButton.ScrollWheelUp, "Mouse Wheel Up" },
+            { MouseButton.ScrollWheelDown, "Mouse Wheel Down" },
         };
 
         public static string GetShortDescription(int inputCode)

@@ -54,7 +54,7 @@ namespace FinalDays.Server.Models.GameObjects
         {
             get
             {
-                if ((InputState & PlayerInputs.Tab) != PlayerInputs.Tab)
+                if ((InputState & PlayerInputs.ShowPlayerList) != PlayerInputs.ShowPlayerList)
                     return false;
 
                 double secondsTillLastView = (DateTime.UtcNow - StatsLastSentAt).TotalSeconds;
@@ -67,18 +67,18 @@ namespace FinalDays.Server.Models.GameObjects
             get { return base.InputState; }
             set
             {
-                if ((value & PlayerInputs.Cheating) == PlayerInputs.Cheating)
+                if ((value & PlayerInputs.IsCheating) == PlayerInputs.IsCheating)
                 {
-                    if ((InputState & PlayerInputs.Cheating) != PlayerInputs.Cheating)
+                    if ((InputState & PlayerInputs.IsCheating) != PlayerInputs.IsCheating)
                     {
-                        Server.SendMessageToPlayer("You are CHEATING and your score has been disabled!", this, ChatMessageType.Cheating);
+                        Server.SendMessageToPlayer("You are CHEATING and your score has been disabled!", this, ChatMessageType.ImportantBadMessage);
                         Score = 0;
                         StageScore = 0;
                     }
                 }
-                else if ((InputState & PlayerInputs.Cheating) == PlayerInputs.Cheating)
+                else if ((InputState & PlayerInputs.IsCheating) == PlayerInputs.IsCheating)
                 {
-                    Server.SendMessageToPlayer("Your score has been re-enabled.", this, ChatMessageType.Information);
+                    Server.SendMessageToPlayer("Your score has been re-enabled.", this, ChatMessageType.ImportantGoodMessage);
                 }
 
                 base.InputState = value;
@@ -260,7 +260,7 @@ namespace FinalDays.Server.Models.GameObjects
                 WeaponIndex = 0;
                 for (int i = 1; i < AmmoInventory.TotalSlots; i++)
                 {
-                    if (AmmoInventory[i] == default(Weapon))
+                    if (AmmoInventory[i] == default(AmmoSlot))
                         continue;
 
                     if (AmmoInventory[i].Type != packet.WeaponType)

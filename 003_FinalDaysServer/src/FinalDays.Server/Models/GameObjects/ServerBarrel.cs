@@ -90,14 +90,14 @@ namespace FinalDays.Server.Models.GameObjects
                 else
                 {
                     _explosionCountdown = 75;
-                    _server.GameObjects.NotifyOfEvent(this, ReliableObjectEventType.BarrelWillBlow);
+                    _server.GameObjects.NotifyOfEvent(this, ReliableObjectEventType.BarrelIgnited);
                 }
 
                 _damagedBy = damager;
             }
             else if (!damageDetail.IsExplosion)
             {
-                _server.SendSound(SoundEffectType.StoneHit, damageDetail.ContactPoint, damageDetail.DamagedBy);
+                _server.SendSound(SoundEffectType.MetalHit, damageDetail.ContactPoint, damageDetail.DamagedBy);
             }
         }
 
@@ -105,7 +105,7 @@ namespace FinalDays.Server.Models.GameObjects
         {
             Kill();
 
-            _server.NotifyOfSound(SoundEffectType.BarrelExplosion, Body.Position, damagedBy);
+            _server.NotifyOfSound(SoundEffectType.Explosion, Body.Position, damagedBy);
 
             ExplosionDetail ed = new ExplosionDetail
             {

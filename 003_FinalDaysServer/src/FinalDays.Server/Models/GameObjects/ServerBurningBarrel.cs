@@ -49,11 +49,11 @@ namespace FinalDays.Server.Models.GameObjects
                 Kill();
 
                 if (!damageDetail.IsExplosion)
-                    _server.NotifyOfSound(SoundEffectType.ObjectBreak, Body.Position, damageDetail.DamagedBy);
+                    _server.NotifyOfSound(SoundEffectType.PipeSmash, Body.Position, damageDetail.DamagedBy);
             }
             else if (!damageDetail.IsExplosion)
             {
-                _server.SendSound(SoundEffectType.StoneHit, damageDetail.ContactPoint, damageDetail.DamagedBy);
+                _server.SendSound(SoundEffectType.MetalHit, damageDetail.ContactPoint, damageDetail.DamagedBy);
             }
         }
 

@@ -94,11 +94,11 @@ namespace FinalDays.Server.Models.GameObjects
                 Kill();
 
                 if (!damageDetail.IsExplosion)
-                    _server.NotifyOfSound(SoundEffectType.ObjectBreak, Body.Position, damageDetail.DamagedBy);
+                    _server.NotifyOfSound(SoundEffectType.DoorSmash, Body.Position, damageDetail.DamagedBy);
             }
             else if (damageDetail.Type != DamageType.Bullet && !damageDetail.IsExplosion)
             {
-                SoundEffectType sound = damageDetail.Damage < 19 ? SoundEffectType.StoneHit : SoundEffectType.WoodHit;
+                SoundEffectType sound = damageDetail.Damage < 19 ? SoundEffectType.WallHit : SoundEffectType.BigDoorHit;
                 _server.SendSound(sound, damageDetail.ContactPoint, damageDetail.DamagedBy);
             }
         }

@@ -79,7 +79,7 @@ namespace FinalDays.Server.Models.GameObjects
         protected override void Beep()
         {
             base.Beep();
-            _server.NotifyOfSound(SoundEffectType.MineBeep, this);
+            _server.NotifyOfSound(SoundEffectType.PipeBombBeep, this);
         }
 
         public void Damage(DamageDetail damageDetail)
@@ -100,7 +100,7 @@ namespace FinalDays.Server.Models.GameObjects
         {
             Kill();
 
-            _server.NotifyOfSound(SoundEffectType.BarrelExplosion, Body.Position, null);
+            _server.NotifyOfSound(SoundEffectType.Explosion, Body.Position, null);
 
             ExplosionDetail ed = new ExplosionDetail
             {

@@ -48,7 +48,7 @@ namespace FinalDays.Server.Models.GameObjects
                 Kill();
 
                 if (!damageDetail.IsExplosion)
-                    _server.NotifyOfSound(SoundEffectType.ObjectBreak, Body.Position, damageDetail.DamagedBy);
+                    _server.NotifyOfSound(SoundEffectType.PipeSmash, Body.Position, damageDetail.DamagedBy);
             }
             else if (!damageDetail.IsExplosion)
             {

@@ -42,16 +42,16 @@ namespace FinalDays.Server.Services.Missions
             {
                 switch (StageManager.Difficulty)
                 {
-                    case DifficultyType.Easy:
+                    case DifficultyType.Recruit:
                         return 4;
 
-                    case DifficultyType.Normal:
+                    case DifficultyType.Veteran:
                         return 5;
 
-                    case DifficultyType.Hard:
+                    case DifficultyType.Elite:
                         return 6;
 
-                    case DifficultyType.Brutal:
+                    case DifficultyType.Suicidal:
                         return 7;
 
                     default:
@@ -79,9 +79,9 @@ namespace FinalDays.Server.Services.Missions
             CustomEnemySpawnChances = new List<EnemySpawnChance>
             {
                 new EnemySpawnChance(NpcType.Zombie, () => 40f),
-                new EnemySpawnChance(NpcType.PlasmaZombie, () => 24f * GetEnemyTypeChance(6, 10)),
-                new EnemySpawnChance(NpcType.MutantSurvivor, () => 20f * GetEnemyTypeChance(11, 15)),
-                new EnemySpawnChance(NpcType.MutantSoldier, () => 16f * GetEnemyTypeChance(16, 20))
+                new EnemySpawnChance(NpcType.Bloat, () => 24f * GetEnemyTypeChance(6, 10)),
+                new EnemySpawnChance(NpcType.Stalker, () => 20f * GetEnemyTypeChance(11, 15)),
+                new EnemySpawnChance(NpcType.Darter, () => 16f * GetEnemyTypeChance(16, 20))
             };
         }
 
@@ -169,11 +169,11 @@ namespace FinalDays.Server.Services.Missions
             int normalTankDifficulty = totalTankDifficulty;
             int extraBossDifficulty = totalTankDifficulty;
 
-            if (StageManager.Difficulty == DifficultyType.Hard)
+            if (StageManager.Difficulty == DifficultyType.Elite)
             {
                 normalTankDifficulty++;
             }
-            else if (StageManager.Difficulty == DifficultyType.Brutal)
+            else if (StageManager.Difficulty == DifficultyType.Suicidal)
             {
                 normalTankDifficulty += 2;
                 extraBossDifficulty++;
@@ -223,28 +223,28 @@ namespace FinalDays.Server.Services.Missions
             switch (wave)
             {
                 case 0:
-                    tankType = NpcType.ZombieTank;
-                    bossType = NpcType.DrZomboss;
+                    tankType = NpcType.TankZombie;
+                    bossType = NpcType.MiniBossZombie;
                     break;
                 case 1:
-                    tankType = NpcType.MutantSurvivorTank;
-                    bossType = NpcType.MinigunMutant;
+                    tankType = NpcType.TankStalker;
+                    bossType = NpcType.MiniBossStalker;
                     break;
                 case 2:
-                    tankType = NpcType.MutantSoldierTank;
-                    bossType = NpcType.MercenaryMutant;
+                    tankType = NpcType.TankDarter;
+                    bossType = NpcType.MiniBossDarter;
                     break;
                 case 3:
-                    tankType = NpcType.ToxicMutant;
-                    bossType = NpcType.MutatedToxicMutant;
+                    tankType = NpcType.TankBloat;
+                    bossType = NpcType.MiniBossBloat;
                     break;
             }
 
-            StageManager.SpawnBosses(bossType, normalBossCount, totalPlayers, MapPlaceholderType.EnemyStrong);
-            StageManager.SpawnBosses(bossType, extraBossCount, totalPlayers, MapPlaceholderType.EnemyAll);
+            StageManager.SpawnBosses(bossType, normalBossCount, totalPlayers, MapPlaceholderType.SpecialEnemy);
+            StageManager.SpawnBosses(bossType, extraBossCount, totalPlayers, MapPlaceholderType.SpecialEnemy2);
 
-            StageManager.SpawnTanks(tankType, normalTankCount, totalPlayers, MapPlaceholderType.EnemyStrong);
-            StageManager.SpawnTanks(tankType, baseTankCount, totalPlayers, MapPlaceholderType.EnemyAll);
+            StageManager.SpawnTanks(tankType, normalTankCount, totalPlayers, MapPlaceholderType.SpecialEnemy);
+            StageManager.SpawnTanks(tankType, baseTankCount, totalPlayers, MapPlaceholderType.SpecialEnemy2);
 
             InitialiseEnemySpawns();
         }
@@ -287,7 +287,7 @@ namespace FinalDays.Server.Services.Missions
                 return true;
             }
 
-            return (type >= MapPlaceholderType.EnemyRandom && type < MapPlaceholderType.EnemyAll);
+            return (type >= MapPlaceholderType.StagedEnemy && type < MapPlaceholderType.SpecialEnemy2);
         }
 
         public override int GetContinueStage()
@@ -335,7 +335,7 @@ namespace FinalDays.Server.Services.Missions
             {
                 foreach (var player in players)
                 {
-                    player.SetAchievement(AchievementType.GetOutLuckyOne, StageManager.Difficulty);
+                    player.SetAchievement(AchievementType.Escaped, StageManager.Difficulty);
                 }
 
                 GenerateSeed();
@@ -394,7 +394,7 @@ namespace FinalDays.Server.Services.Missions
 
                 if (mapPlaceholderType == MapPlaceholderType.Enemy)
                 {
-                    mapPlaceholderType = MapPlaceholderType.EnemyRandom;
+                    mapPlaceholderType = MapPlaceholderType.StagedEnemy;
                 }
                 else
                 {
@@ -412,8 +412,8 @@ namespace FinalDays.Server.Services.Missions
 
             var baseArea = StageManager.CurrentMap.OpenArea;
 
-            gameServer.SpawnBoxes(BoxType.HealthPack, Convert.ToInt32(baseArea * 0.00235));
-            gameServer.SpawnBoxes(BoxType.Box, Convert.ToInt32(baseArea * 0.0276), 0.6f);
+            gameServer.SpawnBoxes(BoxType.Health, Convert.ToInt32(baseArea * 0.00235));
+            gameServer.SpawnBoxes(BoxType.Standard, Convert.ToInt32(baseArea * 0.0276), 0.6f);
 
             gameServer.SpawnBarrels(Convert.ToInt32(baseArea * 0.005));
         }
@@ -427,7 +427,7 @@ namespace FinalDays.Server.Services.Missions
         {
             if (WaveMinor == 5)
             {
-                StageManager.InitiateRankings(RankingsType.EndOfMission, 5f, null);
+                StageManager.InitiateRankings(RankingsType.Normal, 5f, null);
             }
         }
 

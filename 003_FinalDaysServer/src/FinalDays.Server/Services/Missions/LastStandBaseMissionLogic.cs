@@ -47,9 +47,9 @@ namespace FinalDays.Server.Services.Missions
             CustomEnemySpawnChances = new List<EnemySpawnChance>
             {
                 new EnemySpawnChance(NpcType.Zombie, () => 40f),
-                new EnemySpawnChance(NpcType.PlasmaZombie, () => 24f * GetEnemyTypeChance(WaveCount + 1, WaveCount * 2)),
-                new EnemySpawnChance(NpcType.MutantSurvivor, () => 20f * GetEnemyTypeChance(WaveCount * 2 + 1, WaveCount * 3)),
-                new EnemySpawnChance(NpcType.MutantSoldier, () => 16f * GetEnemyTypeChance(WaveCount * 3 + 1, WaveCount * 4))
+                new EnemySpawnChance(NpcType.Bloat, () => 24f * GetEnemyTypeChance(WaveCount + 1, WaveCount * 2)),
+                new EnemySpawnChance(NpcType.Stalker, () => 20f * GetEnemyTypeChance(WaveCount * 2 + 1, WaveCount * 3)),
+                new EnemySpawnChance(NpcType.Darter, () => 16f * GetEnemyTypeChance(WaveCount * 3 + 1, WaveCount * 4))
             };
         }
 
@@ -124,11 +124,11 @@ namespace FinalDays.Server.Services.Missions
             int specialTankDifficulty = baseTankDifficulty;
             int extraBossDifficulty = baseTankDifficulty;
 
-            if (StageManager.Difficulty == DifficultyType.Hard)
+            if (StageManager.Difficulty == DifficultyType.Elite)
             {
                 specialTankDifficulty++;
             }
-            else if (StageManager.Difficulty == DifficultyType.Brutal)
+            else if (StageManager.Difficulty == DifficultyType.Suicidal)
             {
                 specialTankDifficulty += 2;
                 extraBossDifficulty++;
@@ -142,26 +142,26 @@ namespace FinalDays.Server.Services.Missions
             switch (wave)
             {
                 case 0:
-                    tankType = NpcType.ZombieTank;
-                    bossType = NpcType.DrZomboss;
+                    tankType = NpcType.TankZombie;
+                    bossType = NpcType.MiniBossZombie;
                     break;
                 case 1:
-                    tankType = NpcType.MutantSurvivorTank;
-                    bossType = NpcType.MinigunMutant;
+                    tankType = NpcType.TankStalker;
+                    bossType = NpcType.MiniBossStalker;
                     break;
                 case 2:
-                    tankType = NpcType.MutantSoldierTank;
-                    bossType = NpcType.MercenaryMutant;
+                    tankType = NpcType.TankDarter;
+                    bossType = NpcType.MiniBossDarter;
                     break;
                 case 3:
-                    tankType = NpcType.ToxicMutant;
-                    bossType = NpcType.MutatedToxicMutant;
+                    tankType = NpcType.TankBloat;
+                    bossType = NpcType.MiniBossBloat;
                     break;
             }
 
-            StageManager.SpawnBosses(bossType, specialBosses, totalPlayers, MapPlaceholderType.EnemyStrong);
+            StageManager.SpawnBosses(bossType, specialBosses, totalPlayers, MapPlaceholderType.SpecialEnemy);
 
-            StageManager.SpawnTanks(tankType, specialTanks, totalPlayers, MapPlaceholderType.EnemyStrong);
+            StageManager.SpawnTanks(tankType, specialTanks, totalPlayers, MapPlaceholderType.SpecialEnemy);
         }
 
         protected virtual void GetSpecialEnemiesBaseCount(int tankDifficulty, int bossDifficulty, out int baseTankCount, out int baseBossCount)
@@ -215,7 +215,7 @@ namespace FinalDays.Server.Services.Missions
 
             foreach (var player in players)
             {
-                player?.SetAchievement(AchievementType.SurvivorOfLastStand);
+                player?.SetAchievement(AchievementType.FirstDay);
             }
         }
 
@@ -243,13 +243,13 @@ namespace FinalDays.Server.Services.Missions
             var baseArea = StageManager.CurrentMap.OpenArea;
 
             var healthCrateCount = GetProperty("HealthCrates", 8, 0, (int)(baseArea * 0.075));
-            StageManager.Server.SpawnBoxes(BoxType.HealthPack, healthCrateCount);
+            StageManager.Server.SpawnBoxes(BoxType.Health, healthCrateCount);
 
             // ---
 
             var randomBoxCount = GetProperty("Crates", 30, 0, (int)(baseArea * 0.25));
             var randomBoxChance = GetFloatProperty("CratesRandomPercentage", 0.75f, 0f, 1f);
-            StageManager.Server.SpawnBoxes(BoxType.Box, randomBoxCount, randomBoxChance);
+            StageManager.Server.SpawnBoxes(BoxType.Standard, randomBoxCount, randomBoxChance);
 
             // ---
 
@@ -296,7 +296,7 @@ namespace FinalDays.Server.Services.Missions
         {
             if (WaveMinor == WaveCount)
             {
-                StageManager.InitiateRankings(RankingsType.EndOfMission, 5f, $"Day {WaveMajor}");
+                StageManager.InitiateRankings(RankingsType.Normal, 5f, $"Day {WaveMajor}");
             }
         }
 

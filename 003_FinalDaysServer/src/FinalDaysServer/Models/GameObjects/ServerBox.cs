@@ -2,11 +2,9 @@ using System.Collections.Generic;
 using FinalDays.Common.Definitions;
 using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.GameObjects.PowerUps;
-using FinalDays.Common.Models.Geometry;
 using FinalDays.Common.Models.Packets.Server;
 using FinalDays.Common.Models.Packets.Server.SplatSubpackets;
 using FinalDays.Common.Services.PhysicsCorrector;
-using FinalDays.Server.Models.Geometry;
 using FinalDays.Server.Services.GameObjects.AuthorityManager;
 using FinalDays.Server.Services.Server;
 using Microsoft.Xna.Framework;
@@ -24,7 +22,7 @@ namespace FinalDays.Server.Models.GameObjects
 		public IAuthorityManager AuthorityManager { get; }
 		public IPhysicsCorrector PhysicsCorrector { get; }
 
-		public ServerBox(GameServer server, Vector2 position, float rotation, BoxType boxType = BoxType.Normal, Dictionary<PowerUpType, float> powerUpDropRates = null) : base(server.PhysicsWorld, position, rotation, boxType)
+		public ServerBox(GameServer server, Vector2 position, float rotation, BoxType boxType = BoxType.Standard, Dictionary<PowerUpType, float> powerUpDropRates = null) : base(server.PhysicsWorld, position, rotation, boxType)
 		{
 			_server = server;
 			_powerUpDropRates = powerUpDropRates;
@@ -54,7 +52,7 @@ namespace FinalDays.Server.Models.GameObjects
 				this.Kill();
 
 				if (!damageDetail.IsExplosion)
-					_server.NotifyOfSound(SoundEffectType.EnemyDeathAlt, Body.Position, damageDetail.DamagedBy);
+					_server.NotifyOfSound(SoundEffectType.BoxSmash, Body.Position, damageDetail.DamagedBy);
 
 				if (HasPowerup)
 				{
@@ -65,7 +63,7 @@ namespace FinalDays.Server.Models.GameObjects
 			else
 			{
 				if (!damageDetail.IsExplosion)
-					_server.NotifyOfSound(SoundEffectType.EnemyHit, Body.Position, damageDetail.DamagedBy);
+					_server.NotifyOfSound(SoundEffectType.BoxHit, Body.Position, damageDetail.DamagedBy);
 
 				_server.SendSplat(new AngledSplatSubpacket(SplatType.BloodAlt, damageDetail.ContactPoint, damageDetail.ContactAngle));
 			}

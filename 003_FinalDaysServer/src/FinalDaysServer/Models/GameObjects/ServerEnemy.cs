@@ -9,11 +9,9 @@ using FinalDays.Common.Extensions;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.GameObjects.Npcs;
-using FinalDays.Common.Models.Geometry;
 using FinalDays.Common.Models.Packets.Server;
 using FinalDays.Common.Models.Packets.Server.SplatSubpackets;
 using FinalDays.Common.Services.PhysicsCorrector;
-using FinalDays.Server.Models.Geometry;
 using FinalDays.Server.Services.GameObjects;
 using FinalDays.Server.Services.GameObjects.AuthorityManager;
 using FinalDays.Server.Services.GameObjects.Behaviours;
@@ -105,7 +103,7 @@ namespace FinalDays.Server.Models.GameObjects
 			}
 			else if (damageDetail.Type == DamageType.Shove)
 			{
-				_server.SendSound(SoundEffectType.Whack, this, damageDetail.DamagedBy);
+				_server.SendSound(SoundEffectType.Punch, this, damageDetail.DamagedBy);
 			}
 			else if (!damageDetail.IsFire)
 			{
@@ -146,8 +144,8 @@ namespace FinalDays.Server.Models.GameObjects
 			Behaviour.CanSeeAllPlayers = true;
 			Behaviour.RunningSpeed += 0.75f;
 			Behaviour.DamageDone = Convert.ToInt32(Behaviour.DamageDone * 1.25f);
-			_server.NotifyOfSound(SoundEffectType.SwitchOn, this);
-			_server.GameObjects.NotifyOfEvent(this, ReliableObjectEventType.ShowSpecialIcon);
+			_server.NotifyOfSound(SoundEffectType.ZombieSnarl, this);
+			_server.GameObjects.NotifyOfEvent(this, ReliableObjectEventType.EnemyEnraged);
 			HasEnraged = true;
 		}
 

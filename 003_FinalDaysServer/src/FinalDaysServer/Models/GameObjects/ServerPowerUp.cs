@@ -6,10 +6,8 @@ using FinalDays.Common.Extensions;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.GameObjects.PowerUps;
-using FinalDays.Common.Models.Geometry;
 using FinalDays.Common.Models.Packets.Server;
 using FinalDays.Common.Models.Stats;
-using FinalDays.Server.Models.Geometry;
 using FinalDays.Server.Services.Server;
 using Microsoft.Xna.Framework;
 
@@ -78,7 +76,7 @@ namespace FinalDays.Server.Models.GameObjects
 
 			if (RemainingLifespan != null && !IsRemoved)
 			{
-				if (!_server.IsPaused) RemainingLifespan -= (1f / _server.Opts.Framerate);
+				if (!_server.IsPaused) RemainingLifespan -= (1f / GameServer.Framerate);
 				if (RemainingLifespan <= 0) Remove();
 			}
 
@@ -94,7 +92,7 @@ namespace FinalDays.Server.Models.GameObjects
 					player.PickUpPowerUp(this, _owner);
 
 					if (_thrower != null && player != _thrower)
-						_thrower?.SetAchievement(AchievementType.MarkMan);
+						_thrower?.SetAchievement(AchievementType.SharingIsCaring);
 
 					Remove();
 				}

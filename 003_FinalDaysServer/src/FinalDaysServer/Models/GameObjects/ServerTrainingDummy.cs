@@ -1,10 +1,8 @@
 using FinalDays.Common;
 using FinalDays.Common.Definitions;
 using FinalDays.Common.Models.GameObjects;
-using FinalDays.Common.Models.Geometry;
 using FinalDays.Common.Models.Packets.Server.SplatSubpackets;
 using FinalDays.Common.Services.PhysicsCorrector;
-using FinalDays.Server.Models.Geometry;
 using FinalDays.Server.Services.GameObjects.AuthorityManager;
 using FinalDays.Server.Services.Server;
 using Microsoft.Xna.Framework;
@@ -48,12 +46,12 @@ namespace FinalDays.Server.Models.GameObjects
 				this.Kill();
 
 				if (!damageDetail.IsExplosion)
-					_server.NotifyOfSound(SoundEffectType.EnemyDeathAlt, Body.Position, damageDetail.DamagedBy);
+					_server.NotifyOfSound(SoundEffectType.BoxSmash, Body.Position, damageDetail.DamagedBy);
 			}
 			else
 			{
 				if (!damageDetail.IsExplosion)
-					_server.NotifyOfSound(SoundEffectType.EnemyHit, Body.Position, damageDetail.DamagedBy);
+					_server.NotifyOfSound(SoundEffectType.BoxHit, Body.Position, damageDetail.DamagedBy);
 
 				_server.SendSplat(new AngledSplatSubpacket(SplatType.BloodAlt, damageDetail.ContactPoint, damageDetail.ContactAngle));
 			}

@@ -37,7 +37,7 @@ namespace FinalDays.Server.Models.MapTiles
 
                 if (!damageDetail.IsExplosion)
                 {
-                    _server.NotifyOfSound(SoundEffectType.Destruct1, Body.Position, damageDetail.DamagedBy);
+                    _server.NotifyOfSound(SoundEffectType.WallSmash, Body.Position, damageDetail.DamagedBy);
                 }
 
                 // If there were any doors here, they should be removed now
@@ -58,8 +58,8 @@ namespace FinalDays.Server.Models.MapTiles
                 // Damaged tile, notify clients
                 // Special sound effects for explosions (they are looping sounds, hard to notify non explosion tiles of it)
                 SoundEffectType soundType = damageDetail.Damage < 19
-                                                ? SoundEffectType.GunshotHittingWall
-                                                : SoundEffectType.BulletHole;
+                                                ? SoundEffectType.WallHit
+                                                : SoundEffectType.BigWallHit;
 
                 _server.SendSound(soundType, damageDetail.ContactPoint, damageDetail.DamagedBy);
             }

@@ -20,11 +20,11 @@ namespace FinalDays.Server.Services.Maps
             _mapObjectStrategy = new Dictionary<MapObjectType, Func<Vector2, float, GameObject>>
             {
                 {
-                    MapObjectType.Dummy,
+                    MapObjectType.TrainingDummy,
                     (position, rotation) => new ServerTrainingDummy(_server, position, rotation)
                 },
                 {
-                    MapObjectType.Trap,
+                    MapObjectType.TankTrap,
                     (position, rotation) => new ServerTankTrap(_server, position, rotation)
                 },
                 {

@@ -34,10 +34,10 @@ namespace FinalDays.Server.Services.Missions
 
             CustomEnemySpawnChances = new List<EnemySpawnChance>
             {
-                new EnemySpawnChance(NpcType.ZombieClassic, () => 40),
-                new EnemySpawnChance(NpcType.ZombieSpitter, () => 24 * GetEnemyTypeChance(WaveCount + 1, WaveCount * 2)),
-                new EnemySpawnChance(NpcType.ZombieBurster, () => 20 * GetEnemyTypeChance(WaveCount * 2 + 1, WaveCount * 3)),
-                new EnemySpawnChance(NpcType.ZombieRunner, () => 16 * GetEnemyTypeChance(WaveCount * 3 + 1, WaveCount * 4))
+                new EnemySpawnChance(NpcType.Zombie, () => 40),
+                new EnemySpawnChance(NpcType.Bloat, () => 24 * GetEnemyTypeChance(WaveCount + 1, WaveCount * 2)),
+                new EnemySpawnChance(NpcType.Stalker, () => 20 * GetEnemyTypeChance(WaveCount * 2 + 1, WaveCount * 3)),
+                new EnemySpawnChance(NpcType.Darter, () => 16 * GetEnemyTypeChance(WaveCount * 3 + 1, WaveCount * 4))
             };
         }
 
@@ -117,13 +117,13 @@ namespace FinalDays.Server.Services.Missions
                 baseTankDifficulty = 0;
 
             var tankDifficulty = baseTankDifficulty;
-            if (StageManager.Difficulty == DifficultyType.Extreme)
+            if (StageManager.Difficulty == DifficultyType.Elite)
                 tankDifficulty++;
-            else if (StageManager.Difficulty == DifficultyType.Nightmare)
+            else if (StageManager.Difficulty == DifficultyType.Suicidal)
                 tankDifficulty += 2;
 
             var bossDifficulty = baseTankDifficulty;
-            if (StageManager.Difficulty == DifficultyType.Nightmare)
+            if (StageManager.Difficulty == DifficultyType.Suicidal)
                 bossDifficulty++;
 
             GetSpecialEnemiesBaseCount(tankDifficulty, bossDifficulty, out var baseTankCount, out var baseBossCount);
@@ -134,19 +134,19 @@ namespace FinalDays.Server.Services.Missions
             {
                 case 0:
                     tankType = NpcType.TankBloat;
-                    bossType = NpcType.BossBloater;
+                    bossType = NpcType.MiniBossBloat;
                     break;
                 case 1:
-                    tankType = NpcType.TankAcid;
-                    bossType = NpcType.BossAcidBloater;
+                    tankType = NpcType.TankBloat;
+                    bossType = NpcType.MiniBossBloat;
                     break;
                 case 2:
-                    tankType = NpcType.TankArsonist;
-                    bossType = NpcType.BossArsonBloater;
+                    tankType = NpcType.TankBloat;
+                    bossType = NpcType.MiniBossBloat;
                     break;
                 case 3:
-                    tankType = NpcType.TankVenom;
-                    bossType = NpcType.BossVenomBloater;
+                    tankType = NpcType.TankBloat;
+                    bossType = NpcType.MiniBossBloat;
                     break;
             }
 
@@ -193,7 +193,7 @@ namespace FinalDays.Server.Services.Missions
             if (WaveMajor >= 10)
             {
                 foreach (var player in players)
-                    player.SetAchievement(AchievementType.ComeFindMe, StageManager.Difficulty);
+                    player.SetAchievement(AchievementType.Eradicator, StageManager.Difficulty);
             }
         }
 
@@ -230,8 +230,8 @@ namespace FinalDays.Server.Services.Missions
             var server = StageManager.Server;
             var tilesCount = StageManager.CurrentMap.Tiles.Length;
 
-            server.SpawnBoxes(BoxType.Medkit, Convert.ToInt32(tilesCount * 0.00206), 0);
-            server.SpawnBoxes(BoxType.Normal, Convert.ToInt32(tilesCount * 0.03), 0.6f);
+            server.SpawnBoxes(BoxType.Health, Convert.ToInt32(tilesCount * 0.00206), 0);
+            server.SpawnBoxes(BoxType.Standard, Convert.ToInt32(tilesCount * 0.03), 0.6f);
             server.SpawnBarrels(Convert.ToInt32(tilesCount * 0.00357));
         }
 
@@ -242,7 +242,7 @@ namespace FinalDays.Server.Services.Missions
             if (WaveMinor != WaveCount)
                 return;
 
-            StageManager.InitiateRankings(Common.Models.Packets.Server.RankingsType.Destruction, 5, $"Section {WaveMajor}");
+            StageManager.InitiateRankings(Common.Models.Packets.Server.RankingsType.Normal, 5, $"Section {WaveMajor}");
         }
 
         public override float GetDelayUntilNextStage() => WaveMinor == WaveCount ? 15 : 10;

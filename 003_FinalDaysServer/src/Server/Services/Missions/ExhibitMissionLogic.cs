@@ -18,14 +18,14 @@ namespace FinalDays.Server.Services.Missions
             _missonDetail = missonDetail;
 
             CustomEnemyDropHandler = new DropRateHandler(StageManager);
-            CustomEnemyDropHandler.Add(PowerUpType.Ammo, 100, 1);
-            CustomEnemyDropHandler.Add(PowerUpType.Armor, 35, 1);
-            CustomEnemyDropHandler.Add(PowerUpType.Bomb, 45, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.RapidFire, 100, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.Armour, 35, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.PipeBomb, 45, 1);
             CustomEnemyDropHandler.Add(PowerUpType.Health, 75, 1);
-            CustomEnemyDropHandler.Add(PowerUpType.Mine, 40, 1);
-            CustomEnemyDropHandler.Add(PowerUpType.Sandbags, 25, 1);
-            CustomEnemyDropHandler.Add(PowerUpType.Turret, 30, 1);
-            CustomEnemyDropHandler.Add(PowerUpType.Gunpowder, 12, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.HighEx, 40, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.SpreadShot, 25, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.HeavyAuto, 30, 1);
+            CustomEnemyDropHandler.Add(PowerUpType.HotShot, 12, 1);
         }
 
         public override int GetContinueStage()

@@ -145,7 +145,7 @@ namespace FinalDays.Server.Services.Missions
 		{
 			var server = StageManager.Server;
 			var positionFinder = server.MapManager.PositionFinder;
-			if (!(hasTeleported ? positionFinder.TryGetFurthestEnemyPosition(out var vector) : positionFinder.TryGetRandomPosition(MapPlaceholderType.Spawn, out vector)))
+			if (!(hasTeleported ? positionFinder.TryGetFurthestEnemyPosition(out var vector) : positionFinder.TryGetRandomPosition(MapPlaceholderType.Enemy, out vector)))
 			{
 				enemy = null;
 				return false;
@@ -179,7 +179,7 @@ namespace FinalDays.Server.Services.Missions
 
 		public virtual void InitiateRankingsIfApplicable()
 		{
-			StageManager.InitiateRankings(RankingsType.RoundTime, 2.5f);
+			StageManager.InitiateRankings(RankingsType.Normal, 2.5f);
 		}
 
 		public virtual float GetDelayUntilNextStage()

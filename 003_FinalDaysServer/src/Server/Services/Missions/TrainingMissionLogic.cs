@@ -22,8 +22,8 @@ namespace FinalDays.Server.Services.Missions
 
 		public override WeaponType[] StartWeapons { get; } =
 		{
-			WeaponType.HandCannon,
-			WeaponType.CSVP
+			WeaponType.PowerShot,
+			WeaponType.RapidFire
 		};
 
 		public TrainingMissionLogic(StageManager stageManager) : base(stageManager)
@@ -32,11 +32,11 @@ namespace FinalDays.Server.Services.Missions
 			CustomCrateDropRates = new Dictionary<PowerUpType, float>
 			{
 				{
-					PowerUpType.Ammo,
+					PowerUpType.RandomAmmo,
 					60
 				},
 				{
-					PowerUpType.Medkit,
+					PowerUpType.Health,
 					40
 				}
 			};
@@ -82,8 +82,8 @@ namespace FinalDays.Server.Services.Missions
 
 		public override void SpawnObjects()
 		{
-			StageManager.Server.SpawnBoxes(BoxType.Crate, 2);
-			StageManager.Server.SpawnBoxes(BoxType.WeaponUpgradeCrate, 5);
+			StageManager.Server.SpawnBoxes(BoxType.Standard, 2);
+			StageManager.Server.SpawnBoxes(BoxType.Standard, 5);
 		}
 
 		public override void Interact(ServerPlayer player)

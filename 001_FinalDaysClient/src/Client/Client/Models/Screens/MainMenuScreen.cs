@@ -170,11 +170,11 @@ namespace FinalDays.Client.Models.Screens
 		{
 			if (GameOptions.HasRunStartWizard)
 			{
-				ScreenManager.AddScreen(new HostGameScreen(failSilently: false, isOfflineGame: true), e.PlayerIndex);
+				ScreenManager.AddScreen(new HostGameScreen(false, true), e.PlayerIndex);
 				return;
 			}
 
-			var wizard = new StartGameWizard(this, e.PlayerIndex, startMultiplayerGame: false, isOfflineGame: true);
+			var wizard = new StartGameWizard(this, e.PlayerIndex, false, true);
 			wizard.Start();
 		}
 
@@ -327,8 +327,8 @@ namespace FinalDays.Client.Models.Screens
 			var titlePosition = new Vector2(viewport.Width / 2f, 80f);
 
 			spriteBatch.Begin();
-			spriteBatch.Draw(_titleWithOutline, titlePosition, null, null,
-				new Vector2(_titleWithOutline.Width / 2f, _titleWithOutline.Height / 2f), 0, new Vector2(scale, scale), Color.White * (alpha * TransitionAlpha));
+			spriteBatch.Draw(_titleWithOutline, titlePosition, null, Color.White * (alpha * TransitionAlpha),
+				0, new Vector2(_titleWithOutline.Width / 2f, _titleWithOutline.Height / 2f), new Vector2(scale, scale), 0, 0);
 
 			spriteBatch.End();
 		}
@@ -364,8 +364,8 @@ namespace FinalDays.Client.Models.Screens
 			device.Clear(Color.Transparent);
 
 			spriteBatch.Begin();
-			spriteBatch.Draw(_title, new Vector2(_renderTarget.Width / 2f, _renderTarget.Height / 2f), null, null,
-				new Vector2(_title.Width / 2f, _title.Height / 2f), 0, null, Color.White, 0, 0);
+			spriteBatch.Draw(_title, new Vector2(_renderTarget.Width / 2f, _renderTarget.Height / 2f), null, Color.White,
+				0, new Vector2(_title.Width / 2f, _title.Height / 2f), Vector2.One, 0, 0);
 			spriteBatch.End();
 
 			spriteBatch.Begin(0, _effectBlendState);
@@ -379,12 +379,12 @@ namespace FinalDays.Client.Models.Screens
 			spriteBatch.Begin();
 
 			// Draw shadow offsetted
-			spriteBatch.Draw(_titleShadow, titlePosition + titleShakeOffset, null, null,
-				new Vector2(_titleShadow.Width / 2f, _titleShadow.Height / 2f), 0, null, Color.White*TransitionAlpha, 0, 0);
+			spriteBatch.Draw(_titleShadow, titlePosition + titleShakeOffset, null, Color.White*TransitionAlpha,
+				0, new Vector2(_titleShadow.Width / 2f, _titleShadow.Height / 2f), Vector2.One, 0, 0);
 
 			// Draw title with red on white text
-			spriteBatch.Draw(_renderTarget, titlePosition + titleShakeOffset, null, null,
-				new Vector2(_renderTarget.Width / 2f, _renderTarget.Height / 2f), 0, null, Color.White * TransitionAlpha, 0, 0);
+			spriteBatch.Draw(_renderTarget, titlePosition + titleShakeOffset, null, Color.White * TransitionAlpha,
+				0, new Vector2(_renderTarget.Width / 2f, _renderTarget.Height / 2f), Vector2.One, 0, 0);
 			
 			spriteBatch.DrawStringWithBlackOutlineAndShadow(ContentProvider.MediumTitleFont, _buildName,
 				new Vector2(viewport.Width / 2f, 115f) + titleShakeOffset, Color.DarkGray* TransitionAlpha, 0f, _buildNameOrigin, 0.65f, SpriteEffects.None, 0f, 3f, 1f);

@@ -96,32 +96,32 @@ namespace FinalDays.Client.Models.Screens
             return new List<MenuOption<DifficultyType>>(4)
             {
                 new MenuOption<DifficultyType>(
-                    DifficultyType.FiveStarRecruit,
+                    DifficultyType.Recruit,
                     "Recruit",
                     "You are pretty new to this and still learning the ropes.",
                     true
                 ),
                 new MenuOption<DifficultyType>(
-                    DifficultyType.FiveStarVeteran,
+                    DifficultyType.Veteran,
                     "Veteran",
                     "You've seen a few battles now and can hold your own.",
                     true
                 ),
                 new MenuOption<DifficultyType>(
-                    DifficultyType.FiveStarElite,
+                    DifficultyType.Elite,
                     "Elite",
                     "You're who they send when no one else is up to the task.",
                     true,
-                    hasLocks && !UnlockHelper.IsDifficultyUnlocked(DifficultyType.FiveStarElite),
+                    hasLocks && !UnlockHelper.IsDifficultyUnlocked(DifficultyType.Elite),
                     null,
                     "Complete any campaign on Veteran difficulty to unlock"
                 ),
                 new MenuOption<DifficultyType>(
-                    DifficultyType.FiveStarSuicidal,
+                    DifficultyType.Suicidal,
                     "Suicidal",
                     "You've got a death wish and don't expect to come out of this alive.",
                     true,
-                    hasLocks && !UnlockHelper.IsDifficultyUnlocked(DifficultyType.FiveStarSuicidal),
+                    hasLocks && !UnlockHelper.IsDifficultyUnlocked(DifficultyType.Suicidal),
                     null,
                     "Complete any campaign on Elite difficulty to unlock"
                 )
@@ -336,10 +336,10 @@ namespace FinalDays.Client.Models.Screens
             int visibleSpacers;
             switch (SelectedMode)
             {
-                case GameModeType.Survival:
-                case GameModeType.Assault:
+                case GameModeType.LastStand:
+                case GameModeType.Eradication:
                 case GameModeType.Campaign:
-                case GameModeType.CoOpWave:
+                case GameModeType.Exhibit:
                     visibleSpacers = 0;
                     _startStageMenuEntry.Visible = true;
                     break;

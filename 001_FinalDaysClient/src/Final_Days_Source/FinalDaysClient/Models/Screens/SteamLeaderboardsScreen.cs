@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using FinalDays.Client.Models.Screens.Loading;
+using FinalDays.Client.Steam;
 using FinalDays.Client.Services;
 using FinalDays.Client.Services.Score;
 using FinalDays.Client.Services.ScreenManagement;

@@ -51,7 +51,7 @@ namespace FinalDays.Client.Models.Screens
                 if (_video == null)
                     _video = ScreenManager.Game.Content.Load<Video>("Video\\Background");
                 if (_videoPlayer == null)
-                    _videoPlayer = new VideoPlayer(ScreenManager.GraphicsDevice) { Volume = 0.0f, IsLooped = true };
+                    _videoPlayer = new VideoPlayer() { Volume = 0.0f, IsLooped = true };
 
                 _videoPlayer.Play(_video);
             }

@@ -41,7 +41,7 @@ namespace FinalDays.Client.Graphics.DynamicFont
             _graphicsDevice = graphicsDevice;
             _options = options;
 
-            string fontPath = "Content\\Fonts\\" + (_options.FileName ?? _options.FontName) + ".ttf";
+            string fontPath = System.IO.Path.Combine("Content", "Fonts", (_options.FileName ?? _options.FontName) + ".ttf");
             if (!System.IO.File.Exists(fontPath))
             {
                 throw new ContentLoadException("Cound not find \"" + fontPath + "\" font file!");

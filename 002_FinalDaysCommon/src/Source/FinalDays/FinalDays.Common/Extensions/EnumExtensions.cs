@@ -33,7 +33,7 @@ namespace FinalDays.Common.Extensions
 			return values[index];
 		}
 
-		public static bool IsDefined<T>(T value)
+		public static bool IsDefined<T>(this T value)
 		{
 			return Enum.IsDefined(typeof(T), value);
 		}
@@ -41,6 +41,11 @@ namespace FinalDays.Common.Extensions
 		public static bool FastHasFlag(this PlayerInputs value, PlayerInputs flag)
 		{
 			return (value & flag) == flag;
+		}
+
+		public static PlayerInputs WithoutMovements(this PlayerInputs value)
+		{
+			return value & ~PlayerInputs.AnyMove;
 		}
 	}
 }

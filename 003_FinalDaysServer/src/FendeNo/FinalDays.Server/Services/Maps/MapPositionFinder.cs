@@ -36,12 +36,12 @@ namespace FinalDays.Server.Services.Maps
 
         public Vector2 GetRandomPlayerPosition()
         {
-            return GetRandomPositionWithinPlaceholders(MapPlaceholderType.PlayerSpawnPoint);
+            return GetRandomPositionWithinPlaceholders(MapPlaceholderType.Player);
         }
 
         public Vector2 GetRandomEnemyPosition()
         {
-            return GetRandomPositionWithinPlaceholders(MapPlaceholderType.EnemySpawnPoint);
+            return GetRandomPositionWithinPlaceholders(MapPlaceholderType.Enemy);
         }
 
         public Vector2 GetRandomPosition()
@@ -121,7 +121,7 @@ namespace FinalDays.Server.Services.Maps
             Logger.Instance.Warn("GetFurthestEnemyPosition: Ran out of unobstructed positions!");
 
             // Could not find unobstructed position: get any position and hope for the best
-            var enemyPositions = _mapManager.Map.Placeholders[MapPlaceholderType.EnemySpawnPoint];
+            var enemyPositions = _mapManager.Map.Placeholders[MapPlaceholderType.Enemy];
             return enemyPositions[MyRandom.Instance.Next(enemyPositions.Count)];
         }
 
@@ -130,9 +130,9 @@ namespace FinalDays.Server.Services.Maps
             _tempObjects.RepopulateWith(_server.EnabledPlayers);
 
             if (_tempObjects.IsEmpty())
-                return TryGetRandomPosition(MapPlaceholderType.EnemySpawnPoint, out result);
+                return TryGetRandomPosition(MapPlaceholderType.Enemy, out result);
 
-            return TryFindFurthestPosition(MapPlaceholderType.EnemySpawnPoint, _tempObjects, out result);
+            return TryFindFurthestPosition(MapPlaceholderType.Enemy, _tempObjects, out result);
         }
 
         public List<Vector2> GetFleePositions(Vector2? lastFleePosition, float distanceThreshold = 10)
@@ -149,7 +149,7 @@ namespace FinalDays.Server.Services.Maps
             if (_tempObjects.IsEmpty())
             {
                 _results.Add(GetRandomPositionWithinPlaceholders(
-                    MapPlaceholderType.PlayerSpawnPoint, ~(Category.Cat2 | Category.Cat4 | Category.Cat5)));
+                    MapPlaceholderType.Player, ~(Category.Cat2 | Category.Cat4 | Category.Cat5)));
                 return _results;
             }
 
@@ -158,7 +158,7 @@ namespace FinalDays.Server.Services.Maps
             var furthestPosition = lastFleePosition.HasValue &&
                                    !IsPositionObstructed(lastFleePosition.Value, ~(Category.Cat2 | Category.Cat4 | Category.Cat5))
                 ? lastFleePosition.Value
-                : GetRandomPositionWithinPlaceholders(MapPlaceholderType.PlayerSpawnPoint,
+                : GetRandomPositionWithinPlaceholders(MapPlaceholderType.Player,
                     ~(Category.Cat2 | Category.Cat4 | Category.Cat5));
             var furthestDistance = GetSquaredDistanceToNearestObject(furthestPosition, _tempObjects);
             
@@ -216,7 +216,7 @@ namespace FinalDays.Server.Services.Maps
             Logger.Instance.Warn("GetFurthestPlayerPosition: Ran out of unobstructed positions!");
 
             // Could not find unobstructed position: get any position and hope for the best
-            var playerPositions = _mapManager.Map.Placeholders[MapPlaceholderType.PlayerSpawnPoint];
+            var playerPositions = _mapManager.Map.Placeholders[MapPlaceholderType.Player];
             return playerPositions[MyRandom.Instance.Next(playerPositions.Count)];
         }
 
@@ -230,13 +230,13 @@ namespace FinalDays.Server.Services.Maps
             }
 
             if (_tempObjects.IsEmpty())
-                return TryGetRandomPosition(MapPlaceholderType.PlayerSpawnPoint, out result);
+                return TryGetRandomPosition(MapPlaceholderType.Player, out result);
 
             result = Vector2.Zero;
             var found = false;
             var furthestDistance = float.MinValue;
 
-            if (TryFindFurthestPosition(MapPlaceholderType.PlayerSpawnPoint, collisionMask, _tempObjects,
+            if (TryFindFurthestPosition(MapPlaceholderType.Player, collisionMask, _tempObjects,
                 out var position, out var distance))
             {
                 found = true;
@@ -244,7 +244,7 @@ namespace FinalDays.Server.Services.Maps
                 furthestDistance = distance;
             }
 
-            if (TryFindFurthestPosition(MapPlaceholderType.SpecialPlayerSpawnPoint, collisionMask, _tempObjects,
+            if (TryFindFurthestPosition(MapPlaceholderType.PlayerBackup, collisionMask, _tempObjects,
                 out position, out distance))
             {
                 if (!found || distance > furthestDistance)
@@ -311,7 +311,7 @@ namespace FinalDays.Server.Services.Maps
 
         private static Category GetCollisionMask(MapPlaceholderType type)
         {
-            return type == MapPlaceholderType.EnemySpawnPoint || (int)type >= 512
+            return type == MapPlaceholderType.Enemy || (int)type >= 512
                 ? ~(Category.Cat2 | Category.Cat30)
                 : Category.All;
         }

@@ -111,7 +111,7 @@ namespace FinalDays.Server.Services.Maps
 
             PipeCollapsed?.Invoke(this, new CollapsedPipeDetail(map.GetTileIndex(x, y), order));
 
-            _server.NotifyOfSound(SoundEffectType.GeneratorConveyerStop, new Vector2(x, y));
+            _server.NotifyOfSound(SoundEffectType.PipeSmash, new Vector2(x, y));
         }
 
         private bool IsAttached(

@@ -181,13 +181,13 @@ namespace FinalDays.Server.Models.GameObjects
             {
                 [PowerUpType.Health] = powerUp => PickUpHealth(),
                 [PowerUpType.Armour] = powerUp => PickUpArmour(),
-                [PowerUpType.Mp5kInfiniteAmmo] = powerUp => PickUpWeapon(powerUp, WeaponType.Mp5k),
-                [PowerUpType.AutoShotgun] = powerUp => PickUpWeapon(powerUp, WeaponType.AutoShotgun),
-                [PowerUpType.Auger] = powerUp => PickUpWeapon(powerUp, WeaponType.Auger),
-                [PowerUpType.ResonanceCannon] = powerUp => PickUpWeapon(powerUp, WeaponType.ResonanceCannon),
-                [PowerUpType.GrenadeLauncher] = powerUp => PickUpWeapon(powerUp, WeaponType.GrenadeLauncher),
-                [PowerUpType.FreezeCannon] = powerUp => PickUpWeapon(powerUp, WeaponType.FreezeCannon),
-                [PowerUpType.Incinerator] = powerUp => PickUpWeapon(powerUp, WeaponType.Incinerator),
+                [PowerUpType.RapidFire] = powerUp => PickUpWeapon(powerUp, WeaponType.RapidFire),
+                [PowerUpType.SpreadShot] = powerUp => PickUpWeapon(powerUp, WeaponType.SpreadShot),
+                [PowerUpType.PowerShot] = powerUp => PickUpWeapon(powerUp, WeaponType.PowerShot),
+                [PowerUpType.HeavyAuto] = powerUp => PickUpWeapon(powerUp, WeaponType.HeavyAuto),
+                [PowerUpType.HighEx] = powerUp => PickUpWeapon(powerUp, WeaponType.HighEx),
+                [PowerUpType.SpreadAuto] = powerUp => PickUpWeapon(powerUp, WeaponType.SpreadAuto),
+                [PowerUpType.HotShot] = powerUp => PickUpWeapon(powerUp, WeaponType.HotShot),
                 [PowerUpType.PipeBomb] = powerUp => PickUpPipeBomb(powerUp)
             };
         }
@@ -204,7 +204,7 @@ namespace FinalDays.Server.Models.GameObjects
             if (damageDetail.DamagedBy is ServerPlayer playerDamager && playerDamager != this)
             {
                 if (damageDetail.Type == DamageType.Shove)
-                    Server.SendSound(SoundEffectType.PlayerShoved, this, playerDamager);
+                    Server.SendSound(SoundEffectType.Punch, this, playerDamager);
                 else if (Armour <= 0)
                     Server.SendSplat(new BloodSplatSubpacket(damageDetail.ContactPoint, damageDetail.ContactAngle, damageDetail.Damage), playerDamager);
                 
@@ -261,7 +261,7 @@ namespace FinalDays.Server.Models.GameObjects
             {
                 if ((DateTime.UtcNow - _lastHurtSound).TotalSeconds >= 0.3)
                 {
-                    Server.SendSound(showsBlood ? SoundEffectType.PlayerHurt : SoundEffectType.PlayerShielded, this, damageDetail.DamagedBy);
+                    Server.SendSound(showsBlood ? SoundEffectType.MaleGrunt : SoundEffectType.MetalHit, this, damageDetail.DamagedBy);
 
                     _lastHurtSound = DateTime.UtcNow;
                 }
@@ -369,18 +369,18 @@ namespace FinalDays.Server.Models.GameObjects
                 if (damageDetail.DistanceFromCentre <= 0.1f)
                 {
                     bonusPointMultiplier += 0.25f;
-                    splats |= BonusSplatTypes.Crit;
+                    splats |= BonusSplatTypes.CrackShot;
                 }
                 else if (damageDetail.DistanceFromCentre <= 0.25f)
                 {
                     bonusPointMultiplier += 0.1f;
-                    splats |= BonusSplatTypes.Nice;
+                    splats |= BonusSplatTypes.GoodShot;
                 }
 
                 if (DistanceTo(victim) >= 14f)
                 {
                     bonusPointMultiplier += 0.15f;
-                    splats |= BonusSplatTypes.Thar;
+                    splats |= BonusSplatTypes.LongShot;
                 }
             }
             else if (damageDetail.IsExplosion)
@@ -399,12 +399,12 @@ namespace FinalDays.Server.Models.GameObjects
                 if (victimBehaviour.TargetObject == null)
                 {
                     bonusPointMultiplier += 0.25f;
-                    splats |= BonusSplatTypes.Assume;
+                    splats |= BonusSplatTypes.Stealth;
                 }
                 else if (victimBehaviour.TargetObject is Player && victimBehaviour.TargetObject != this)
                 {
                     bonusPointMultiplier += 0.3f;
-                    splats |= BonusSplatTypes.Backup;
+                    splats |= BonusSplatTypes.Assist;
                 }
             }
 
@@ -431,21 +431,21 @@ namespace FinalDays.Server.Models.GameObjects
 
         private bool IsScoreEnabled => IsEnabled || RoughTimerHelper.GetSecondsElapsedSince(_disabledAt) < 0.5;
 
-        private bool IsCheating => InputState.FastHasFlag(PlayerInputs.NoClip) || ServerOptions.IsAiFrozen;
+        private bool IsCheating => InputState.FastHasFlag(PlayerInputs.IsCheating) || ServerOptions.IsAiFrozen;
 
         public void IncrementKills(DamageDetail damageDetail)
         {
             Kills++;
 
-            UpdateStat(StatType.ZombiesKilled, 1);
+            UpdateStat(StatType.TotalKills, 1);
 
             if (damageDetail.AssociatedWeapon != null)
                 UpdateStat(WeaponDetails.Get(damageDetail.AssociatedWeapon.Value).KillStat, 1);
 
             if (damageDetail.Type == DamageType.Shove)
             {
-                UpdateStat(StatType.Shovenados, 1);
-                SetAchievement(AchievementType.SURPRISE);
+                UpdateStat(StatType.TotalKillsShove, 1);
+                SetAchievement(AchievementType.GrievousBodilyHarm);
             }
         }
 
@@ -499,7 +499,7 @@ namespace FinalDays.Server.Models.GameObjects
         {
             Logger.Instance.Debug($"{DebugHeader} Spawn at {position}");
 
-            ForceEnable();
+            ForceEnable(true);
             Body.Position = position;
             ClearForces();
 
@@ -601,7 +601,7 @@ namespace FinalDays.Server.Models.GameObjects
             CurrentWeapon.Fire(DebugHeader);
             Shots++;
 
-            Server.NotifyOfSound(SoundEffectType.ShootSemi, this);
+            Server.NotifyOfSound(SoundEffectType.Gunshot, this);
 
             var detail = altWeaponDetail ?? CurrentWeapon.Detail;
             Server.GameObjects.NotifyOfStateChange(this, detail.ObjectState);
@@ -628,7 +628,7 @@ namespace FinalDays.Server.Models.GameObjects
 
             CurrentWeapon.Reload();
 
-            Server.NotifyOfSound(SoundEffectType.PlayerReload, this);
+            Server.NotifyOfSound(SoundEffectType.PistolReload, this);
             Server.GameObjects.NotifyOfStateChange(this, MiscHelper.GetObjectStateFromReloadState(packet.ReloadState));
         }
 
@@ -651,7 +651,7 @@ namespace FinalDays.Server.Models.GameObjects
 
             WeaponIndex = packet.WeaponIndex;
 
-            Server.GameObjects.NotifyOfStateChange(this, ObjectState.SelectWeapon);
+            Server.GameObjects.NotifyOfStateChange(this, ObjectState.PlayerSwitchedGun);
         }
 
         public void DropAmmo(DropAmmoPacket packet)
@@ -709,7 +709,7 @@ namespace FinalDays.Server.Models.GameObjects
             var startPosition = FindThrowStartPosition(PowerUp.CanCollideWithWhenThrownFunc, desiredStartDistance: 0.75f, minimumClearanceDistance: 0.75f);
 
             Server.SpawnThrownPowerUp(ammoSlot.Detail.AssociatedPowerUp.Value, startPosition, this, packet.TargetPosition, ammoDropped);
-            Server.GameObjects.NotifyOfStateChange(this, ObjectState.DropAmmo);
+            Server.GameObjects.NotifyOfStateChange(this, ObjectState.PlayerDroppedAmmo);
         }
 
         public void ThrowGrenade(ThrowGrenadePacket packet)
@@ -735,7 +735,7 @@ namespace FinalDays.Server.Models.GameObjects
 
             PipeBombCount = 0;
 
-            Server.GameObjects.NotifyOfStateChange(this, ObjectState.ThrowingGrenade);
+            Server.GameObjects.NotifyOfStateChange(this, ObjectState.PlayerThrewGrenade);
         }
 
         private void ExecuteThrowGrenade()
@@ -768,7 +768,7 @@ namespace FinalDays.Server.Models.GameObjects
             _shoveExecuteTime = DateTime.UtcNow.AddSeconds(0.167f - roundTripTime);
             _shoveFinishTime = DateTime.UtcNow.AddSeconds(0.4f - roundTripTime);
 
-            Server.GameObjects.NotifyOfStateChange(this, ObjectState.Shoving);
+            Server.GameObjects.NotifyOfStateChange(this, ObjectState.PlayerShoved);
         }
 
         private void ShoveNearbyObjects()
@@ -830,7 +830,7 @@ namespace FinalDays.Server.Models.GameObjects
             _otherBodies.Clear();
 
             if (hasHit)
-                NotifyOfLocalStateChange(ObjectState.Shoving);
+                NotifyOfLocalStateChange(ObjectState.PlayerShoved);
         }
 
         protected virtual void NotifyOfLocalStateChange(ObjectState state) { }
@@ -891,7 +891,7 @@ namespace FinalDays.Server.Models.GameObjects
             var slotIndex = AmmoSlots[type];
 
             if (AmmoInventory[slotIndex] == null)
-                AmmoInventory.InitialiseAmmoSlot(slotIndex, type, setAsCurrent: true);
+                AmmoInventory.InitialiseAmmoSlot(slotIndex, type);
 
             var wasOutOfAmmo = AmmoInventory[slotIndex].IsOutOfAmmo;
             var ammoBeforeClips = AmmoInventory[slotIndex].AdditionalAmmo;
@@ -1009,7 +1009,7 @@ namespace FinalDays.Server.Models.GameObjects
 
             var objectRotationDifference = gameObject.Body.Rotation - Body.Rotation;
             SendPacket(new ConfirmDragPacket(packet.ObjectId, dragDistance, objectRotationDifference));
-            Server.GameObjects.NotifyOfEvent(this, ReliableObjectEventType.DragStart);
+            Server.GameObjects.NotifyOfEvent(this, ReliableObjectEventType.PlayerBeginDrag);
         }
 
         public void EndDrag(EndDragPacket packet = null)
@@ -1027,7 +1027,7 @@ namespace FinalDays.Server.Models.GameObjects
 
             RestoreDraggedObjectMass((GameObject)DraggedObject);
 
-            Server.GameObjects.NotifyOfEvent(this, ReliableObjectEventType.DragEnd);
+            Server.GameObjects.NotifyOfEvent(this, ReliableObjectEventType.PlayerEndDrag);
 
             if (packet?.IsThrown == true)
             {

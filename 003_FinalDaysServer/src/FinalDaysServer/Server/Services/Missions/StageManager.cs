@@ -4,6 +4,7 @@ using System.Linq;
 using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Helpers;
+using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.GameObjects.Npcs;
 using FinalDays.Common.Models.GameObjects.PowerUps;
 using FinalDays.Common.Models.Missions;
@@ -107,14 +108,14 @@ namespace FinalDays.Server.Services.Missions
 
             _defaultEnemySpawnChances = new List<EnemySpawnChance>
             {
-                new EnemySpawnChance(NpcType.Walker, () => 40.0f),
-                new EnemySpawnChance(NpcType.Crawler, () => 24.0f * GetEnemyTypeChance(3, 5)),
-                new EnemySpawnChance(NpcType.Runner, () => 20.0f * GetEnemyTypeChance(5, 7)),
-                new EnemySpawnChance(NpcType.Jumper, () => 16.0f * GetEnemyTypeChance(8, 10)),
-                new EnemySpawnChance(NpcType.Burster, () =>  4.0f * GetEnemyTypeChance(6, 7)),
-                new EnemySpawnChance(NpcType.Roller, () =>   2.4f * GetEnemyTypeChance(7, 8)),
-                new EnemySpawnChance(NpcType.Doof, () =>     2.0f * GetEnemyTypeChance(8, 9)),
-                new EnemySpawnChance(NpcType.Sentry, () =>   1.6f * GetEnemyTypeChance(9, 10))
+                new EnemySpawnChance(NpcType.Zombie, () => 40.0f),
+                new EnemySpawnChance(NpcType.Bloat, () => 24.0f * GetEnemyTypeChance(3, 5)),
+                new EnemySpawnChance(NpcType.Stalker, () => 20.0f * GetEnemyTypeChance(5, 7)),
+                new EnemySpawnChance(NpcType.Darter, () => 16.0f * GetEnemyTypeChance(8, 10)),
+                new EnemySpawnChance(NpcType.TankZombie, () =>  4.0f * GetEnemyTypeChance(6, 7)),
+                new EnemySpawnChance(NpcType.TankDarter, () =>   2.4f * GetEnemyTypeChance(7, 8)),
+                new EnemySpawnChance(NpcType.TankStalker, () =>     2.0f * GetEnemyTypeChance(8, 9)),
+                new EnemySpawnChance(NpcType.TankBloat, () =>   1.6f * GetEnemyTypeChance(9, 10))
             };
 
             SetDefaultDropRates();
@@ -130,22 +131,22 @@ namespace FinalDays.Server.Services.Missions
         {
             _defaultCrateDropRates = new Dictionary<PowerUpType, float>
             {
-                {PowerUpType.Pills, 60},
-                {PowerUpType.Mystery, 40}
+                {PowerUpType.Health, 60},
+                {PowerUpType.RandomAmmo, 40}
             };
 
             PowerUpDetails.NormaliseDropRates(_defaultCrateDropRates);
 
             _defaultEnemyDropHandler = new DropRateHandler(this);
 
-            _defaultEnemyDropHandler.Add(PowerUpType.Soft, 100, 1);
-            _defaultEnemyDropHandler.Add(PowerUpType.Mince, 35, 8);
-            _defaultEnemyDropHandler.Add(PowerUpType.Grind, 45, 3);
-            _defaultEnemyDropHandler.Add(PowerUpType.Pulp, 75, 6);
-            _defaultEnemyDropHandler.Add(PowerUpType.DropRate, 40, 11);
-            _defaultEnemyDropHandler.Add(PowerUpType.Drops, 25, 13);
-            _defaultEnemyDropHandler.Add(PowerUpType.Life, 30, 16);
-            _defaultEnemyDropHandler.Add(PowerUpType.Coins, 12, 10);
+            _defaultEnemyDropHandler.Add(PowerUpType.Health, 100, 1);
+            _defaultEnemyDropHandler.Add(PowerUpType.PowerShot, 35, 8);
+            _defaultEnemyDropHandler.Add(PowerUpType.RapidFire, 45, 3);
+            _defaultEnemyDropHandler.Add(PowerUpType.SpreadShot, 75, 6);
+            _defaultEnemyDropHandler.Add(PowerUpType.SpreadAuto, 40, 11);
+            _defaultEnemyDropHandler.Add(PowerUpType.HighEx, 25, 13);
+            _defaultEnemyDropHandler.Add(PowerUpType.Armour, 30, 16);
+            _defaultEnemyDropHandler.Add(PowerUpType.HeavyAuto, 12, 10);
         }
 
         private void SetDifficulty(DifficultyType difficulty)
@@ -156,17 +157,17 @@ namespace FinalDays.Server.Services.Missions
 
             switch (_difficulty)
             {
-                case DifficultyType.Easy:
+                case DifficultyType.Recruit:
                     EnemyHealthModifier = 0.8f;
                     DifficultyMultiplier = 0.85f;
                     EnemyDamageModifier = 0.78f;
                     break;
-                case DifficultyType.Hard:
+                case DifficultyType.Elite:
                     EnemyHealthModifier = 1.0f;
                     DifficultyMultiplier = 1.3f;
                     EnemyDamageModifier = 1.14f;
                     break;
-                case DifficultyType.UberHard:
+                case DifficultyType.Suicidal:
                     EnemyHealthModifier = 1.0f;
                     DifficultyMultiplier = 1.7f;
                     EnemyDamageModifier = 1.23f;
@@ -224,7 +225,7 @@ namespace FinalDays.Server.Services.Missions
             {
                 _server.SendShowRankings(_sendRankingsType, _sendRankingsName);
 
-                if (_sendRankingsType == RankingsType.Game)
+                if (_sendRankingsType == RankingsType.Final)
                 {
                     DisableAllPlayers();
                 }
@@ -234,7 +235,7 @@ namespace FinalDays.Server.Services.Missions
 
             if (!string.IsNullOrEmpty(_sendEndMessage) && DateTime.UtcNow >= _sendEndMessageAt)
             {
-                SendMessage(_sendEndMessage, ChatMessageType.GameEnd);
+                SendMessage(_sendEndMessage, ChatMessageType.EndMessageWithBody);
                 _sendEndMessage = null;
             }
 
@@ -376,14 +377,14 @@ namespace FinalDays.Server.Services.Missions
 
                 if (_lastEnabledPlayersCount > 1)
                 {
-                    _server.SendMessageToPlayer("You're the last alive!", _soloPlayer, ChatMessageType.Big);
+                    _server.SendMessageToPlayer("You're the last alive!", _soloPlayer, ChatMessageType.BigServerMessage);
                 }
             }
             else if (enabledPlayersCount > 1)
             {
                 if (_lastEnabledPlayersCount == 1)
                 {
-                    _server.SendMessageToPlayer("Reinforcements have arrived!", _soloPlayer, ChatMessageType.Big);
+                    _server.SendMessageToPlayer("Reinforcements have arrived!", _soloPlayer, ChatMessageType.BigServerMessage);
                 }
 
                 _soloPlayer = null;
@@ -600,7 +601,7 @@ namespace FinalDays.Server.Services.Missions
 
             if (!string.IsNullOrEmpty(dropsUnlockedText))
             {
-                SendMessage(dropsUnlockedText, ChatMessageType.Drops);
+                SendMessage(dropsUnlockedText, ChatMessageType.SecondaryBigMessage);
             }
 
             _startPlayerCount = GlobalOptions.IsExhibitMode
@@ -621,7 +622,7 @@ namespace FinalDays.Server.Services.Missions
             SetInitialEnragementTimes();
         }
 
-        public void SpawnTanks(NpcType? type, int baseCount, int totalPlayers, MapPlaceholderType placeholder = MapPlaceholderType.AIVehicle)
+        public void SpawnTanks(NpcType? type, int baseCount, int totalPlayers, MapPlaceholderType placeholder = MapPlaceholderType.SpecialEnemy)
         {
             int count = (int) (baseCount * _missionLogic.GetPlayersMultiplier(totalPlayers));
 
@@ -632,7 +633,7 @@ namespace FinalDays.Server.Services.Missions
             }
         }
 
-        public void SpawnBosses(NpcType? type, int baseCount, int totalPlayers, MapPlaceholderType placeholder = MapPlaceholderType.AIVehicle)
+        public void SpawnBosses(NpcType? type, int baseCount, int totalPlayers, MapPlaceholderType placeholder = MapPlaceholderType.SpecialEnemy)
         {
             float multiplier = _missionLogic.GetPlayersMultiplier(totalPlayers);
             int multipliedCount = (int) multiplier;
@@ -788,7 +789,7 @@ namespace FinalDays.Server.Services.Missions
         {
             if (didFail)
             {
-                SendMessage(message, ChatMessageType.GameOver);
+                SendMessage(message, ChatMessageType.EndMessage);
             }
             else
             {
@@ -796,7 +797,7 @@ namespace FinalDays.Server.Services.Missions
                 _sendEndMessageAt = DateTime.UtcNow.AddSeconds(DelayUntilEndMessageAfterGameWin);
             }
 
-            InitiateRankings(RankingsType.Game, didFail ? DelayUntilRankingsAfterGameLose : DelayUntilRankingsAfterGameWin);
+            InitiateRankings(RankingsType.Final, didFail ? DelayUntilRankingsAfterGameLose : DelayUntilRankingsAfterGameWin);
 
             StageNumber = _missionLogic.GetContinueStage();
             IsGameInProgress = false;
@@ -863,10 +864,10 @@ namespace FinalDays.Server.Services.Missions
 
         private void SendBigMessage(string message)
         {
-            SendMessage(message, ChatMessageType.Big);
+            SendMessage(message, ChatMessageType.BigServerMessage);
         }
 
-        private void SendMessage(string message, ChatMessageType type = ChatMessageType.Normal)
+        private void SendMessage(string message, ChatMessageType type = ChatMessageType.ServerMessage)
         {
             _server.SendMessageToAllPlayers(message, type);
         }
@@ -928,9 +929,9 @@ namespace FinalDays.Server.Services.Missions
 
         private void SetMaxSpawnedEnemies()
         {
-            int enemySpawnPoints = _server.MapManager.GetPlaceholderCount(MapPlaceholderType.AIWalker);
+            int enemySpawnPoints = _server.MapManager.GetPlaceholderCount(MapPlaceholderType.Enemy);
 
-            for (var placeholder = MapPlaceholderType.AIEnemySpawn;
+            for (var placeholder = MapPlaceholderType.StagedEnemy;
                 CurrentMap.Placeholders.TryGetValue(placeholder, out var positions);
                 placeholder++)
             {

@@ -1,6 +1,7 @@
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Services.Logging;
+using FinalDays.Common.Services.Map;
 using FinalDays.Server.Services.Maps.Generation.AStar;
 using FinalDays.Server.Services.Maps.Generation.Delaunay;
 using Microsoft.Xna.Framework;
@@ -93,8 +94,8 @@ namespace FinalDays.Server.Services.Maps.Generation
         {
             var orientation = Random.NextBoolean();
 
-            PrefabPlacer.PlacePrefab(prefab, new Point(room.CellArea.X, room.CellArea.Y),
-                orientation ? OrientationType.Clockwise : OrientationType.Normal, isIndestructible);
+            PrefabPlacer.PlacePrefab(prefab, new Point(room.CellArea.X, room.CellArea.Y + (orientation ? room.CellArea.Height - prefab.CellHeight : 0)),
+                orientation ? OrientationType.Rotate180 : OrientationType.Default, isIndestructible);
 
             // Reduce the clean area to be used for junctions
             room.SetArea(new Rectangle(room.CellArea.X, room.CellArea.Y + (orientation ? 0 : 3), 3, 2));

@@ -87,7 +87,7 @@ namespace FinalDays.Server.Services.Maps.Generation
             {
                 foreach (Vector2 placeholderPosition in prefabPlacement.GetPlaceholders(placeholderType))
                 {
-                    if (placeholderType == MapPlaceholderType.Empty)
+                    if (placeholderType == MapPlaceholderType.Generic)
                         _availablePositions.Add(offset + placeholderPosition);
                     else
                         map.Placeholders[placeholderType].Add(offset + placeholderPosition);
@@ -261,7 +261,7 @@ namespace FinalDays.Server.Services.Maps.Generation
                     p => availablePositions.Add(p));
 
                 int roomAvailablePositionCount = availablePositions.Count;
-                RandomlyPopulatePlaceholders(map, MapPlaceholderType.ItemSpawnPoint,
+                RandomlyPopulatePlaceholders(map, MapPlaceholderType.Crate,
                     (int) (room.CrateDensity*roomAvailablePositionCount), availablePositions);
 
                 if (room.SpecialEnemyDensity > 0)
@@ -288,9 +288,9 @@ namespace FinalDays.Server.Services.Maps.Generation
         private void PopulateCorridorPlaceholders(MapDetail map)
         {
             int availableCount = _availablePositions.Count;
-            RandomlyPopulatePlaceholders(map, MapPlaceholderType.ItemSpawnPoint,
+            RandomlyPopulatePlaceholders(map, MapPlaceholderType.Crate,
                 (int) (_options.CorridorItemDensity*availableCount));
-            RandomlyPopulatePlaceholders(map, MapPlaceholderType.EnemySpawnPoint,
+            RandomlyPopulatePlaceholders(map, MapPlaceholderType.Enemy,
                 (int) (_options.CorridorEnemyDensity*availableCount));
         }
 

@@ -46,12 +46,12 @@ namespace FinalDays.Server.Services.Maps.Generation
 
             _mapGenerator.RemoveWall(x, y, WallFlags.Horizontal);
             var position = new Vector2((x*3) + 1, (y*3));
-            _mapGenerator.Placeholders[MapPlaceholderType.DoorSpawnPoint].Add(position);
+            _mapGenerator.Placeholders[MapPlaceholderType.ClosedDoor].Add(position);
 
             _mapGenerator.AddLight(position + new Vector2(0f, -0.5f), 0.5f, DoorLightColor,
-                LightingEffect.HorizontalFlicker);
+                LightingEffect.Flicker);
             _mapGenerator.AddLight(position + new Vector2(1, 0.5f), 0.5f, DoorLightColor,
-                LightingEffect.VerticalFlicker);
+                LightingEffect.Flicker);
         }
 
         public void CreateVerticalOpening(int x, int y)
@@ -62,12 +62,12 @@ namespace FinalDays.Server.Services.Maps.Generation
 
             _mapGenerator.RemoveWall(x, y, WallFlags.Vertical);
             var position = new Vector2((x*3), (y*3) + 1);
-            _mapGenerator.Placeholders[MapPlaceholderType.DoorSpawnPoint].Add(position);
+            _mapGenerator.Placeholders[MapPlaceholderType.ClosedDoor].Add(position);
 
             _mapGenerator.AddLight(position + new Vector2(-0.5f, 0f), 0.5f, DoorLightColor,
-                LightingEffect.HorizontalFlicker);
+                LightingEffect.Flicker);
             _mapGenerator.AddLight(position + new Vector2(0.5f, 1f), 0.5f, DoorLightColor,
-                LightingEffect.VerticalFlicker);
+                LightingEffect.Flicker);
         }
 
         private static readonly Color DoorLightColor = LightSource.CreateLightColor(0, 15, 0);

@@ -116,9 +116,9 @@ namespace FinalDays.Server.Services.Maps.Generation
             if (luck < 0.5)
                 return lastDirection.Value;
             if (luck < 0.7)
-                return lastDirection.Value.SelectRelative(1);
+                return EnumExtensions.SelectRelative(lastDirection.Value, 1);
             if (luck < 0.9)
-                return lastDirection.Value.SelectRelative(-1);
+                return EnumExtensions.SelectRelative(lastDirection.Value, -1);
             return GetOppositeDirection(lastDirection.Value);
         }
 

@@ -41,7 +41,7 @@ namespace FinalDays.Server.Services.Server
       MaxPlayers = 16;
       Port = 30205;
       Name = "";
-      Difficulty = DifficultyType.Normal;
+      Difficulty = DifficultyType.Veteran;
       StartLevel = 0;
     }
   }

@@ -8,6 +8,7 @@ namespace FinalDays.Server.Models.GameObjects
         Explosion,
         PipeBomb,
         Incendiary,
-        FireDot
+        FireDot,
+        Collision
     }
 }

@@ -32,13 +32,13 @@ namespace FinalDays.Server.Services.Missions
 
             CustomEnemyDropHandler = new DropRateHandler(StageManager)
                 .Add(PowerUpType.Health, 100f, 1)
-                .Add(PowerUpType.MulticolorBullet, 35f, WaveCount + 4)
+                .Add(PowerUpType.SpreadShot, 35f, WaveCount + 4)
                 .Add(PowerUpType.RapidFire, 45f, 4)
-                .Add(PowerUpType.BigBang, 75f, WaveCount + 1)
-                .Add(PowerUpType.Ion, 40f, 2 * WaveCount + 1)
-                .Add(PowerUpType.Snowblind, 25f, 2 * WaveCount + 4)
-                .Add(PowerUpType.IceBullet, 30f, 3 * WaveCount + 1)
-                .Add(PowerUpType.TimeSlow, 12f, 2 * WaveCount);
+                .Add(PowerUpType.HighEx, 75f, WaveCount + 1)
+                .Add(PowerUpType.PowerShot, 40f, 2 * WaveCount + 1)
+                .Add(PowerUpType.SpreadAuto, 25f, 2 * WaveCount + 4)
+                .Add(PowerUpType.HeavyAuto, 30f, 3 * WaveCount + 1)
+                .Add(PowerUpType.HotShot, 12f, 2 * WaveCount);
         }
 
         #endregion
@@ -133,7 +133,7 @@ namespace FinalDays.Server.Services.Missions
             {
                 foreach (var player in players)
                 {
-                    player.SetAchievement(AchievementType.FullCampaignCleared, StageManager.Difficulty);
+                    player.SetAchievement(AchievementType.Rescued, StageManager.Difficulty);
                 }
             }
         }
@@ -181,7 +181,7 @@ namespace FinalDays.Server.Services.Missions
             // We're currently in rankings mission if it's the last wave
             if (WaveMinor == WaveCount)
             {
-                StageManager.InitiateRankings(RankingsType.CampaignMission, 5f, null);
+                StageManager.InitiateRankings(RankingsType.Normal, 5f, null);
             }
         }
 

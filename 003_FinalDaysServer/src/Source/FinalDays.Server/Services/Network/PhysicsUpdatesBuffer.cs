@@ -31,7 +31,7 @@ namespace FinalDays.Server.Services.Network
                     continue;
                 }
 
-                if (!(gameObject is AuthorityManager.IManageableAuthority manageable) ||
+                if (!(gameObject is GameObjects.AuthorityManager.IManageableAuthority manageable) ||
                     !manageable.AuthorityManager.RequestAuthority(_player))
                 {
                     continue;

@@ -129,14 +129,14 @@ namespace FinalDays.Client.Models.Screens
                      i++)
                 {
                     var adapter = GraphicsAdapter.Adapters[i];
-                    if (String.Equals(adapter.DeviceName.Trim(),
+                    if (String.Equals(adapter.Description.Trim(),
                         GameOptions.DisplayName.Trim(), StringComparison.OrdinalIgnoreCase))
                     {
                         _adapterIndex = i;
                         return;
                     }
 
-                    if (adapter.IsDefaultAdapter)
+                    if (adapter == GraphicsAdapter.DefaultAdapter)
                         _adapterIndex = i;
                 }
             }
@@ -363,14 +363,14 @@ namespace FinalDays.Client.Models.Screens
             Logger.Instance.Debug("Applying video settings...");
 
             var graphicsAdapter = IsFullScreen ? GraphicsAdapter.Adapters[_adapterIndex] : GraphicsAdapter.DefaultAdapter;
-            var isDifferentDisplay = !String.Equals(graphicsAdapter.DeviceName.Trim(),
+            var isDifferentDisplay = !String.Equals(graphicsAdapter.Description.Trim(),
                 GameOptions.DisplayName.Trim(), StringComparison.OrdinalIgnoreCase);
             if (IsFullScreen && (!_graphicsDeviceManager.IsFullScreen || isDifferentDisplay))
             {
                 // Change to a different display on full screen mode is accomplished by moving the application window
                 // to the new display on the desktop.
-                Logger.Instance.Debug("Setting display to: " + graphicsAdapter.DeviceName);
-                GameOptions.DisplayName = graphicsAdapter.DeviceName;
+                Logger.Instance.Debug("Setting display to: " + graphicsAdapter.Description);
+                GameOptions.DisplayName = graphicsAdapter.Description;
 
                 if (_graphicsDeviceManager.IsFullScreen)
                 {
@@ -379,7 +379,6 @@ namespace FinalDays.Client.Models.Screens
                     _graphicsDeviceManager.ApplyChanges();
                 }
 
-                ScreenManager.Game.Window.Position = graphicsAdapter.DesktopBounds.Location;
             }
 
             var resolution = _resolutions[_resolutionIndex];

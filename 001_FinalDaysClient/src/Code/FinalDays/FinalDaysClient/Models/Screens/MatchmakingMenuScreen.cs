@@ -190,7 +190,7 @@ namespace FinalDays.Client.Models.Screens
             {
                 IsHosting = true,
                 ServerMaxPlayers = 8,
-                Visibility = ServerVisibilityType.Internet,
+                Visibility = ServerVisibilityType.Public,
 
                 DidUseMatchmaking = true,
 
@@ -226,7 +226,7 @@ namespace FinalDays.Client.Models.Screens
         private MissionDetail GetPreferredMission()
         {
             var mission = _gameOptionsMenuProvider.SelectedMission;
-            if (mission.ModeType != GameModeType.Undefined)
+            if (mission.ModeType != GameModeType.Any)
             {
                 return mission;
             }
@@ -234,9 +234,9 @@ namespace FinalDays.Client.Models.Screens
             var difficulty = _gameOptionsMenuProvider.SelectedDifficulty;
 
             // SP has priority if we haven't finished it yet
-            if (mode == GameModeType.SingleGame || mode == GameModeType.Undefined)
+            if (mode == GameModeType.Campaign || mode == GameModeType.Any)
             {
-                var singleMissionNotFinished = MissionDetails.Missions.Where(md => md.ModeType == GameModeType.SingleGame).FirstOrDefault(md => !LevelsProvider.HasFinished(md, difficulty));
+                var singleMissionNotFinished = MissionDetails.Missions.Where(md => md.ModeType == GameModeType.Campaign).FirstOrDefault(md => !LevelsProvider.HasFinished(md, difficulty));
                 if (singleMissionNotFinished != null)
                 {
                     return singleMissionNotFinished;
@@ -244,14 +244,14 @@ namespace FinalDays.Client.Models.Screens
             }
 
             // Play completely random single player mission if selected
-            if (mode == GameModeType.SingleGame)
+            if (mode == GameModeType.Campaign)
             {
-                return MissionDetails.Missions.Where(md => md.ModeType == GameModeType.SingleGame).OrderBy(md => MyRandom.Instance.Next()).First();
+                return MissionDetails.Missions.Where(md => md.ModeType == GameModeType.Campaign).OrderBy(md => MyRandom.Instance.Next()).First();
             }
 
             // Otherwise, play beyond the state of the hosting player
             return
-                MissionDetails.Missions.Where(md => md.ModeType != GameModeType.SingleGame && (mode == GameModeType.Undefined || md.ModeType == mode)).
+                MissionDetails.Missions.Where(md => md.ModeType != GameModeType.Campaign && (mode == GameModeType.Any || md.ModeType == mode)).
                     OrderBy(md => LevelsProvider.GetMaxLevel(md, difficulty)).First();
         }
 
@@ -362,7 +362,7 @@ namespace FinalDays.Client.Models.Screens
             }
 
             var selectedMission = _gameOptionsMenuProvider.SelectedMission;
-            if (selectedMission.ModeType != GameModeType.Undefined)
+            if (selectedMission.ModeType != GameModeType.Any)
             {
                 var md = MissionDetails.Missions.FirstOrDefault(m => m.LongName == serverDetail.FullMissionName);
                 return (object)selectedMission == (object)md;
@@ -372,7 +372,7 @@ namespace FinalDays.Client.Models.Screens
 
 
             var matchmakingMode = _gameOptionsMenuProvider.SelectedMode;
-            if (matchmakingMode != GameModeType.Undefined && matchmakingMode != serverDetail.GameMode) return false;
+            if (matchmakingMode != GameModeType.Any && matchmakingMode != serverDetail.GameMode) return false;
 
             return true;
         }
@@ -408,7 +408,7 @@ namespace FinalDays.Client.Models.Screens
         {
             GameOptions.MatchmakingMode = _gameOptionsMenuProvider.SelectedMode;
             var mission = _gameOptionsMenuProvider.SelectedMission;
-            GameOptions.MatchmakingMap = mission.ModeType != GameModeType.Undefined ? mission.LongName : "";
+            GameOptions.MatchmakingMap = mission.ModeType != GameModeType.Any ? mission.LongName : "";
             GameOptions.ServerDifficulty = _gameOptionsMenuProvider.SelectedDifficulty;
         }
 

@@ -243,7 +243,7 @@ namespace FinalDays.Client.Models.Screens
             {
                 ServerAddress = serverDetail.HostAddress,
                 ServerPort = serverDetail.Port,
-                PerkType = PerkType.Nothing,
+                PerkType = PerkType.Normal,
             };
 
             LoadingScreen.Load(ScreenManager, false, playerIndex, new GameplayScreen(gameStartOptions));

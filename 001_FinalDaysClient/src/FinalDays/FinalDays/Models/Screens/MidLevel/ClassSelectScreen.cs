@@ -22,7 +22,7 @@ namespace FinalDays.Client.Models.Screens
     {
         private readonly GameStartOptions _gameStartOptions;
 
-        private PerkType _focusedPerkType = PerkType.Ranger;
+        private PerkType _focusedPerkType = PerkType.Scout;
 
         public ClassSelectScreen(GameStartOptions gameStartOptions)
             : base("Select Your Class")
@@ -33,7 +33,7 @@ namespace FinalDays.Client.Models.Screens
             var backMenuEntry = new MenuEntry("Back");
             backMenuEntry.Selected += OnCancel;
 
-            PerkDetail[] perkDetails = EnumExtensions.GetValues<PerkType>().Where(t => t != PerkType.Nothing)
+            PerkDetail[] perkDetails = EnumExtensions.GetValues<PerkType>().Where(t => t != PerkType.Normal)
                 .Select(PerkDetails.Get).ToArray();
 
             foreach (var perkDetail in perkDetails)

@@ -5,7 +5,6 @@ using FinalDays.Client.Models.Screens;
 using FinalDays.Client.Services.ScreenManagement;
 using FinalDays.Client.Services.ScreenManagement.Menus;
 using FinalDays.Common.Extensions;
-using FinalDays.Common.Models.Progress;
 using FinalDays.Common.Models.Weapons;
 using FinalDays.Common.Services.Input;
 using FinalDays.Common.Services.ProgressRepository;

@@ -98,7 +98,7 @@ namespace FinalDays.Client.Models.Screens
             _selectedMission = missionDetail;
 
             // Create option select screen.
-            var difficultyScreen = new OptionSelectScreenWithDescription<DifficultyType>("Difficulty", GameOptionsMenuProvider.GetDifficultyMenuOptions(true), DifficultyType.Regular);
+            var difficultyScreen = new OptionSelectScreenWithDescription<DifficultyType>("Difficulty", GameOptionsMenuProvider.GetDifficultyMenuOptions(true), DifficultyType.Veteran);
             difficultyScreen.OptionSelected += OnDifficultySelected;
 
             // Add the screen to the stack.

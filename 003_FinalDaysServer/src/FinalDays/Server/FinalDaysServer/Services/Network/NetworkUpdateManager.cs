@@ -225,13 +225,13 @@ namespace FinalDays.Server.Services.Network
             {
                 switch (StatDetails.Get(type).ValueType)
                 {
-                    case StatValueType.HighestValue:
+                    case StatValueType.AbsoluteIncrementOnly:
                         if (value > existingSubpacket.Value)
                         {
                             existingSubpacket.Value = value;
                         }
                         break;
-                    case StatValueType.Count:
+                    case StatValueType.RelativeIncrementOnly:
                         existingSubpacket.Value += value;
                         break;
                 }

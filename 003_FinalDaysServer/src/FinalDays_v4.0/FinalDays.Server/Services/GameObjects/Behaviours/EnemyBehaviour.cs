@@ -83,26 +83,17 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
         private BehaviourMode _mode;
         private readonly IDictionary<SoundEffectType, SoundAlertDetail> _alertingSounds = new Dictionary<SoundEffectType, SoundAlertDetail>
         {
-            { SoundEffectType.Eating, new SoundAlertDetail(alertLevel: 1f) },
-            { SoundEffectType.Door, new SoundAlertDetail(alertLevel: 0.6f) },
-            { SoundEffectType.OpenDoor, new SoundAlertDetail(alertLevel: 0.3f) },
-            { SoundEffectType.DestroyedDoor, new SoundAlertDetail(alertLevel: 0.6f) },
+            { SoundEffectType.Rip, new SoundAlertDetail(alertLevel: 1f) },
+            { SoundEffectType.BigDoorHit, new SoundAlertDetail(alertLevel: 0.6f) },
+            { SoundEffectType.DoorOpen, new SoundAlertDetail(alertLevel: 0.3f) },
+            { SoundEffectType.DoorSmash, new SoundAlertDetail(alertLevel: 0.6f) },
             { SoundEffectType.Explosion, new SoundAlertDetail(alertLevel: 0.8f) },
-            { SoundEffectType.RubbleFall, new SoundAlertDetail(alertLevel: 0.3f, isPassive: true) },
-            { SoundEffectType.StageFall, new SoundAlertDetail(alertLevel: 0.6f, isPassive: true) },
-            { SoundEffectType.FootstepWet, new SoundAlertDetail(alertLevel: 0.6f) },
-            { SoundEffectType.FootstepDefault, new SoundAlertDetail(alertLevel: 0.6f) },
-            { SoundEffectType.FootstepMetal, new SoundAlertDetail(alertLevel: 0.4f, isPassive: true) },
-            { SoundEffectType.FootstepMetalHeavy, new SoundAlertDetail(alertLevel: 0.4f, isPassive: true) },
-            { SoundEffectType.FootstepTiles, new SoundAlertDetail(alertLevel: 0.5f, isPassive: true) },
-            { SoundEffectType.FootstepMetalWalker, new SoundAlertDetail(alertLevel: 0.9f, isPassive: true) },
-            { SoundEffectType.FootstepMetalGrate, new SoundAlertDetail(alertLevel: 0.4f, isPassive: true) },
-            { SoundEffectType.FootstepMetalGrateHeavy, new SoundAlertDetail(alertLevel: 0.5f, isPassive: true) },
-            { SoundEffectType.FootstepMetalGrateWalker, new SoundAlertDetail(alertLevel: 0.9f, isPassive: true) },
-            { SoundEffectType.WeaponHakushu, new SoundAlertDetail(alertLevel: 1f) },
-            { SoundEffectType.WeaponMagnum, new SoundAlertDetail(alertLevel: 1f, onlyInLight: true) },
-            { SoundEffectType.WeaponMachineGun, new SoundAlertDetail(alertLevel: 0.8f) },
-            { SoundEffectType.WeaponShotgun, new SoundAlertDetail(alertLevel: 0.8f) },
+            { SoundEffectType.WallSmash, new SoundAlertDetail(alertLevel: 0.3f, isPassive: true) },
+            { SoundEffectType.PipeSmash, new SoundAlertDetail(alertLevel: 0.6f, isPassive: true) },
+            { SoundEffectType.Gunshot, new SoundAlertDetail(alertLevel: 1f) },
+            { SoundEffectType.BigGunshot, new SoundAlertDetail(alertLevel: 1f) },
+            { SoundEffectType.RapidFireShot, new SoundAlertDetail(alertLevel: 0.8f) },
+            { SoundEffectType.SpreadShot, new SoundAlertDetail(alertLevel: 0.8f) },
         };
 
         private bool IsAttacking { get { return _attackStartTime != null; } }
@@ -178,7 +169,7 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
             _server = server;
             _npc = npc;
             _audioPhysicsCalc = new AudioPhysicsCalculator(_server.PhysicsWorld);
-            _avoidanceSteerer = new AvoidanceSteerer(_server, _npc, _npc.NpcDetail.Radius, WillAvoidFixture, obstacleRayLengthOffset: 0.25f);
+            _avoidanceSteerer = new AvoidanceSteerer(_server, _npc, _npc.NpcDetail.Radius, WillAvoidFixture, lookAhead: 0.25f);
             _doesFixtureBlockIdleTargetFunc = DoesFixtureBlockIdleTarget;
             _doesFixtureObstructViewFunc = DoesFixtureObstructView;
 
@@ -193,7 +184,7 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
             _stunnedUntil = DateTime.UtcNow.AddSeconds(2.0);
             UpdateLastCheckedPosition();
             _nextSoundAt = GetRandomFutureTime(5, 10);
-            _soundSubpacket = new SoundSubpacket(SoundEffectType.Unknown, _npc);
+            _soundSubpacket = new SoundSubpacket(SoundEffectType.None, _npc);
 
             _rotationDirection = MyRandom.Instance.NextBoolean() ? -1 : 1;
             _targetRotation = _npc.Body.Rotation;
@@ -655,7 +646,7 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
                 _chargeStateRemaining = properties.Duration;
 
                 if (properties.HasAttackAnim) {
-                    _server.GameObjects.NotifyOfStateChange(_npc, ObjectState.Attacking);
+                    _server.GameObjects.NotifyOfStateChange(_npc, ObjectState.EnemyAttacked);
                 }
             }
 
@@ -1126,7 +1117,7 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
         {
             if (_attackStartTime == null)
             {
-                _server.GameObjects.NotifyOfStateChange(_npc, ObjectState.Attacking);
+                _server.GameObjects.NotifyOfStateChange(_npc, ObjectState.EnemyAttacked);
                 _attackStartTime = DateTime.UtcNow;
             }
             else

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using FinalDays.Common.Services.Map;
-using FinalDays.Common.Services.Resources;
 using Microsoft.Xna.Framework;
 
 namespace FinalDays.Server.Services.Maps.Generation {

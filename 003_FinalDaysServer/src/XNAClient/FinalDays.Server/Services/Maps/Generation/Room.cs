@@ -110,8 +110,8 @@ namespace FinalDays.Server.Services.Maps.Generation {
 
             IsPrefab = isPrefab;
             FloorTileId = floorTileId;
-            EnemyPlaceholder = MapPlaceholderType.EnemySpawn;
-            SpecialEnemyPlaceholder = MapPlaceholderType.SpecialEnemySpawn;
+            EnemyPlaceholder = MapPlaceholderType.Enemy;
+            SpecialEnemyPlaceholder = MapPlaceholderType.SpecialEnemy;
             Connections = new HashSet<Room>();
             MergedRooms = new List<Room>();
         }

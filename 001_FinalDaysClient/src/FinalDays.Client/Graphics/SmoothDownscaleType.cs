@@ -1,0 +1,9 @@
+namespace FinalDays.Client.Graphics
+{
+    public enum SmoothDownscaleType
+    {
+        Smooth2Tap,
+        Smooth3Tap,
+        Smooth4Tap
+    }
+}

@@ -1,0 +1,11 @@
+namespace FinalDays.Client
+{
+    public enum AutoAimType
+    {
+        Off,
+        None = Off,
+        Partial,
+        Full,
+        Sticky
+    }
+}

@@ -1,0 +1,10 @@
+namespace FinalDays.Client
+{
+    public enum KeyboardConfigType
+    {
+        Default,
+        Qwerty,
+        Azerty,
+        Custom
+    }
+}

@@ -1,0 +1,8 @@
+namespace FinalDays.Client.Services.Input
+{
+    public enum ActionInputSetType
+    {
+        InGame,
+        Spectator
+    }
+}

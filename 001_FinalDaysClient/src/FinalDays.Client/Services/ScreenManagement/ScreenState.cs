@@ -1,0 +1,13 @@
+namespace FinalDays.Client
+{
+    /// <summary>
+    /// Describes the screen transition state.
+    /// </summary>
+    public enum ScreenState
+    {
+        TransitionOn,
+        Active,
+        TransitionOff,
+        Hidden
+    }
+}
