@@ -38,6 +38,13 @@ namespace FinalDays.Common.Helpers
         public static float RespawnDelay { get; set; } = DefaultRespawnDelay;
 
         /// <summary>
+        /// Where public servers register and the online browser asks for them: the directory service in
+        /// stubs/ServerDirectory on this machine, unless FINALDAYS_SERVER_DIRECTORY names another.
+        /// </summary>
+        public static string ServerDirectoryUrl { get; set; } =
+            Environment.GetEnvironmentVariable("FINALDAYS_SERVER_DIRECTORY") ?? "http://127.0.0.1:30280/api/serverdirectory/";
+
+        /// <summary>
         /// The user's "Final Days" folder under the local application data folder.
         /// </summary>
         public static string UserFolder

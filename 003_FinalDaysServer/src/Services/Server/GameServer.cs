@@ -155,11 +155,11 @@ namespace FinalDays.Server.Services.Server
                 _upnpService.DiscoveryComplete += OnUpnpDiscoveryComplete;
                 _upnpService.InitiateDiscovery();
             }
+
             if (StartOptions.Visibility == ServerVisibilityType.Public && !StartOptions.IsHidden)
             {
                 ServerDirectory.Register(NetServer.Port);
             }
-
             if (StartOptions.Visibility != ServerVisibilityType.Private)
             {
                 SteamServerHelper.Initialise(NetServer.Port, StartOptions.MaxPlayers);

@@ -1,13 +1,14 @@
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
+using FinalDays.Common.Helpers;
 using FinalDays.Common.Services.Logging;
 
 namespace FinalDays.Common.Services.Network
 {
     public static class ServerDirectory
     {
-        private const string BaseUrl = "http://gamehost.example/api/serverdirectory/";
+        private static string BaseUrl => GlobalOptions.ServerDirectoryUrl;
 
         public static void Register(int port)
         {
