@@ -61,6 +61,17 @@ namespace FinalDays.Common.Models
             MaxMilliseconds = Math.Max(MaxMilliseconds * (1 - AverageWeight), milliseconds);
         }
 
+        /// <summary>
+        /// Finishes the frame only if it was measured (Start was called since the last Finish).
+        /// </summary>
+        public void FinishIfMeasured()
+        {
+            if (_isRunning || _frameTicks != 0)
+            {
+                Finish();
+            }
+        }
+
         public void AppendStringTo(StringBuilder stringBuilder)
         {
             for (var parent = Parent; parent != null; parent = parent.Parent)
