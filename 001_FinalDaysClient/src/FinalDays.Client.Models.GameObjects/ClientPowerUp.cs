@@ -53,7 +53,7 @@ namespace FinalDays.Client.Models.GameObjects
             if (createPowerUpSubpacket.HasLifespan)
                 RemainingLifespan = createPowerUpSubpacket.RemainingLifespan;
 
-            var renderer = gameWorld.Map.LightPool.CreateLightSourceRenderer(this, 0.4f, new Color(102, 102, 102));
+            var renderer = gameWorld.Map.LightPool.CreateLightSourceRenderer(this, 0.4f, new Color(102, 102, 102), LightingEffect.Static);
             gameWorld.Map.Lights.Add(renderer);
         }
 

@@ -8,7 +8,6 @@ using FarseerPhysics.Factories;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using FinalDays.Client.Graphics;
-using FinalDays.Client.Models.GameObjects.Ammo;
 using FinalDays.Client.Models.Splats;
 using FinalDays.Client.Services;
 using FinalDays.Client.Services.Audio;
@@ -683,7 +682,6 @@ namespace FinalDays.Client.Models.GameObjects
                 spriteBatcher.Add(
                     ContentProvider.SpriteSheet["Player/Torso_Pistol/idle#0"],
                     PhysicsCorrector.RemotePosition.ToDisplayUnits(),
-                    point: null,
                     rotation: PhysicsCorrector.RemoteRotation,
                     origin: null,
                     color: Color.Black * 0.5f,

@@ -70,7 +70,7 @@ namespace FinalDays.Client.Models
         alpha = (Lifetime - age) / DeathTime;
       }
 
-      SpriteRender.Draw(spriteBatch, _sprite, _position, rotation: _rotation, scale: scale, tintColor: _color * alpha);
+      SpriteRender.Draw(spriteBatch, _sprite, _position, rotation: _rotation, scale: scale, color: _color * alpha);
     }
   }
 }

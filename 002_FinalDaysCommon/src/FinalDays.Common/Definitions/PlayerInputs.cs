@@ -16,6 +16,17 @@ namespace FinalDays.Common.Definitions
         IsCheating = 1 << 7,
         IsRequestingPause = 1 << 8,
 
-        AnyMove = MoveUp | MoveDown | MoveLeft | MoveRight
+        AnyMove = MoveUp | MoveDown | MoveLeft | MoveRight,
+
+        // Client names
+        Up = MoveUp,
+        Down = MoveDown,
+        Left = MoveLeft,
+        Right = MoveRight,
+        Running = Run,
+        AlternateControls = AlternateMove,
+        Pause = IsRequestingPause,
+        SendLocalPlayerUpdates = IsCheating,
+        ScoreScreenFlag = ShowPlayerList
     }
 }

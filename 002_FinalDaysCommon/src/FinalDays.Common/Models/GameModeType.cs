@@ -9,6 +9,10 @@ namespace FinalDays.Common.Definitions
         Exhibit,
         Campaign,
         Training,
-        Demo
+        Demo,
+
+        // Client names
+        Story = Campaign,
+        DungeonCrawl = Eradication
     }
 }

@@ -7,6 +7,9 @@ namespace FinalDays.Common.Models
         Flicker,
         Pulse,
         PulseOffset,
-        Strobe
+        Strobe,
+
+        // Client name
+        Blink = Strobe
     }
 }

@@ -2,19 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using FinalDays.Client.Extensions.XnaFramework;
+using FinalDays.Client.Models;
 using FinalDays.Client.Models.GameObjects;
 using FinalDays.Client.Services.World;
 using FinalDays.Common;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Graphics;
 using FinalDays.Common.Helpers;
-using FinalDays.Common.Models.GameMaps;
-using FinalDays.Common.Physics.Farseer.Dynamics.Contacts;
 using FinalDays.Common.Services.Logging;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using SamplerStateExt = FinalDays.Client.Extensions.XnaFramework.SamplerStateExt;
 
 namespace FinalDays.Client.Services.Lighting
 {
@@ -176,7 +174,7 @@ namespace FinalDays.Client.Services.Lighting
         public void Initialise() {
 
             Logger.Instance.Debug($"Initialise lighting @ {GameOptions.GraphicsQuality} quality");
-            if (GameOptions.VideoOptions.LightingResolution >= GraphicsQuality.Medium) {
+            if (GameOptions.VideoOptions.LightingResolution >= LightingResolutionType.Medium) {
                 _renderResolution = 2;
                 _lowerBlurSize = 17;
                 _upperBlurSize = 25;
@@ -587,7 +585,7 @@ namespace FinalDays.Client.Services.Lighting
             BlendState blend = renderShadows || GameOptions.VideoOptions.IsFovAnimated ? TransparentMultiplicativeBlend : MultiplicativeBlend;
 
             _spriteBatch.Begin(SpriteSortMode.Immediate, blend, SamplerState.LinearClamp, null, RasterizerStateExt.ScissorTestEnabled);
-            _spriteBatch.Draw(renderShadows ? _shadowRenderTarget : _lightRenderTarget, _viewPosition, null, _viewRectangle, null, 0, _renderScale);
+            _spriteBatch.Draw(renderShadows ? _shadowRenderTarget : _lightRenderTarget, _viewPosition, _viewRectangle, Color.White, 0, Vector2.Zero, _renderScale, SpriteEffects.None, 0);
             _spriteBatch.End();
 
             if (!renderShadows && GameOptions.VideoOptions.IsFovAnimated) {

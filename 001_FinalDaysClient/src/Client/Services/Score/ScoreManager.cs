@@ -259,14 +259,14 @@ internal class ScoreManager : IDisposable
 
     private void OnRankingsShown(object sender, EventArgs e)
     {
-        if (_gameWorld.RankingDisplayType == RankingsType.FullStats)
+        if (_gameWorld.RankingDisplayType == RankingsType.Final)
         {
             ResetLeaderboards();
         }
 
         PersistBestScore();
 
-        if (_gameWorld.RankingDisplayType != RankingsType.FullStats)
+        if (_gameWorld.RankingDisplayType != RankingsType.Final)
         {
             return;
         }
@@ -301,7 +301,7 @@ internal class ScoreManager : IDisposable
 
     public bool HasBestScores()
     {
-        return _gameWorld.StageManager.GameModeType != GameModeType.SurvivalEndless;
+        return _gameWorld.StageManager.GameModeType != GameModeType.Training;
     }
 
     public bool HasStageScores()
@@ -311,7 +311,7 @@ internal class ScoreManager : IDisposable
 
     public static bool HasStageScores(GameModeType gameMode)
     {
-        return gameMode == GameModeType.VersusBosses || gameMode == GameModeType.OpenEndedBossBattle;
+        return gameMode == GameModeType.LastStand || gameMode == GameModeType.Eradication;
     }
 
     private void ResetLeaderboards()

@@ -68,11 +68,11 @@ namespace FinalDays.Client.Models.Splats
       float t = 1 - (frameProgress - frameNumber);
 
       // First fade out current frame
-      SpriteRender.Draw(spriteBatch, ContentProvider.SpriteSheet[Frames[frameNumber]], this._position, rotation: this._rotation, scale: this._scale, tintColor: Color.White * ((t) * 0.8f));
+      SpriteRender.Draw(spriteBatch, ContentProvider.SpriteSheet[Frames[frameNumber]], this._position, rotation: this._rotation, scale: this._scale, color: Color.White * ((t) * 0.8f));
 
       // Then fade in next frame
       if (frameNumber >= Frames.Length - TweenFrames) return;
-      SpriteRender.Draw(spriteBatch, ContentProvider.SpriteSheet[Frames[frameNumber + 1]], this._position, rotation: this._rotation, scale: this._scale, tintColor: Color.White * ((1 - t) * 0.8f));
+      SpriteRender.Draw(spriteBatch, ContentProvider.SpriteSheet[Frames[frameNumber + 1]], this._position, rotation: this._rotation, scale: this._scale, color: Color.White * ((1 - t) * 0.8f));
     }
 
     // Not needed for this class

@@ -94,11 +94,11 @@ namespace FinalDays.Client.Models.Splats
       }
 
       // First fade out current frame
-      SpriteRender.Draw(spriteBatch, ContentProvider.SpriteSheet[Frames[frameNumber]], position, origin: SpriteOrigin, rotation: currentRotation, scale: this._scale, tintColor: Color.White * (t * 0.5f));
+      SpriteRender.Draw(spriteBatch, ContentProvider.SpriteSheet[Frames[frameNumber]], position, origin: SpriteOrigin, rotation: currentRotation, scale: this._scale, color: Color.White * (t * 0.5f));
 
       // Then fade in next frame
       if (frameNumber >= Frames.Length - TweenFrames) return;
-      SpriteRender.Draw(spriteBatch, ContentProvider.SpriteSheet[Frames[frameNumber + 1]], position, origin: SpriteOrigin, rotation: currentRotation, scale: this._scale, tintColor: Color.White * ((1 - t) * 0.5f));
+      SpriteRender.Draw(spriteBatch, ContentProvider.SpriteSheet[Frames[frameNumber + 1]], position, origin: SpriteOrigin, rotation: currentRotation, scale: this._scale, color: Color.White * ((1 - t) * 0.5f));
     }
 
     public void Deactivate()

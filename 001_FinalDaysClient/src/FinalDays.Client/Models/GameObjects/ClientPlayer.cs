@@ -9,7 +9,6 @@ namespace FinalDays.Client.Models.GameObjects
 
     using FinalDays.Client.Graphics;
     using FinalDays.Client.Models.Splats;
-    using FinalDays.Client.Models.World;
     using FinalDays.Client.Services.Lighting;
     using FinalDays.Client.Services.World;
     using FinalDays.Common;
@@ -23,7 +22,6 @@ namespace FinalDays.Client.Models.GameObjects
     using FinalDays.Common.Models.Weapons;
     using FinalDays.Common.Services.Logging;
     using FinalDays.Common.Services.PhysicsCorrector;
-    using FinalDays.Common.Services.Settings;
 
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
@@ -300,7 +298,7 @@ namespace FinalDays.Client.Models.GameObjects
         /// <param name="spriteBatch">The spritebatch on which to draw the object.</param>
         public void DrawShadow(SpriteBatch spriteBatch)
         {
-            spriteBatch.Draw(ContentProvider.ShadowSprite, ConvertUnits.ToDisplayUnits(this.GetMainShapePosition()), null, 0, new Vector2(1.625f, 1.625f), ClientConstants.ShadowColor, SpriteEffects.None, 0);
+            SpriteRender.Draw(spriteBatch, ContentProvider.ShadowSprite, ConvertUnits.ToDisplayUnits(this.GetMainShapePosition()), null, 0, new Vector2(1.625f, 1.625f), ClientConstants.ShadowColor, SpriteEffects.None, 0);
         }
 
         /// <summary>

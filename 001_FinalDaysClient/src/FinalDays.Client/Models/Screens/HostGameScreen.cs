@@ -324,7 +324,7 @@ namespace FinalDays.Client.Models.Screens
             _panel = new PanelScreen("Launching dedicated server", true);
             ScreenManager.AddScreen(_panel, null);
 
-            Task.Run(() => LaunchServer(ServerExe))
+            Task.Run(() => LaunchServer(OperatingSystem.IsWindows() ? ServerExe : ServerProcessName))
                 .ContinueWith(t => _hasLaunchedServer = true);
         }
 
@@ -381,6 +381,7 @@ namespace FinalDays.Client.Models.Screens
         static bool MoveServerWindowToForeground()
         {
             Logger.Instance.Debug("Moving server window to foreground");
+            if (!OperatingSystem.IsWindows()) return Process.GetProcessesByName(ServerProcessName).Length > 0; // headless server: no window
 
             IntPtr serverWindowHandle;
             var timeout = DateTime.UtcNow.AddSeconds(6.0);

@@ -22,9 +22,9 @@ namespace FinalDays.Client.Models.Splats
 			{ BonusSplatTypes.Stealth, new BonusDetail("STEALTH +" + 0.25f.ToString("0%"), new Color(48, 144, 48), 1.25f, 1f) },
 			{ BonusSplatTypes.Assist, new BonusDetail("ASSIST +" + 0.3f.ToString("0%"), new Color(48, 144, 48), 1.25f, 1f) },
 
-			{ BonusSplatTypes.WeaponFirstKill, new BonusDetail("BOOM! +" + 0.1f.ToString("0%"), new Color(255, 255, 0), 1.25f, 1.25f) },
-			{ BonusSplatTypes.WeaponLongKill, new BonusDetail("LONG SHOT +" + 0.15f.ToString("0%"), new Color(255, 112, 32), 1.25f, 1f) },
-			{ BonusSplatTypes.WeaponCleanKill, new BonusDetail("TOASTY! +" + 0.1f.ToString("0%"), new Color(255, 255, 0), 1.25f, 1.25f) },
+			{ BonusSplatTypes.Boom, new BonusDetail("BOOM! +" + 0.1f.ToString("0%"), new Color(255, 255, 0), 1.25f, 1.25f) },
+			{ BonusSplatTypes.LongShot, new BonusDetail("LONG SHOT +" + 0.15f.ToString("0%"), new Color(255, 112, 32), 1.25f, 1f) },
+			{ BonusSplatTypes.Toasty, new BonusDetail("TOASTY! +" + 0.1f.ToString("0%"), new Color(255, 255, 0), 1.25f, 1.25f) },
 		};
 
 		private readonly GameWorld _gameWorld;

@@ -1,8 +1,8 @@
 using FinalDays.Client.Extensions.XnaFramework;
 using FinalDays.Common.Services.Logging;
+using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Media;
-using SharpDX;
 using System;
 
 namespace FinalDays.Client.Services.Audio
@@ -40,7 +40,7 @@ namespace FinalDays.Client.Services.Audio
                 {
                     MediaPlayer.Volume = value;
                 }
-                catch (SharpDXException e) when (e.HResult == unchecked((int)0xC00D4E86))
+                catch (NoAudioHardwareException)
                 {
                     // suppress
                     Logger.Instance.Warn("Failed to set music volume! Audio playback device is no longer present.");
@@ -51,6 +51,7 @@ namespace FinalDays.Client.Services.Audio
         private SongManager()
         {
             Logger.Instance.Debug("SongManager instance created");
+            new SoundEffect(new byte[2], 8000, AudioChannels.Mono).Dispose(); // throws NoAudioHardwareException when there is no audio device
             MediaPlayer.MediaStateChanged += MediaStateChanged;
             MediaPlayer.ActiveSongChanged += ActiveSongChanged;
         }

@@ -19,17 +19,27 @@ namespace FinalDays.Client.Services.Audio
         public int VisualRepeat { get; }
         public float VisualScale { get; }
 
-        public SoundEffectDetail(SoundEffect soundEffect, float pitchVariation = 0, float decibels = 0, Color? color = null, bool doesFollowOwner = false, float visualDuration = 0.333f, int visualRepeat = 1, float visualScale = 1, float pitch = 0)
+        public float Bass { get; }
+        public float AttenuationRelativeDistance { get; }
+        public float ExtraVolume { get; }
+        public float MinimumVolume { get; }
+
+        public SoundEffectDetail(SoundEffect soundEffect, float pitchVariation = 0, float decibels = 0, Color? debugOverrideColor = null, bool hasExactPosition = false, float fadeTime = 0.333f, int fadeCount = 1, float visualScale = 1, float pitch = 0,
+            float bass = 1, float attenuationRelativeDistance = 1, float extraVolume = 0, float minimumVolumeLinear0To1 = 0)
         {
             SoundEffect = soundEffect;
             Pitch = pitch;
             PitchVariation = pitchVariation;
             Volume = AudioHelper.DecibelsToAmplitudeRatio(decibels);
-            Color = color ?? Color.White;
-            DoesFollowOwner = doesFollowOwner;
-            VisualDuration = visualDuration;
-            VisualRepeat = visualRepeat;
+            Color = debugOverrideColor ?? Color.White;
+            DoesFollowOwner = hasExactPosition;
+            VisualDuration = fadeTime;
+            VisualRepeat = fadeCount;
             VisualScale = visualScale;
+            Bass = bass;
+            AttenuationRelativeDistance = attenuationRelativeDistance;
+            ExtraVolume = extraVolume;
+            MinimumVolume = minimumVolumeLinear0To1;
         }
 
         public void Play(float volume = 1.0f, float pitch = 0.0f, float pan = 0.0f)

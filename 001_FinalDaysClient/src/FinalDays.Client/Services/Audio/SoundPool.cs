@@ -11,10 +11,13 @@ namespace FinalDays.Client.Services.Audio
         private static readonly List<SoundEffectInstance> AvailableInstances = new List<SoundEffectInstance>();
         private static readonly List<SoundEffectInstance> UsedInstances = new List<SoundEffectInstance>();
         private static readonly object LockObject = new object();
+        // Stock MonoGame instances have no Tag and stay bound to the effect that created them
+        private static readonly Dictionary<SoundEffectInstance, object> Tags = new Dictionary<SoundEffectInstance, object>();
+        private static readonly Dictionary<SoundEffectInstance, SoundEffect> Effects = new Dictionary<SoundEffectInstance, SoundEffect>();
 
         private static readonly Action<SoundEffectInstance> RecycleInstanceAction = delegate (SoundEffectInstance instance)
         {
-            instance.Tag = null;
+            Tags[instance] = null;
             AvailableInstances.Add(instance);
         };
 
@@ -26,7 +29,7 @@ namespace FinalDays.Client.Services.Audio
                 SoundEffectInstance instance = null;
                 for (var i = AvailableInstances.Count - 1; i >= 0; i--)
                 {
-                    if (soundEffect.TryAssignToInstance(AvailableInstances[i]))
+                    if (Effects[AvailableInstances[i]] == soundEffect)
                     {
                         instance = AvailableInstances[i];
                         AvailableInstances.RemoveAt(i);
@@ -35,8 +38,8 @@ namespace FinalDays.Client.Services.Audio
                 }
                 if (instance == null)
                     // if no existing instance available then create one
-                    instance = soundEffect.CreateInstance();
-                instance.Tag = tag;
+                    Effects[instance = soundEffect.CreateInstance()] = soundEffect;
+                Tags[instance] = tag;
                 UsedInstances.Add(instance);
                 return instance;
             }
@@ -67,11 +70,11 @@ namespace FinalDays.Client.Services.Audio
                 foreach (var instance in UsedInstances)
                 {
                     // if no tag is specified (i.e. this is StopAll() call) or tag matches
-                    if (tag == null || instance.Tag == tag)
+                    if (tag == null || Tags[instance] == tag)
                     {
                         if (instance.State != SoundState.Stopped)
                             instance.Stop();
-                        instance.Tag = null;
+                        Tags[instance] = null;
                     }
                 }
             }
@@ -91,6 +94,8 @@ namespace FinalDays.Client.Services.Audio
                 foreach (var instance in AvailableInstances)
                     instance.Dispose();
                 AvailableInstances.Clear();
+                Tags.Clear();
+                Effects.Clear();
             }
         }
     }

@@ -23,7 +23,7 @@ namespace FinalDays.Client.Services.Lighting
 
         public void Initialise(Vector2 position, float radius, Color color, float onDuration, float fadeDuration)
         {
-            Initialise(position, radius, color, LightingEffect.None);
+            Initialise(position, radius, color, LightingEffect.Static);
 
             _onDuration = onDuration;
             _fadeDuration = fadeDuration;

@@ -139,8 +139,8 @@ namespace FinalDays.Client.Services.Lighting
                 var maskOrigin = new Vector2(resolution, resolution);
 
                 _spriteBatch.Begin(transformMatrix: transformMatrix, blendState: maskBlend, rasterizerState: RasterizerStateExt.ScissorTestEnabled);
-                _spriteBatch.Draw(mask, maskPosition, scale: new Vector2(maskScale), rotation: _angle.Value, origin: maskOrigin);
-                _spriteBatch.Draw(mask, maskPosition, scale: new Vector2(0, maskScale), rotation: _angle.Value, origin: maskOrigin, effects: SpriteEffects.FlipHorizontally);
+                _spriteBatch.Draw(mask, maskPosition, null, Color.White, _angle.Value, maskOrigin, new Vector2(maskScale), SpriteEffects.None, 0);
+                _spriteBatch.Draw(mask, maskPosition, null, Color.White, _angle.Value, maskOrigin, new Vector2(0, maskScale), SpriteEffects.FlipHorizontally, 0);
                 _spriteBatch.End();
             }
 

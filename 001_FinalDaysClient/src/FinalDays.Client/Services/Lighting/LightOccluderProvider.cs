@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using FinalDays.Client.Models.GameObjects;
 using FinalDays.Client.Services.World;
 using FinalDays.Common.Models;
-using FinalDays.Common.Models.Maps.Tiles;
+using FinalDays.Common.Models.MapTiles;
 using Microsoft.Xna.Framework;
 
 namespace FinalDays.Client.Services.Lighting
@@ -73,8 +73,8 @@ namespace FinalDays.Client.Services.Lighting
               if (wasLeftOccluding != colLeft)
               {
                 _segments.Add(new LineSegment(
-                  position1: new Vector2(x - 0.5f, wallY),
-                  position2: new Vector2(x - 0.5f, wallHeight)
+                  p1: new Vector2(x - 0.5f, wallY),
+                  p2: new Vector2(x - 0.5f, wallHeight)
                 ));
 
                 wasLeftOccluding = colLeft;
@@ -92,8 +92,8 @@ namespace FinalDays.Client.Services.Lighting
               inWall = false;
 
               _segments.Add(new LineSegment(
-                position1: new Vector2(x - 0.5f, wallY),
-                position2: new Vector2(x - 0.5f, wallHeight)
+                p1: new Vector2(x - 0.5f, wallY),
+                p2: new Vector2(x - 0.5f, wallHeight)
               ));
             }
           }
@@ -131,8 +131,8 @@ namespace FinalDays.Client.Services.Lighting
               if (wasTopOccluding != cellOccludesTop)
               {
                 _segments.Add(new LineSegment(
-                  position1: new Vector2(wallX, y - 0.5f),
-                  position2: new Vector2(wallWidth, y - 0.5f)
+                  p1: new Vector2(wallX, y - 0.5f),
+                  p2: new Vector2(wallWidth, y - 0.5f)
                 ));
 
                 wasTopOccluding = cellOccludesTop;
@@ -150,8 +150,8 @@ namespace FinalDays.Client.Services.Lighting
               inWall = false;
 
               _segments.Add(new LineSegment(
-                position1: new Vector2(wallX, y - 0.5f),
-                position2: new Vector2(wallWidth, y - 0.5f)
+                p1: new Vector2(wallX, y - 0.5f),
+                p2: new Vector2(wallWidth, y - 0.5f)
               ));
             }
           }

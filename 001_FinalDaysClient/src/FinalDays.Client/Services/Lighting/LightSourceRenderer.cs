@@ -176,9 +176,9 @@ namespace FinalDays.Client.Services.Lighting
       {
         case LightingEffect.Flicker: UpdateFlickerEffect(); break;
         case LightingEffect.Pulse:
-        case LightingEffect.PulseDirected:
+        case LightingEffect.PulseOffset:
           _animationState = (_animationState + 0.08f) % MathHelper.TwoPi;
-          var pulseOffset = (_effect == LightingEffect.PulseDirected) ? MathHelper.Pi : 0; //make directed flicker in and out
+          var pulseOffset = (_effect == LightingEffect.PulseOffset) ? MathHelper.Pi : 0; //make directed flicker in and out
           Strength = (MyMath.FastSin(_animationState + pulseOffset) + 1) / 2;
           break;
 

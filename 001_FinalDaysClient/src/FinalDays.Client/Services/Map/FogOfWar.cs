@@ -3,7 +3,7 @@ using System.Linq;
 using FinalDays.Client.Models.GameObjects;
 using FinalDays.Client.Services.Input;
 using FinalDays.Client.Services.World;
-using FinalDays.Common.Algorithms;
+using System;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Models;
 using FinalDays.Common.Models.GameObjects;

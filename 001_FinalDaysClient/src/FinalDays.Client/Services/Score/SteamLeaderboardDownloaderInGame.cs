@@ -14,7 +14,7 @@ namespace FinalDays.Client.Services.Score
 
         protected override ICellView CreateTable(string title, SteamLeaderboardRequest request, Func<int, string> scoreFormatterFunc = null)
         {
-            return new RowsView(new TextCellView(title, ContentProvider.LargeFont, Color.SlateGray), new SpacerCellView(5), GetLeaderboardColumns(request, scoreFormatterFunc));
+            return new RowsView(new ICellView[] { new TextCellView(title, ContentProvider.LargeFont, Color.SlateGray), new SpacerCellView(5), GetLeaderboardColumns(request, scoreFormatterFunc) });
         }
     }
 }

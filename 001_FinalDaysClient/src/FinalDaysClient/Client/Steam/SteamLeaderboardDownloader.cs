@@ -1,4 +1,6 @@
+using FinalDays.Client.Services.Score;
 using FinalDays.Client.Services.Table;
+using FinalDays.Client.Services.World;
 using FinalDays.Common.Definitions;
 using Microsoft.Xna.Framework;
 using System;
@@ -91,7 +93,7 @@ namespace FinalDays.Client.Steam
                     new SpacerCellView(3),
                     GetLeaderboardColumns(request, scoreFormatterFunc)
                 }),
-                outerMargin: 8);
+                padding: 8);
         }
 
         protected TextColumnsCellView GetLeaderboardColumns(SteamLeaderboardRequest request, Func<int, string> scoreFormatterFunc)

@@ -16,6 +16,7 @@ namespace FinalDays.Common.Services.Physics
         private const float OccludedLengthFalloff = 0.5f;
         private const float MinAudibleStrength = 0.05f;
         private const float MaxDistanceStep = 0.25f;
+        private const float PanningDistance = 5f;
 
         private readonly World _world;
         private readonly Dictionary<Fixture, float> _entryFractions = new Dictionary<Fixture, float>();
@@ -32,22 +33,51 @@ namespace FinalDays.Common.Services.Physics
         }
 
         /// <summary>
-        /// Whether a sound at the source reaches the listener; signalStrength is what distance alone leaves of it
-        /// (0-1), filteredSignalStrength what is left after the occluders in between.
+        /// Whether a sound at the source reaches the listener; maxDistance is how far the sound carries in the
+        /// listener's direction (allowing for occluders), filteredSignalStrength what is left of it (0-1) at the
+        /// listener after distance and the occluders in between.
         /// </summary>
-        public bool CanHearSound(Vector2 listener, Vector2 source, out float signalStrength, out float filteredSignalStrength)
+        public bool CanHearSound(Vector2 listener, Vector2 source, out float maxDistance, out float filteredSignalStrength)
         {
             float distance = Vector2.Distance(listener, source);
-            signalStrength = 1f - distance / MaxHearingDistance;
+            float signalStrength = 1f - distance / MaxHearingDistance;
             if (signalStrength <= 0f)
             {
+                maxDistance = 0f;
                 filteredSignalStrength = 0f;
                 return false;
             }
 
             FindOccluderPoints(listener, source);
             filteredSignalStrength = signalStrength * GetOcclusionFactor(_occluderPoints, distance, 1f);
-            return filteredSignalStrength >= MinAudibleStrength;
+            if (filteredSignalStrength < MinAudibleStrength)
+            {
+                maxDistance = 0f;
+                return false;
+            }
+            maxDistance = GetMaxDistance(source, (float)Math.Atan2(listener.Y - source.Y, listener.X - source.X));
+            return true;
+        }
+
+        /// <summary>
+        /// How loud (0-1) a sound is at the given distance from its source when it carries maxDistance.
+        /// </summary>
+        public static float CalculateLoudness(float distance, float maxDistance)
+        {
+            if (maxDistance <= 0f || distance >= maxDistance)
+            {
+                return 0f;
+            }
+            return 1f - distance / maxDistance;
+        }
+
+        /// <summary>
+        /// Stereo panning (-1 left to 1 right) of a sound whose source is delta away from the listener; sounds
+        /// within PanningDistance of the listener are panned less.
+        /// </summary>
+        public static float CalculatePanning(float distance, Vector2 delta)
+        {
+            return MathHelper.Clamp(delta.X / Math.Max(distance, PanningDistance), -1f, 1f);
         }
 
         /// <summary>

@@ -3,6 +3,9 @@ namespace FinalDays.Common.Models.GameObjects
     public enum BoxType
     {
         Standard,
-        Health
+        Health,
+
+        // Client name (the medical crate)
+        MediumCrate = Health
     }
 }

@@ -29,6 +29,9 @@ namespace FinalDays.Common.Models.Stats
         Toasty = 40,
         BarbecuePit,
         Eradicator,
-        Escaped
+        Escaped,
+
+        // Client name
+        TrainingComplete = WelcomeToYourFinalDays
     }
 }

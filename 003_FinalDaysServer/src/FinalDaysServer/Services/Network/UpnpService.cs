@@ -113,6 +113,13 @@ namespace FinalDays.Server.Services.Network
 
                 foreach (var addressInformation in unicastAddresses)
                 {
+                    // IsDnsEligible and PrefixOrigin are Windows-only: elsewhere take the first IPv4 address
+                    if (!OperatingSystem.IsWindows())
+                    {
+                        firstAddress = addressInformation;
+                        break;
+                    }
+
                     if (!addressInformation.IsDnsEligible)
                     {
                         if (firstAddress == null)

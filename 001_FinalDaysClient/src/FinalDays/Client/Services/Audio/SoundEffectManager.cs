@@ -27,33 +27,33 @@ namespace FinalDays.Client.Services.Audio
 		private static readonly Dictionary<NpcType, SoundEffectType[]> _enemyIdleSounds = new Dictionary<NpcType, SoundEffectType[]>
 		{
 			{ NpcType.Zombie, new[] { SoundEffectType.Zombie1Idle, SoundEffectType.Zombie2Idle } },
-			{ NpcType.Mummy, new[] { SoundEffectType.Mummy1Idle, SoundEffectType.Mummy2Idle } },
-			{ NpcType.Vampire, new[] { SoundEffectType.Vampire1Idle, SoundEffectType.Vampire2Idle } },
-			{ NpcType.Skeleton, new[] { SoundEffectType.Skeleton1Idle, SoundEffectType.Skeleton2Idle } },
-			{ NpcType.Troll, new[] { SoundEffectType.Zombie1Idle, SoundEffectType.Zombie2Idle } },
-			{ NpcType.Cursed, new[] { SoundEffectType.Mummy1Idle, SoundEffectType.Mummy2Idle } },
-			{ NpcType.Afflicted, new[] { SoundEffectType.Vampire1Idle, SoundEffectType.Vampire2Idle } },
-			{ NpcType.Lost, new[] { SoundEffectType.Skeleton1Idle, SoundEffectType.Skeleton2Idle } },
-			{ NpcType.Bat, new[] { SoundEffectType.Bat1Idle, SoundEffectType.Bat2Idle } },
-			{ NpcType.Widow, new[] { SoundEffectType.Widow1Idle, SoundEffectType.Widow2Idle } },
-			{ NpcType.Demon, new[] { SoundEffectType.Demon1Idle, SoundEffectType.Demon2Idle } },
-			{ NpcType.Ghost, new[] { SoundEffectType.Ghost1Idle, SoundEffectType.Ghost2Idle } }
+			{ NpcType.Bloat, new[] { SoundEffectType.Mummy1Idle, SoundEffectType.Mummy2Idle } },
+			{ NpcType.Darter, new[] { SoundEffectType.Vampire1Idle, SoundEffectType.Vampire2Idle } },
+			{ NpcType.Stalker, new[] { SoundEffectType.Skeleton1Idle, SoundEffectType.Skeleton2Idle } },
+			{ NpcType.TankZombie, new[] { SoundEffectType.Zombie1Idle, SoundEffectType.Zombie2Idle } },
+			{ NpcType.TankBloat, new[] { SoundEffectType.Mummy1Idle, SoundEffectType.Mummy2Idle } },
+			{ NpcType.TankDarter, new[] { SoundEffectType.Vampire1Idle, SoundEffectType.Vampire2Idle } },
+			{ NpcType.TankStalker, new[] { SoundEffectType.Skeleton1Idle, SoundEffectType.Skeleton2Idle } },
+			{ NpcType.BossZombie, new[] { SoundEffectType.Bat1Idle, SoundEffectType.Bat2Idle } },
+			{ NpcType.BossBloat, new[] { SoundEffectType.Widow1Idle, SoundEffectType.Widow2Idle } },
+			{ NpcType.MiniBossDarter, new[] { SoundEffectType.Demon1Idle, SoundEffectType.Demon2Idle } },
+			{ NpcType.BossStalker, new[] { SoundEffectType.Ghost1Idle, SoundEffectType.Ghost2Idle } }
 		};
 
 		private static readonly Dictionary<NpcType, SoundEffectType[]> _enemySnarlSounds = new Dictionary<NpcType, SoundEffectType[]>
 		{
 			{ NpcType.Zombie, new[] { SoundEffectType.Zombie1Snarl, SoundEffectType.Zombie2Snarl } },
-			{ NpcType.Mummy, new[] { SoundEffectType.Mummy1Snarl, SoundEffectType.Mummy2Snarl } },
-			{ NpcType.Vampire, new[] { SoundEffectType.Vampire1Snarl, SoundEffectType.Vampire2Snarl } },
-			{ NpcType.Skeleton, new[] { SoundEffectType.Skeleton1Snarl, SoundEffectType.Skeleton2Snarl } },
-			{ NpcType.Troll, new[] { SoundEffectType.Zombie1Snarl, SoundEffectType.Zombie2Snarl } },
-			{ NpcType.Cursed, new[] { SoundEffectType.Mummy1Snarl, SoundEffectType.Mummy2Snarl } },
-			{ NpcType.Afflicted, new[] { SoundEffectType.Vampire1Snarl, SoundEffectType.Vampire2Snarl } },
-			{ NpcType.Lost, new[] { SoundEffectType.Skeleton1Snarl, SoundEffectType.Skeleton2Snarl } },
-			{ NpcType.Bat, new[] { SoundEffectType.Bat1Snarl, SoundEffectType.Bat2Snarl } },
-			{ NpcType.Widow, new[] { SoundEffectType.Widow1Snarl, SoundEffectType.Widow2Snarl } },
-			{ NpcType.Demon, new[] { SoundEffectType.Demon1Snarl, SoundEffectType.Demon2Snarl } },
-			{ NpcType.Ghost, new[] { SoundEffectType.Ghost1Snarl, SoundEffectType.Ghost2Snarl } }
+			{ NpcType.Bloat, new[] { SoundEffectType.Mummy1Snarl, SoundEffectType.Mummy2Snarl } },
+			{ NpcType.Darter, new[] { SoundEffectType.Vampire1Snarl, SoundEffectType.Vampire2Snarl } },
+			{ NpcType.Stalker, new[] { SoundEffectType.Skeleton1Snarl, SoundEffectType.Skeleton2Snarl } },
+			{ NpcType.TankZombie, new[] { SoundEffectType.Zombie1Snarl, SoundEffectType.Zombie2Snarl } },
+			{ NpcType.TankBloat, new[] { SoundEffectType.Mummy1Snarl, SoundEffectType.Mummy2Snarl } },
+			{ NpcType.TankDarter, new[] { SoundEffectType.Vampire1Snarl, SoundEffectType.Vampire2Snarl } },
+			{ NpcType.TankStalker, new[] { SoundEffectType.Skeleton1Snarl, SoundEffectType.Skeleton2Snarl } },
+			{ NpcType.BossZombie, new[] { SoundEffectType.Bat1Snarl, SoundEffectType.Bat2Snarl } },
+			{ NpcType.BossBloat, new[] { SoundEffectType.Widow1Snarl, SoundEffectType.Widow2Snarl } },
+			{ NpcType.MiniBossDarter, new[] { SoundEffectType.Demon1Snarl, SoundEffectType.Demon2Snarl } },
+			{ NpcType.BossStalker, new[] { SoundEffectType.Ghost1Snarl, SoundEffectType.Ghost2Snarl } }
 		};
 
 		public static readonly Color EnemySoundColor = new Color(255, 80, 80);

@@ -19,11 +19,11 @@ namespace FinalDays.Client.Services.Score
 
             switch (detail.ValueType)
             {
-                case StatValueType.Absolute:
+                case StatValueType.AbsoluteIncrementOnly:
                     SteamApiHelper.IncrementStatAbsolute(detail.ApiId, value);
                     break;
 
-                case StatValueType.Relative:
+                case StatValueType.RelativeIncrementOnly:
                     SteamApiHelper.IncrementStatRelative(detail.ApiId, value);
                     break;
             }

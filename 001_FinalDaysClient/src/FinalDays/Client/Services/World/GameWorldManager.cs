@@ -17,7 +17,6 @@ using FinalDays.Common.Models;
 using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.MapTiles;
 using FinalDays.Common.Models.Packets;
-using FinalDays.Common.Networks;
 using FinalDays.Common.Services.Input;
 using FinalDays.Common.Services.Logging;
 

@@ -1,7 +1,6 @@
 using FinalDays.Client.Models.GameObjects;
 using FinalDays.Client.Services.Table;
 using FinalDays.Client.Services.World;
-using FinalDays.Client.Settings.Input;
 using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Helpers;
@@ -51,7 +50,7 @@ namespace FinalDays.Client.Services.Score
             string titleString;
             if (_gameWorld.RankingDisplayType == RankingsType.EndOfGameRankings)
                 titleString = _gameWorld.IsSinglePlayer ? "Final Score" : "Final Ranking";
-            else if (_gameWorld.RankingDisplayType == RankingsType.PerColumnRankings)
+            else if (_gameWorld.RankingDisplayType == RankingsType.Normal)
                 titleString = (string.IsNullOrEmpty(_gameWorld.RankingName) ? "Current" : _gameWorld.RankingName) + (_gameWorld.IsSinglePlayer ? " Score" : " Ranking");
             else
                 titleString = _gameWorld.IsSinglePlayer ? "Stats" : "Players";
@@ -131,7 +130,7 @@ namespace FinalDays.Client.Services.Score
 
                 positionColumn.AddLine(index.ToString());
 
-                nameColumn.AddLine(isRanking ? player.Name : player.NameWithClass, player.Color, contrastColor: player.ContrastColor);
+                nameColumn.AddLine(isRanking ? player.Name : player.NameWithClass, player.Color, outlineColor: player.ContrastColor);
 
                 scoreColumn.AddLine(player.Score.ToString());
 

@@ -41,7 +41,7 @@ namespace FinalDays.Client.Services.Chat
                 if (!_gameWorld.DoesAllowChat || !_gameWorld.GameScreen.IsActive)
                     return;
 
-                if (!ControllerInputHandler.KeyboardHandler.WasActionJustPressed(ActionInputType.InGameChat))
+                if (!ActionInputHandler.KeyboardHandler.WasActionJustPressed(ActionInputType.InGameChat))
                     return;
 
                 InputHandler.Flush();

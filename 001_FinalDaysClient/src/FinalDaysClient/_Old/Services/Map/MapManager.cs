@@ -13,7 +13,6 @@ using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.MapTiles;
 using FinalDays.Common.Models.Packets.Server;
 using FinalDays.Common.Models.Packets.Server.CreateObjectSubpackets;
-using FinalDays.Common.Physics;
 using FinalDays.Common.Services;
 using FinalDays.Common.Services.Logging;
 using FinalDays.Common.Services.Map;

@@ -87,8 +87,8 @@ namespace FinalDays.Client.Services.World
 
         public ScoreTableRenderer ScoreTableRenderer => _scoreTableRenderer;
 
-        private readonly BandwidthMeasurer _downSpeed = new BandwidthMeasurer(125f, expMovingAvgAlpha: 1f);
-        private readonly BandwidthMeasurer _upSpeed = new BandwidthMeasurer(125f, expMovingAvgAlpha: 1f);
+        private readonly BandwidthMeasurer _downSpeed = new BandwidthMeasurer(125f);
+        private readonly BandwidthMeasurer _upSpeed = new BandwidthMeasurer(125f);
         private readonly PercentageMeasurer _lossMeasurer = new PercentageMeasurer(4f);
 
         private static readonly float MaxDrawDistanceSquared = MyMath.Sqr(22f);
@@ -323,7 +323,7 @@ namespace FinalDays.Client.Services.World
                 var textSize = ContentProvider.LargeFont.MeasureString(initText);
                 _spriteBatch.DrawString(ContentProvider.LargeFont, initText,
                     new Vector2(_graphicsDevice.Viewport.Width / 2, _graphicsDevice.Viewport.Height / 2),
-                    Color.Yellow, origin: new Vector2((int) (textSize.X / 2f), (int) (textSize.Y / 2f)));
+                    Color.Yellow, 0f, new Vector2((int) (textSize.X / 2f), (int) (textSize.Y / 2f)), 1f, SpriteEffects.None, 0f);
 
                 _spriteBatch.End();
 
@@ -386,8 +386,8 @@ namespace FinalDays.Client.Services.World
                 // size, which is the same as native size)
                 _spriteBatch.Begin(SpriteSortMode.Immediate, BlendState.AlphaBlend, SamplerState.PointClamp, null,
                     null, null);
-                _spriteBatch.Draw(_tempRenderTarget, Vector2.Zero, null,
-                    new Rectangle(0, 0, _gameWorld.Camera.PixelSize.Width, _gameWorld.Camera.PixelSize.Height));
+                _spriteBatch.Draw(_tempRenderTarget, Vector2.Zero,
+                    new Rectangle(0, 0, _gameWorld.Camera.PixelSize.Width, _gameWorld.Camera.PixelSize.Height), Color.White);
                 _spriteBatch.End();
             }
             else
@@ -807,11 +807,11 @@ namespace FinalDays.Client.Services.World
         {
             var actionHandler = _gameWorld.PlayerInputState.ActionHandler;
             _stringBuilder.Clear()
-                .Append(actionHandler.GetActionOriginShortName(ActionInputType.InGameUse, canUseBig: true))
+                .Append(actionHandler.GetActionOriginShortName(ActionInputType.InGameUse))
                 .Append(" Release\n");
             DrawHoverText(gameObject, _stringBuilder);
             _stringBuilder.Clear().Append("\n")
-                .Append(actionHandler.GetActionOriginShortName(ActionInputType.InGameMelee, canUseBig: true))
+                .Append(actionHandler.GetActionOriginShortName(ActionInputType.InGameMelee))
                 .Append(" Throw");
             DrawHoverText(gameObject, _stringBuilder);
         }
@@ -826,7 +826,7 @@ namespace FinalDays.Client.Services.World
             Vector2 offset = new Vector2(textSize.X + Spacing, textSize.Y + Spacing);
             _spriteBatch.DrawString(ContentProvider.SmallFontWithOutline, text,
                 ConvertUnits.ToDisplayUnits(gameObject.Body.Position), Color.White,
-                origin: textSize - dir * offset);
+                0f, textSize - dir * offset, 1f, SpriteEffects.None, 0f);
         }
 
         private void DrawPowerUpFullMessages()
@@ -1047,8 +1047,8 @@ namespace FinalDays.Client.Services.World
             {
                 float maximumIndicatorAlpha = (1f - _gameWorld.LocalPlayer.Health * 1f / 34) * 0.3f;
                 _spriteBatch.Draw(ContentProvider.NearDeathTexture, _gameWorld.Camera.Position - _gameWorld.Camera.PixelPosition, null,
-                    null, null, 0f, new Vector2(_gameWorld.Camera.Size.X / ContentProvider.NearDeathTexture.Width,
-                        _gameWorld.Camera.Size.Y / ContentProvider.NearDeathTexture.Height), Color.Red * maximumIndicatorAlpha);
+                    Color.Red * maximumIndicatorAlpha, 0f, Vector2.Zero, new Vector2(_gameWorld.Camera.Size.X / ContentProvider.NearDeathTexture.Width,
+                        _gameWorld.Camera.Size.Y / ContentProvider.NearDeathTexture.Height), SpriteEffects.None, 0f);
             }
 
             if (shouldDrawFadeOut)
@@ -1103,9 +1103,9 @@ namespace FinalDays.Client.Services.World
             _spriteBatch.Draw(ContentProvider.BlankTexture,
                 new Rectangle(0, 0, viewport.Width, viewport.Height), Color.Black * 0.5f);
             _spriteBatch.Draw(controllerImg,
-                new Vector2(viewport.Width / 2f, viewport.Height / 2f), null, null,
-                new Vector2(controllerImg.Width / 2f, controllerImg.Height / 2f), 0f,
-                new Vector2(controllerImgScale, controllerImgScale), Color.White);
+                new Vector2(viewport.Width / 2f, viewport.Height / 2f), null, Color.White, 0f,
+                new Vector2(controllerImg.Width / 2f, controllerImg.Height / 2f),
+                new Vector2(controllerImgScale, controllerImgScale), SpriteEffects.None, 0f);
             _spriteBatch.End();
         }
 
@@ -1337,7 +1337,7 @@ namespace FinalDays.Client.Services.World
             Vector2 size = font.MeasureString(weapon.AmmoString);
             _spriteBatch.DrawString(font, weapon.AmmoString,
                 position + new Vector2(0, -PaddingY), weapon.GetClipColor(AmmoIndicatorGreen, AmmoIndicatorAmber, AmmoIndicatorRed), 0f,
-                new Vector2(size.X / 2f, size.Y));
+                new Vector2(size.X / 2f, size.Y), 1f, SpriteEffects.None, 0f);
         }
 
         private void DrawChatMessages()

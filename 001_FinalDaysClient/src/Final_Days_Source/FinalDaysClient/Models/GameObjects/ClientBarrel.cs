@@ -8,7 +8,6 @@ using FinalDays.Client.Services.World;
 using FinalDays.Common.Definitions;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Models.GameObjects;
-using FinalDays.Common.Models.Health;
 using FinalDays.Common.Models.Packets.Server;
 using FinalDays.Common.Models.Packets.Server.CreateObjectSubpackets;
 using FinalDays.Common.Services.PhysicsCorrector;

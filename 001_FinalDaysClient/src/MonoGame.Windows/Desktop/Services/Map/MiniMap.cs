@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FinalDays.Client.Extensions.Farseer;
+using FinalDays.Common.Extensions;
 using FinalDays.Client.Extensions.XnaFramework;
 using FinalDays.Client.Graphics;
 using FinalDays.Client.Models.GameObjects;
@@ -172,7 +172,7 @@ namespace FinalDays.Client.Services.Map
             }
 
             spriteBatch.Begin(samplerState: SamplerState.PointClamp, rasterizerState: rasterizerState);
-            spriteBatch.Draw(Texture, origin, null, null, null, 0, ScaleVector, Color.White * 0.5f);
+            spriteBatch.Draw(Texture, origin, null, Color.White * 0.5f, 0, Vector2.Zero, ScaleVector, SpriteEffects.None, 0);
             spriteBatch.End();
 
             _graphicsDevice.RasterizerState = RasterizerState.CullCounterClockwise;

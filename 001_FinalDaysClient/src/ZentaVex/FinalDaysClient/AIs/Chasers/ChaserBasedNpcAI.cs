@@ -4,7 +4,6 @@ namespace FinalDays.Client.Models.GameObjects
     using FarseerPhysics.Dynamics;
     using FarseerPhysics.Factories;
     using FinalDays.Client.Graphics;
-    using FinalDays.Client.Models.Lights;
     using FinalDays.Client.Models.Splats;
     using FinalDays.Client.Services.Audio;
     using FinalDays.Client.Services.World;

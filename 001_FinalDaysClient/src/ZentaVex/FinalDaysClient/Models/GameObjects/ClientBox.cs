@@ -4,7 +4,7 @@ namespace FinalDays.Client.Models.GameObjects
     using FarseerPhysics.Dynamics;
     using FarseerPhysics.Factories;
     using FinalDays.Client.Graphics;
-    using FinalDays.Client.Models.Lights;
+    using FinalDays.Client.Services.Input;
     using FinalDays.Client.Services.World;
     using FinalDays.Common;
     using FinalDays.Common.Extensions;

@@ -11,6 +11,9 @@ namespace FinalDays.Common.Models.Packets.Common
         HasRotation = 1 << 2,
         IsLargeLinearVelocity = 1 << 3,
         IsLargeAngularVelocity = 1 << 4,
-        IsMotorReversed = 1 << 5
+        IsMotorReversed = 1 << 5,
+
+        // Client name
+        IsMoving = IsMotorReversed
     }
 }

@@ -10,6 +10,14 @@ namespace FinalDays.Common.Models.Packets.Server
         TrivialMessage,
         SecondaryBigMessage,
         EndMessage,
-        EndMessageWithBody
+        EndMessageWithBody,
+
+        // Client names
+        BigImportant = BigServerMessage,
+        SecondaryImportant = SecondaryBigMessage,
+        WinMessage = EndMessage,
+        LossMessage = EndMessageWithBody,
+        PlayerChat = PlayerMessage,
+        Log = TrivialMessage
     }
 }

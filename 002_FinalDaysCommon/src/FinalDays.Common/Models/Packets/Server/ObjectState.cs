@@ -19,6 +19,29 @@ namespace FinalDays.Common.Models.Packets.Server
         PlayerFiredSpreadShot,
         PlayerFiredHotShot,
 
-        EnemyAttacked = PlayerFiredGun
+        EnemyAttacked = PlayerFiredGun,
+
+        // Client names
+        FiredPistol = PlayerFiredGun,
+        FiredAutopistol = PlayerFiredRapidFire,
+        FiredSniper = PlayerFiredRifleGun,
+        FiredShotgun = PlayerFiredSpreadShot,
+        FiredLMG = PlayerFiredBigGun,
+        FiredCP1500 = PlayerFiredGrenade,
+        FiredSlayer = PlayerFiredBoomGun,
+        FiredRifle = PlayerFiredHotShot,
+        ReloadingStage1 = PlayerReloaded1,
+        ReloadingStage2 = PlayerReloaded2,
+        ReloadingStage3 = PlayerReloaded3,
+        ReloadingStage4 = PlayerReloaded4,
+        Shoving = PlayerShoved,
+        Melee = PlayerShoved,
+        WeaponSwitching = PlayerSwitchedGun,
+        Switch = PlayerSwitchedGun,
+        LeftThrowing = PlayerDroppedAmmo,
+        DropAmmo = PlayerDroppedAmmo,
+        RightThrowing = PlayerThrewGrenade,
+        ThrowGrenade = PlayerThrewGrenade,
+        Attack = EnemyAttacked
     }
 }

@@ -5,6 +5,11 @@ namespace FinalDays.Common.Models.Packets.Server
         None,
         Normal,
         Final,
-        GlobalLeaderboards
+        GlobalLeaderboards,
+
+        // Client names
+        Round = Normal,
+        Top = None,
+        EndOfGameRankings = Final
     }
 }

@@ -6,6 +6,14 @@ namespace FinalDays.Common.Models.Packets.Server
         PlayerEndDrag,
 
         EnemyEnraged = PlayerBeginDrag,
-        BarrelIgnited = PlayerBeginDrag
+        BarrelIgnited = PlayerBeginDrag,
+
+        // Client names
+        PlayerStartDrag = PlayerBeginDrag,
+        PlayerStopDrag = PlayerEndDrag,
+        StartedDraggingObject = PlayerBeginDrag,
+        StoppedDraggingObject = PlayerEndDrag,
+        Enrage = EnemyEnraged,
+        ClientExplode = BarrelIgnited
     }
 }

@@ -6,6 +6,13 @@ namespace FinalDays.Common.Models.Packets.Server
         Completed,
         Failed,
         ReadyToStart,
-        SetProgress
+        SetProgress,
+
+        // Client names
+        Start = Begin,
+        End = Completed,
+        Fail = Failed,
+        Pause = ReadyToStart,
+        Progress = SetProgress
     }
 }

@@ -1,0 +1,10 @@
+namespace FinalDays.Client.Services.Map
+{
+    enum MapLoadState
+    {
+        Unloaded,
+        Changing,
+        Loaded,
+        Ready
+    }
+}
