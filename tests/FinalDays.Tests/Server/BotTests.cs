@@ -69,7 +69,7 @@ namespace FinalDays.Tests.Server
         }
 
         /// <summary>
-        /// The bots' (leader, is leading) after the given number of humans has joined, read on the server thread.
+        /// The bots' (leader, is leading) once the given number of humans has joined and spawned, read on the server thread.
         /// </summary>
         private List<(ServerPlayer Leader, bool IsLeading)> WaitForBots(int humans)
         {
@@ -77,10 +77,10 @@ namespace FinalDays.Tests.Server
             List<ServerPlayer> joinedHumans = null;
             _server.DrawHook = () =>
             {
-                joinedHumans = _server.JoinedPlayers.OfType<NetPlayer>().Cast<ServerPlayer>().ToList();
+                joinedHumans = _server.JoinedPlayers.OfType<NetPlayer>().Where(h => h.IsEnabled).Cast<ServerPlayer>().ToList();
                 bots = _server.JoinedPlayers.OfType<BotPlayer>().Select(b => (b.Leader, b.IsLeading)).ToList();
             };
-            WaitUntil(() => joinedHumans?.Count == humans && bots.Count == 3);
+            WaitUntil(() => joinedHumans?.Count == humans && bots?.Count == 3);
             return bots;
         }
 

@@ -56,6 +56,7 @@ namespace FinalDays.Server.Services.Server
         private volatile bool _isRunning;
         private volatile ChangeOptions _newOptions;
         private int? _newBots;
+        private int _coveredHumansCount;
 
         internal event EventHandler<SoundOccurredEventArgs> SoundOccurred;
         internal event EventHandler<SplatOccurredEventArgs> SplatOccurred;
@@ -333,11 +334,12 @@ namespace FinalDays.Server.Services.Server
         }
 
         /// <summary>
-        /// Each bot covers a human player in turn, or leads when there is nobody to cover.
+        /// Each bot covers a living human player in turn, or leads when there is nobody to cover.
         /// </summary>
         private void AssignBotLeaders()
         {
-            var humans = _netPlayers.Where(p => p.HasJoined).ToList();
+            var humans = _netPlayers.Where(p => p.HasJoined && p.IsEnabled).ToList();
+            _coveredHumansCount = humans.Count;
             foreach (var player in Players)
             {
                 player.Followers.Clear();
@@ -360,16 +362,16 @@ namespace FinalDays.Server.Services.Server
 
         private void UpdatePlayers()
         {
-            bool hasJoinedPlayersChanged = false;
+            bool haveCoveredHumansChanged = _netPlayers.Count(p => p.HasJoined && p.IsEnabled) != _coveredHumansCount;
             foreach (var player in Players)
             {
                 if (player.IsReadyToJoin && !player.HasJoined && !player.IsRemoved)
                 {
                     JoinPlayer(player);
-                    hasJoinedPlayersChanged = true;
+                    haveCoveredHumansChanged = true;
                 }
             }
-            if (hasJoinedPlayersChanged)
+            if (haveCoveredHumansChanged)
             {
                 AssignBotLeaders();
             }
