@@ -199,22 +199,6 @@ namespace Lidgren.Network
             return count;
         }
 
-        /// <summary>Zig-zag encoded signed variant of WriteVariableUInt32. Returns the number of bytes written.</summary>
-        public int WriteVariableInt32(int value) => WriteVariableUInt32((uint)((value << 1) ^ (value >> 31)));
-
-        public int WriteVariableUInt64(ulong value)
-        {
-            int count = 1;
-            while (value >= 0x80)
-            {
-                WriteBits((value & 0x7F) | 0x80, 8);
-                value >>= 7;
-                count++;
-            }
-            WriteBits(value, 8);
-            return count;
-        }
-
         /// <summary>Pads with zero bits up to the next byte boundary.</summary>
         public void WritePadBits()
         {
@@ -234,8 +218,6 @@ namespace Lidgren.Network
         public bool ReadBoolean() => ReadBits(1) != 0;
         public byte ReadByte() => (byte)ReadBits(8);
         public byte ReadByte(int numberOfBits) => (byte)ReadBits(CheckBits(numberOfBits, 8));
-        public sbyte ReadSByte() => (sbyte)ReadBits(8);
-        public short ReadInt16() => (short)ReadBits(16);
         public ushort ReadUInt16() => (ushort)ReadBits(16);
         public ushort ReadUInt16(int numberOfBits) => (ushort)ReadBits(CheckBits(numberOfBits, 16));
         public int ReadInt32() => (int)ReadBits(32);
@@ -318,19 +300,6 @@ namespace Lidgren.Network
             return (int)(raw >> 1) ^ -(int)(raw & 1);
         }
 
-        public ulong ReadVariableUInt64()
-        {
-            ulong result = 0;
-            int shift = 0;
-            while (true)
-            {
-                byte b = (byte)ReadBits(8);
-                if (shift < 64) result |= (ulong)(b & 0x7F) << shift;
-                shift += 7;
-                if ((b & 0x80) == 0 || shift >= 70) return result;
-            }
-        }
-
         public string ReadString()
         {
             return ReadString(out string result) ? result : string.Empty;
@@ -381,16 +350,10 @@ namespace Lidgren.Network
 
         // ---- peeking (reads without moving Position) -------------------------------------------------------
 
-        public bool PeekBoolean() => PeekBitsAt(_position, 1) != 0;
         public byte PeekByte() => (byte)PeekBitsAt(_position, 8);
         public byte PeekByte(int numberOfBits) => (byte)PeekBitsAt(_position, CheckBits(numberOfBits, 8));
-        public ushort PeekUInt16() => (ushort)PeekBitsAt(_position, 16);
         public uint PeekUInt32() => (uint)PeekBitsAt(_position, 32);
         public uint PeekUInt32(int numberOfBits) => (uint)PeekBitsAt(_position, CheckBits(numberOfBits, 32));
-        public int PeekInt32() => (int)PeekBitsAt(_position, 32);
-
-        public byte[] PeekDataBuffer() => _data;
-
         /// <summary>Copies the used bytes of the buffer.</summary>
         internal byte[] ToArray()
         {

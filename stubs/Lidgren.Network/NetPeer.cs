@@ -135,15 +135,6 @@ namespace Lidgren.Network
             return _incoming.TryDequeue(out NetIncomingMessage msg) ? msg : null;
         }
 
-        /// <summary>Waits up to maxMillis for a message; returns null if none arrived.</summary>
-        public NetIncomingMessage WaitMessage(int maxMillis)
-        {
-            NetIncomingMessage msg = ReadMessage();
-            if (msg != null) return msg;
-            MessageReceivedEvent.WaitOne(maxMillis);
-            return ReadMessage();
-        }
-
         /// <summary>Messages are garbage collected here; kept for the callers.</summary>
         public void Recycle(NetIncomingMessage msg)
         {

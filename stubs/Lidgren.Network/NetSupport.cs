@@ -15,10 +15,6 @@ namespace Lidgren.Network
         /// <summary>Seconds since the process first touched the network library; monotonic.</summary>
         public static double Now => (Stopwatch.GetTimestamp() - StartTicks) / (double)Stopwatch.Frequency;
 
-        public static string ToReadable(double seconds)
-        {
-            return seconds > 60 ? TimeSpan.FromSeconds(seconds).ToString() : (seconds * 1000.0).ToString("0.00") + " ms";
-        }
     }
 
     public static class NetUtility

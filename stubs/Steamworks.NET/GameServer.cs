@@ -17,12 +17,6 @@ namespace Steamworks
             return true;
         }
 
-        /// <summary>The older form with a separate Steam port (not used offline).</summary>
-        public static bool Init(uint unIP, ushort usSteamPort, ushort usGamePort, ushort usQueryPort, EServerMode eServerMode, string pchVersionString)
-        {
-            return Init(unIP, usGamePort, usQueryPort, eServerMode, pchVersionString);
-        }
-
         /// <summary>Delivers the queued game-server callbacks (Callback&lt;T&gt;.CreateGameServer handlers).</summary>
         public static void RunCallbacks()
         {
@@ -43,15 +37,11 @@ namespace Steamworks
 
     public static class SteamGameServer
     {
-        /// <summary>The server's own id once logged on (an anonymous game-server id).</summary>
-        static readonly CSteamID ServerSteamId = new CSteamID(90071992547409920UL);
-
         // Users that join without a Steam ticket get ids from here up.
         const ulong FirstUnauthenticatedId = 90071992547409921UL;
 
         static readonly object Lock = new object();
         static readonly Dictionary<string, string> Values = new Dictionary<string, string>();
-        static readonly Dictionary<string, string> KeyValues = new Dictionary<string, string>();
         static readonly Dictionary<ulong, string> Users = new Dictionary<ulong, string>();
         static readonly HashSet<ulong> AuthSessions = new HashSet<ulong>();
         static ulong _nextUnauthenticatedId = FirstUnauthenticatedId;
@@ -74,7 +64,6 @@ namespace Steamworks
             lock(Lock)
             {
                 Values.Clear();
-                KeyValues.Clear();
                 Users.Clear();
                 AuthSessions.Clear();
                 _isLoggedOn = false;
@@ -89,34 +78,8 @@ namespace Steamworks
 
         // Server description: kept, shown nowhere.
 
-        public static void SetProduct(string pszProduct) => Keep("product", pszProduct);
-        public static void SetGameDescription(string pszGameDescription) => Keep("description", pszGameDescription);
-        public static void SetModDir(string pszModDir) => Keep("moddir", pszModDir);
-        public static void SetDedicatedServer(bool bDedicated) => Keep("dedicated", bDedicated.ToString());
         public static void SetMaxPlayerCount(int cPlayersMax) => Keep("maxplayers", cPlayersMax.ToString());
-        public static void SetBotPlayerCount(int cBotplayers) => Keep("bots", cBotplayers.ToString());
-        public static void SetServerName(string pszServerName) => Keep("name", pszServerName);
         public static void SetMapName(string pszMapName) => Keep("map", pszMapName);
-        public static void SetPasswordProtected(bool bPasswordProtected) => Keep("password", bPasswordProtected.ToString());
-        public static void SetGameTags(string pchGameTags) => Keep("tags", pchGameTags);
-        public static void SetGameData(string pchGameData) => Keep("gamedata", pchGameData);
-        public static void EnableHeartbeats(bool bActive) => Keep("heartbeats", bActive.ToString());
-        public static void SetAdvertiseServerActive(bool bActive) => Keep("advertise", bActive.ToString());
-
-        public static void SetKeyValue(string pKey, string pValue)
-        {
-            if(string.IsNullOrEmpty(pKey))
-                return;
-            lock(Lock)
-                KeyValues[pKey] = pValue ?? string.Empty;
-        }
-
-        public static void ClearAllKeyValues()
-        {
-            lock(Lock)
-                KeyValues.Clear();
-        }
-
         // Log-on: always succeeds, as the anonymous server account, and queues SteamServersConnected_t.
 
         public static void LogOnAnonymous()
@@ -136,21 +99,6 @@ namespace Steamworks
             }
             if(wasLoggedOn)
                 CallbackPump.GameServer.Post(new SteamServersDisconnected_t { m_eResult = EResult.k_EResultOK });
-        }
-
-        public static bool BLoggedOn()
-        {
-            lock(Lock)
-                return _isLoggedOn;
-        }
-
-        /// <summary>False: there is no VAC offline.</summary>
-        public static bool BSecure() => false;
-
-        public static CSteamID GetSteamID()
-        {
-            lock(Lock)
-                return _isLoggedOn ? ServerSteamId : CSteamID.Nil;
         }
 
         // Users.

@@ -152,18 +152,6 @@ namespace Steamworks
             }
         }
 
-        public static bool ClearAchievement(string pchName)
-        {
-            lock(Lock)
-            {
-                if(!IsOpen || string.IsNullOrEmpty(pchName))
-                    return false;
-                _achievements.Remove(pchName);
-                _unlockedSinceStore.Remove(pchName);
-                return true;
-            }
-        }
-
         /// <summary>
         /// Saves the current stats and achievements; queues UserAchievementStored_t for each achievement
         /// unlocked since the last store, then UserStatsStored_t (OK, or Fail when the file could not be written).
