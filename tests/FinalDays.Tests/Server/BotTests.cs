@@ -74,13 +74,15 @@ namespace FinalDays.Tests.Server
         private List<(ServerPlayer Leader, bool IsLeading)> WaitForBots(int humans)
         {
             List<(ServerPlayer, bool)> bots = null;
-            List<ServerPlayer> joinedHumans = null;
+            int ticksWithHumans = 0;
             _server.DrawHook = () =>
             {
-                joinedHumans = _server.JoinedPlayers.OfType<NetPlayer>().Where(h => h.IsEnabled).Cast<ServerPlayer>().ToList();
+                bool hasHumans = _server.JoinedPlayers.OfType<NetPlayer>().Count(h => h.IsEnabled) == humans;
+                ticksWithHumans = hasHumans ? ticksWithHumans + 1 : 0;
                 bots = _server.JoinedPlayers.OfType<BotPlayer>().Select(b => (b.Leader, b.IsLeading)).ToList();
             };
-            WaitUntil(() => joinedHumans?.Count == humans && bots?.Count == 3);
+            // The bots take their leaders on the tick after the humans spawn
+            WaitUntil(() => ticksWithHumans >= 2 && bots?.Count == 3);
             return bots;
         }
 
