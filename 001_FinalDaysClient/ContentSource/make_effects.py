@@ -90,6 +90,17 @@ void main()
 }
 '''
 
+# Texture coordinates in texels (the Scale techniques that set them so): register 0 is InvTextureSizePx.
+PS_TEXTURE_PX = PS_HEADER + '''uniform vec4 ps_uniforms_vec4[6];
+uniform sampler2D ps_s0;
+varying vec4 vTexCoord0;
+
+void main()
+{
+	gl_FragColor = texture2D(ps_s0, vTexCoord0.xy * ps_uniforms_vec4[0].xy);
+}
+'''
+
 PS_SPRITE = PS_HEADER + '''uniform sampler2D ps_s0;
 varying vec4 vFrontColor;
 varying vec4 vTexCoord0;
@@ -267,11 +278,15 @@ def xnb(payload):
     return header + body
 
 
-def screen_effect(params, ps_members, techniques, ps_code=PS_TEXTURE, samplers=(('ps_s0', 0, 'InputTexture'),)):
+def screen_effect(params, ps_members, techniques, ps_code=PS_TEXTURE, samplers=(('ps_s0', 0, 'InputTexture'),),
+                  texel_techniques=()):
+    """texel_techniques: those whose texture coordinates are in texels (scaled by InvTextureSizePx)."""
     cbuffers = [('ps_uniforms_vec4', ps_members)] if ps_members else []
     shaders = [shader(True, VS_SCREEN, attributes=VS_SCREEN_ATTRIBUTES),
                shader(False, ps_code, samplers=samplers, cbuffers=[0] if ps_members else [])]
-    return mgfx(params, cbuffers, shaders, [(t, [('P0', 0, 1)]) for t in techniques])
+    if texel_techniques:
+        shaders.append(shader(False, PS_TEXTURE_PX, samplers=samplers, cbuffers=[0]))
+    return mgfx(params, cbuffers, shaders, [(t, [('P0', 0, 2 if t in texel_techniques else 1)]) for t in techniques])
 
 
 def effects():
@@ -280,7 +295,9 @@ def effects():
     scale_members = [(p['name'], i) for i, p in enumerate(scale_params[1:])]
     yield 'Scale', screen_effect(scale_params, scale_members, [
         'NearestNeighbourScale', 'FastBilinearScale', 'Smooth2TapDownscale', 'Smooth3TapDownscale',
-        'Smooth4TapDownscale', 'Precise4x4BilinearDownscale', 'Precise6x6BilinearDownscale', 'SharpBilinearUpscale'])
+        'Smooth4TapDownscale', 'Precise4x4BilinearDownscale', 'Precise6x6BilinearDownscale', 'SharpBilinearUpscale'],
+        texel_techniques=['NearestNeighbourScale', 'Precise4x4BilinearDownscale', 'Precise6x6BilinearDownscale',
+                          'SharpBilinearUpscale'])
 
     yield 'Blur', screen_effect([floats('pixelSize', 2), texture('InputTexture')], [('pixelSize', 0)],
                                 ['Blur%s%d' % (d, n) for n in (9, 13, 17, 25) for d in ('Horizontally', 'Vertically')])

@@ -69,7 +69,7 @@ namespace FinalDays.Client.Services.World
         public ServerTickManager ServerTickManager { get; private set; }
         public TickManager TickManager { get; }
         public SampleTracker PingTracker { get; }
-        public bool HasConnectionInitialised { get; private set; }
+        public bool HasConnectionInitialised => LocalPlayer != null && Map.MapId != 0;
 
         public FarseerPhysics.Dynamics.World PhysicsWorld { get; }
         public LocalPlayer LocalPlayer { get; private set; }
@@ -190,7 +190,7 @@ namespace FinalDays.Client.Services.World
                         }
                         break;
                     case NetIncomingMessageType.Data:
-                        if (HasConnectionInitialised)
+                        if (LocalPlayer != null)
                         {
                             PacketProcessor.Process(msg);
                         }
@@ -246,8 +246,6 @@ namespace FinalDays.Client.Services.World
                 SteamApiHelper.SetFriendStatus(IsTrainingMode ? "Training" : "In game");
                 WorldManager.SetServerId(NetUtility.ToHexString(Client.ServerConnection.RemoteUniqueIdentifier));
             }
-
-            HasConnectionInitialised = true;
         }
 
         private void OnDisconnected(string reason)
@@ -291,7 +289,7 @@ namespace FinalDays.Client.Services.World
 
             UpdateEffects();
 
-            if (!HasConnectionInitialised || _isDisconnected)
+            if (LocalPlayer == null || _isDisconnected)
             {
                 return;
             }
@@ -308,7 +306,7 @@ namespace FinalDays.Client.Services.World
                     TrainingDialogue.HandleInput();
                 }
             }
-            if (CloseGameAt.HasValue && DateTime.Now >= CloseGameAt.Value)
+            if (CloseGameAt.HasValue && DateTime.UtcNow >= CloseGameAt.Value)
             {
                 CloseGameAt = null;
                 Disconnected?.Invoke(this, new DisconnectEventArgs("Training complete!", true));
@@ -331,6 +329,8 @@ namespace FinalDays.Client.Services.World
             Map.RemoveInactiveSplatsAndLights();
             UpdateFlyingText();
             UpdateChatMessages();
+            Camera.SelectPlayerToFollow();
+            Camera.ZoomTowardsTarget(AimHandler.TargetZoom);
             Camera.Update();
             ScoreManager.Update();
 
@@ -355,13 +355,6 @@ namespace FinalDays.Client.Services.World
                     PacketSender.Send(new RequestRespawnPacket());
                     CanRespawnIn = null;
                 }
-                if (AreGameInputsEnabled())
-                {
-                    if (PlayerInputState.WasCycleCameraLeftPressed() || PlayerInputState.WasCycleCameraRightPressed())
-                    {
-                        Camera.SelectPlayerToFollow();
-                    }
-                }
                 return;
             }
 
@@ -373,7 +366,7 @@ namespace FinalDays.Client.Services.World
             }
 
             PlayerInputState.GetAttackInput(out bool wasAttackPressed, out bool isAttackHeld);
-            if (CanPlayerAttack())
+            if ((wasAttackPressed || isAttackHeld) && CanPlayerAttack())
             {
                 LocalPlayer.Attack(wasAttackPressed, isAttackHeld);
             }
