@@ -31,8 +31,5 @@ namespace FinalDays.Client.Graphics.BMFont
 
         [XmlAttribute("page")]
         public int Page { get; set; }
-
-        [XmlAttribute("chnl")]
-        public int Channel { get; set; }
     }
 }

@@ -7,17 +7,5 @@ namespace FinalDays.Client.Graphics.BMFont
     {
         [XmlAttribute("lineHeight")]
         public int LineHeight { get; set; }
-
-        [XmlAttribute("base")]
-        public int Base { get; set; }
-
-        [XmlAttribute("scaleW")]
-        public int ScaleW { get; set; }
-
-        [XmlAttribute("scaleH")]
-        public int ScaleH { get; set; }
-
-        [XmlAttribute("pages")]
-        public int Pages { get; set; }
     }
 }

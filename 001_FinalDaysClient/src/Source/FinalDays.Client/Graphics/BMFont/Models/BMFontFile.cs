@@ -10,9 +10,6 @@ namespace FinalDays.Client.Graphics.BMFont
     [XmlRoot("font")]
     public class BMFontFile
     {
-        [XmlElement("info")]
-        public BMFontInfo Info { get; set; }
-
         [XmlElement("common")]
         public BMFontCommon Common { get; set; }
 
