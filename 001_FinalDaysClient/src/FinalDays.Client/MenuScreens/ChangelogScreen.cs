@@ -41,7 +41,7 @@ namespace FinalDays.Client.Models.Screens
             int maxLineWidth = width - 20;
 
             _textLines = new List<string>();
-            using (var sr = new StreamReader(Path.Combine(ScreenManager.Game.Content.RootDirectory, ChangelogFile)))
+            using (var sr = new StreamReader(Path.Combine(ScreenManager.Game.Content.RootDirectory, ChangelogFile.Replace('\\', '/'))))
             {
                 var line = sr.ReadLine();
                 while (line != null)

@@ -74,6 +74,7 @@ namespace FinalDays.Client.Models.Screens
         void SetServerUnavailableMessage()
         {
             BrowserMessage = "SERVER BROWSER IS CURRENTLY UNAVAILABLE.\nPLEASE TRY AGAIN LATER.";
+            IsFindingGames = false;
             _hasOtherMessage = true;
             _enableRefreshAt = DateTime.Now.AddSeconds(2d); // Finding servers failing, can try again sooner
         }
