@@ -305,7 +305,7 @@ namespace FinalDays.Client.Models.Screens
 
         void StartDedicatedMenuEntrySelected(object sender, PlayerIndexEventArgs e)
         {
-            if (!File.Exists(ServerExe))
+            if (!File.Exists(OperatingSystem.IsWindows() ? ServerExe : ServerProcessName))
             {
                 Logger.Instance.Warn("User tried to launch the dedicated server, but it's missing.");
                 ScreenManager.AddScreen(MessageBoxScreen.CreateOk("Final Days Dedicated Server (" + ServerExe + ") was not found!\n\nPlease try verifying the game cache (Steam Library > Final Days > Properties > Local Files > Verify Integrity of Game Cache)."), null);

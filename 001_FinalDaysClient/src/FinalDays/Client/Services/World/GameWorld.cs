@@ -294,6 +294,11 @@ namespace FinalDays.Client.Services.World
                 return;
             }
 
+            if (CanRespawnIn > 0f && !IsPaused)
+            {
+                CanRespawnIn = Math.Max(CanRespawnIn.Value - DeltaTime, 0f);
+            }
+
             if (DoesAllowChat)
             {
                 ChatMessageEntry.Update(gameTime);
@@ -422,8 +427,7 @@ namespace FinalDays.Client.Services.World
 
         public bool CanPlayerAttack()
         {
-            return ArePlayerInputsEnabled() && !AmmoMenu.IsOpen && InteractObject == null || 
-                ArePlayerInputsEnabled() && !AmmoMenu.IsOpen && !(InteractObject is IHighlightable);
+            return ArePlayerInputsEnabled() && !AmmoMenu.IsOpen;
         }
 
         public void SetPauseState(bool isPaused)
@@ -452,6 +456,7 @@ namespace FinalDays.Client.Services.World
             RankingDisplayType = packet.Type;
             RankingName = packet.Name;
             AreBestScoresVisible = false;
+            Renderer.ScoreTableRenderer.SetRankingColumns();
             RankingsShown?.Invoke(this, EventArgs.Empty);
         }
 
@@ -459,6 +464,7 @@ namespace FinalDays.Client.Services.World
         {
             RankingDisplayType = RankingsType.None;
             AreBestScoresVisible = false;
+            Renderer.ScoreTableRenderer.SetRankingColumns();
         }
 
         public void ShowBestScores()
