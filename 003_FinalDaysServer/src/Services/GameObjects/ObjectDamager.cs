@@ -28,12 +28,15 @@ namespace FinalDays.Server.Services.GameObjects
         public void ApplyDamage(AttackPacket packet)
         {
             var weapon = WeaponDetails.Get(packet.WeaponType);
+            bool isHit = false;
             foreach (var collision in packet.CollisionDetails)
             {
                 if (!collision.HasCasualty || !(_server.GameObjects.Find(collision.CasualtyId) is IDamageable casualty))
                 {
                     continue;
                 }
+
+                isHit |= casualty is ServerEnemy;
 
                 float hitDistance = collision.RelativeCollisionPoint.Length();
                 casualty.Damage(new DamageDetail(packet.WeaponType, DamageCalculator.Calculate(weapon, hitDistance))
@@ -46,6 +49,10 @@ namespace FinalDays.Server.Services.GameObjects
                     WasClientEffectDisplayed = true
                 });
             }
+            if (isHit)      // once a shot, as Player.Accuracy is hits per shot
+            {
+                _player.Hits++;
+            }
         }
 
         /// <summary>
@@ -53,6 +60,7 @@ namespace FinalDays.Server.Services.GameObjects
         /// </summary>
         public void ApplyDamage(WeaponDetail weapon, float aimingAngleVariation)
         {
+            bool isHit = false;
             for (int i = 0; i < weapon.ProjectilesPerShot; i++)
             {
                 var collision = _bulletHitCalculator.FireBullet(aimingAngleVariation).CollisionDetail;
@@ -60,6 +68,8 @@ namespace FinalDays.Server.Services.GameObjects
                 {
                     continue;
                 }
+
+                isHit |= casualty is ServerEnemy;
 
                 casualty.Damage(new DamageDetail(weapon.Type, DamageCalculator.Calculate(weapon, collision.HitDistance))
                 {
@@ -69,6 +79,10 @@ namespace FinalDays.Server.Services.GameObjects
                     DistanceFromCentre = collision.HitDistance,
                     StunLength = weapon.StunDuration
                 });
+            }
+            if (isHit)      // once a shot, as Player.Accuracy is hits per shot
+            {
+                _player.Hits++;
             }
         }
     }

@@ -709,7 +709,8 @@ namespace FinalDays.Server.Services.Server
         }
 
         /// <summary>
-        /// Clears the world for a new map: the old map goes, and every object but the players.
+        /// Clears the world for a new map: the old map goes, and every object but the players, who are disabled (as the
+        /// client disables them on the new map) until StageManager.StartStage spawns them there.
         /// </summary>
         internal void ResetWorld()
         {
@@ -719,6 +720,10 @@ namespace FinalDays.Server.Services.Server
                 if (!(gameObject is ServerPlayer))
                 {
                     gameObject.Remove();
+                }
+                else
+                {
+                    gameObject.ForceEnable(false);
                 }
             }
         }
