@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using FinalDays.Common.Definitions;
+using FinalDays.Common.Helpers;
+using FinalDays.Common.Models.GameObjects.Npcs;
+using FinalDays.Common.Models.GameObjects.PowerUps;
+using FinalDays.Common.Models.Missions;
+using FinalDays.Common.Models.Packets.Client;
+using FinalDays.Common.Services.FileAuthentication;
+using FinalDays.Common.Services.Logging;
+using FinalDays.Server;
+using FinalDays.Server.Models.GameObjects;
+using FinalDays.Server.Services.Bot;
+using FinalDays.Server.Services.Server;
+using Xunit;
+
+namespace FinalDays.Tests.Server
+{
+    [Collection(Maps.WorkingFolderCollection.Name)]
+    public sealed class GrenadeTests : IDisposable
+    {
+        private readonly GameServer _server;
+
+        public GrenadeTests()
+        {
+            if (Logger.Instance == null)
+            {
+                Logger.InitialiseConsoleOnly();
+            }
+            FileAuthenticator.LoadSignatures(typeof(GameServer).Assembly);
+            _server = new GameServer(new ServerStartOptions
+            {
+                Port = 0,
+                IsSelfHosted = true,
+                Visibility = ServerVisibilityType.Private,
+                StartMission = MissionDetails.LastStandCompoundMissionDetail
+            });
+        }
+
+        public void Dispose()
+        {
+            _server.Stop();
+            ServerOptions.IsAiFrozen = false;
+        }
+
+        [Fact]
+        public void APickedUpPipeBombThrownAtAnEnemyKillsIt()
+        {
+            ServerPlayer player = null;
+            ServerEnemy target = null;
+            bool hasPipeBomb = false, isTargetKilled = false;
+            _server.DrawHook = () =>
+            {
+                player ??= _server.JoinedPlayers.OfType<NetPlayer>().FirstOrDefault(p => p.IsEnabled);
+                if (player == null || !_server.StageManager.IsStageInProgress)
+                {
+                    return;
+                }
+                if (target == null)
+                {
+                    ServerOptions.IsAiFrozen = true;
+                    foreach (var enemy in _server.GameObjects.OfType<ServerEnemy>().ToList())
+                    {
+                        enemy.Remove();
+                    }
+                    _server.SpawnPowerUp(PowerUpType.PipeBomb, player.Body.Position);
+                    target = _server.SpawnEnemy(NpcType.Zombie, player.Body.Position + MyMath.AngleToVector(player.Body.Rotation, 3f), false);
+                }
+                else if (!hasPipeBomb && player.PipeBombCount > 0)
+                {
+                    hasPipeBomb = true;
+                    player.ThrowGrenade(new ThrowGrenadePacket(_server.TickManager.TickId, target.Body.Position));
+                }
+                isTargetKilled = target.WasKilled;
+            };
+            _server.Start();
+            new Thread(new DummyClient(_server.Port).Run) { IsBackground = true }.Start();
+
+            var clock = Stopwatch.StartNew();
+            while (!isTargetKilled)
+            {
+                Assert.True(clock.ElapsedMilliseconds < 20000, hasPipeBomb ? "The grenade did not kill the enemy" : "The pipe bomb was not picked up");
+                Thread.Sleep(10);
+            }
+        }
+    }
+}
