@@ -383,6 +383,14 @@ namespace FinalDays.Client.Services.World
             {
                 LocalPlayer.Interact(InteractObject);
             }
+            if (PlayerInputState.WasGrenadePressed())
+            {
+                LocalPlayer.ThrowGrenade();
+            }
+            if (PlayerInputState.WasDropAmmoPressed())
+            {
+                LocalPlayer.DropAmmo();
+            }
 
             int? selectedWeapon = PlayerInputState.GetSelectedWeaponFromInput();
             if (selectedWeapon.HasValue)

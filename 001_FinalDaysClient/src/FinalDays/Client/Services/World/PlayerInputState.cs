@@ -197,6 +197,16 @@ namespace FinalDays.Client.Services.World
             return _actionHandler.WasActionJustPressed(ActionInputType.InGameUse);
         }
 
+        public bool WasGrenadePressed()
+        {
+            return _actionHandler.WasActionJustPressed(ActionInputType.InGameGrenade);
+        }
+
+        public bool WasDropAmmoPressed()
+        {
+            return _actionHandler.WasActionJustPressed(ActionInputType.InGameDropAmmo);
+        }
+
         public int? GetSelectedWeaponFromInput()
         {
             for (int i = 0; i < ActionInputHandler.SelectWeaponActions.Length; ++i)
