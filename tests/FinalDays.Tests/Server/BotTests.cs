@@ -4,11 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using FinalDays.Common.Definitions;
 using FinalDays.Common.Models.GameObjects.Npcs;
-using FinalDays.Common.Models.Missions;
-using FinalDays.Common.Services.FileAuthentication;
-using FinalDays.Common.Services.Logging;
 using FinalDays.Server.Models.GameObjects;
 using FinalDays.Server.Services.Bot;
 using FinalDays.Server.Services.GameObjects;
@@ -23,15 +19,6 @@ namespace FinalDays.Tests.Server
     {
         private GameServer _server;
 
-        public BotTests()
-        {
-            if (Logger.Instance == null)
-            {
-                Logger.InitialiseConsoleOnly();
-            }
-            FileAuthenticator.LoadSignatures(typeof(GameServer).Assembly);
-        }
-
         public void Dispose()
         {
             _server?.Stop();
@@ -39,15 +26,10 @@ namespace FinalDays.Tests.Server
 
         private void StartServer(int bots, bool areBotsAllLeaders = false)
         {
-            _server = new GameServer(new ServerStartOptions
+            _server = TestServer.Create(configure: options =>
             {
-                Port = 0,
-                MaxPlayers = 4,
-                IsSelfHosted = true,
-                Visibility = ServerVisibilityType.Private,
-                StartMission = MissionDetails.LastStandCompoundMissionDetail,
-                Bots = bots,
-                AreBotsAllLeaders = areBotsAllLeaders
+                options.Bots = bots;
+                options.AreBotsAllLeaders = areBotsAllLeaders;
             });
             _server.Start();
         }

@@ -3,15 +3,11 @@ using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Threading;
-using FinalDays.Common.Definitions;
 using FinalDays.Common.Helpers;
-using FinalDays.Common.Models.Missions;
 using FinalDays.Common.Models.Packets;
 using FinalDays.Common.Models.Packets.Client;
 using FinalDays.Common.Models.Packets.Server;
 using FinalDays.Common.Models.Perks;
-using FinalDays.Common.Services.FileAuthentication;
-using FinalDays.Common.Services.Logging;
 using FinalDays.Common.Services.Network;
 using FinalDays.Server;
 using FinalDays.Server.Models.GameObjects;
@@ -29,20 +25,7 @@ namespace FinalDays.Tests.Server
 
         public GameServerTests()
         {
-            if (Logger.Instance == null)
-            {
-                Logger.InitialiseConsoleOnly();
-            }
-            FileAuthenticator.LoadSignatures(typeof(GameServer).Assembly);
-
-            _server = new GameServer(new ServerStartOptions
-            {
-                Port = 0,
-                MaxPlayers = 4,
-                IsSelfHosted = true,
-                Visibility = ServerVisibilityType.Private,
-                StartMission = MissionDetails.LastStandCompoundMissionDetail
-            });
+            _server = TestServer.Create();
             _server.Start();
         }
 

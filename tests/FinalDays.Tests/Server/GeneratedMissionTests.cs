@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using FinalDays.Common.Definitions;
 using FinalDays.Common.Models.Missions;
-using FinalDays.Common.Services.FileAuthentication;
-using FinalDays.Common.Services.Logging;
 using FinalDays.Server.Models.GameObjects;
 using FinalDays.Server.Services.Bot;
 using FinalDays.Server.Services.Server;
@@ -22,15 +20,6 @@ namespace FinalDays.Tests.Server
     {
         private GameServer _server;
 
-        public GeneratedMissionTests()
-        {
-            if (Logger.Instance == null)
-            {
-                Logger.InitialiseConsoleOnly();
-            }
-            FileAuthenticator.LoadSignatures(typeof(GameServer).Assembly);
-        }
-
         public void Dispose()
         {
             _server?.Stop();
@@ -40,13 +29,7 @@ namespace FinalDays.Tests.Server
         {
             int mapId = 0;
             bool isNextStageInProgress = false;
-            _server = new GameServer(new ServerStartOptions
-            {
-                Port = 0,
-                IsSelfHosted = true,
-                Visibility = ServerVisibilityType.Private,
-                StartMission = mission
-            });
+            _server = TestServer.Create(mission);
             _server.DrawHook = () =>
             {
                 var player = _server.JoinedPlayers.OfType<NetPlayer>().FirstOrDefault();

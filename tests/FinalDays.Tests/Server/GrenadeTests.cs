@@ -2,14 +2,10 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using FinalDays.Common.Definitions;
 using FinalDays.Common.Helpers;
 using FinalDays.Common.Models.GameObjects.Npcs;
 using FinalDays.Common.Models.GameObjects.PowerUps;
-using FinalDays.Common.Models.Missions;
 using FinalDays.Common.Models.Packets.Client;
-using FinalDays.Common.Services.FileAuthentication;
-using FinalDays.Common.Services.Logging;
 using FinalDays.Server;
 using FinalDays.Server.Models.GameObjects;
 using FinalDays.Server.Services.Bot;
@@ -25,18 +21,7 @@ namespace FinalDays.Tests.Server
 
         public GrenadeTests()
         {
-            if (Logger.Instance == null)
-            {
-                Logger.InitialiseConsoleOnly();
-            }
-            FileAuthenticator.LoadSignatures(typeof(GameServer).Assembly);
-            _server = new GameServer(new ServerStartOptions
-            {
-                Port = 0,
-                IsSelfHosted = true,
-                Visibility = ServerVisibilityType.Private,
-                StartMission = MissionDetails.LastStandCompoundMissionDetail
-            });
+            _server = TestServer.Create();
         }
 
         public void Dispose()

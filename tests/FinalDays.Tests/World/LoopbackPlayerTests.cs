@@ -6,15 +6,12 @@ using System.Threading;
 using FarseerPhysics.Dynamics;
 using FinalDays.Client.Services.World;
 using FinalDays.Common.Definitions;
-using FinalDays.Common.Models.Missions;
 using FinalDays.Common.Models.Packets;
 using FinalDays.Common.Models.Packets.Client;
 using FinalDays.Common.Models.Packets.Common;
 using FinalDays.Common.Models.Packets.Server;
 using FinalDays.Common.Models.Perks;
 using FinalDays.Common.Services;
-using FinalDays.Common.Services.FileAuthentication;
-using FinalDays.Common.Services.Logging;
 using FinalDays.Common.Services.Network;
 using FinalDays.Server.Models.GameObjects;
 using FinalDays.Server.Services.Server;
@@ -43,19 +40,7 @@ namespace FinalDays.Tests.InGame
 
         public LoopbackPlayerTests()
         {
-            if (Logger.Instance == null)
-            {
-                Logger.InitialiseConsoleOnly();
-            }
-            FileAuthenticator.LoadSignatures(typeof(GameServer).Assembly);
-            _server = new GameServer(new ServerStartOptions
-            {
-                Port = 0,
-                MaxPlayers = 4,
-                IsSelfHosted = true,
-                Visibility = ServerVisibilityType.Private,
-                StartMission = MissionDetails.LastStandCompoundMissionDetail
-            });
+            _server = Server.TestServer.Create();
             _server.Start();
             _reader = new ServerPacketReader(_client);
             _client.Start();

@@ -3,9 +3,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using FinalDays.Common.Definitions;
-using FinalDays.Common.Models.Missions;
-using FinalDays.Common.Services.FileAuthentication;
-using FinalDays.Common.Services.Logging;
 using FinalDays.Server.Models.GameObjects;
 using FinalDays.Server.Services.Bot;
 using FinalDays.Server.Services.Server;
@@ -24,19 +21,7 @@ namespace FinalDays.Tests.InGame
 
         public WaveFlowTests()
         {
-            if (Logger.Instance == null)
-            {
-                Logger.InitialiseConsoleOnly();
-            }
-            FileAuthenticator.LoadSignatures(typeof(GameServer).Assembly);
-            _server = new GameServer(new ServerStartOptions
-            {
-                Port = 0,
-                MaxPlayers = 4,
-                IsSelfHosted = true,
-                Visibility = ServerVisibilityType.Private,
-                StartMission = MissionDetails.LastStandCompoundMissionDetail
-            });
+            _server = Server.TestServer.Create();
             _server.Start();
         }
 
