@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using FinalDays.Client;
+using FinalDays.Client.Graphics.DynamicFont;
 using FinalDays.Client.Services.Audio;
 using FinalDays.Client.Models;
 using FinalDays.Client.Services.ConfigRepository;
@@ -15,8 +19,9 @@ namespace FinalDays.Tests.Client
     /// <summary>
     /// What Program.Main sets up before the client's static services are first used, pointed at a temporary
     /// folder: the local application data folder ($XDG_DATA_HOME: settings, controls file, saves), the Steam
-    /// stand-in's folder, the log, and the music manager with no audio device. It also leaves, before GameOptions
-    /// first loads, a user settings file written by an older version and a controls file with one custom key bind.
+    /// stand-in's folder, the log, the music manager with no audio device, and the medium dynamic font's glyph
+    /// queue. It also leaves, before GameOptions first loads, a user settings file written by an older version and a
+    /// controls file with one custom key bind.
     /// Client test classes that touch these run in the working folder collection, after the parallel tests.
     /// </summary>
     internal static class ClientTestEnvironment
@@ -44,6 +49,17 @@ namespace FinalDays.Tests.Client
             if (SongManager.Instance == null)
             {
                 SongManager.CreateNullInstance();
+            }
+
+            // ServerDetail and the leaderboard entries queue names' glyphs on the medium dynamic font; there is no
+            // GraphicsDevice here for its texture, so it is made with its glyph queue only.
+            if (ContentProvider.MediumDynamicFont == null)
+            {
+                var font = (DynamicFont)RuntimeHelpers.GetUninitializedObject(typeof(DynamicFont));
+                typeof(DynamicFont).GetField("_processedCharacters", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(font, new HashSet<char>());
+                typeof(DynamicFont).GetField("_queuedCharacters", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(font, new HashSet<char>());
+                typeof(DynamicFont).GetField("_queueLock", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(font, new object());
+                ContentProvider.MediumDynamicFont = font;
             }
 
             var oldSettings = new FinalDays.Client.Properties.Settings

@@ -4,6 +4,9 @@ using System.Net;
 using System.Threading;
 using FinalDays.Client.Models;
 using FinalDays.Client.Services.Network;
+using FinalDays.Common.Definitions;
+using FinalDays.Server.Services.Server;
+using FinalDays.Tests.Server;
 using Lidgren.Network;
 using Xunit;
 
@@ -55,6 +58,54 @@ namespace FinalDays.Tests.Client
             finally
             {
                 server.Shutdown("done");
+            }
+        }
+
+        [Fact]
+        public void LanServerFinder_ListsAGameServerThatAnswersDiscovery_AndDisablesItWhenItStopsAnswering()
+        {
+            GameServer server = TestServer.Create(configure: options =>
+            {
+                options.Port = 30205;
+                options.Visibility = ServerVisibilityType.Lan;
+                options.Name = "Finder test game";
+            });
+            server.Start();
+            var finder = new LanServerFinder();
+            ServerDetail discovered = null;
+            finder.DiscoveryReceived += (sender, detail) => discovered = detail;
+            try
+            {
+                finder.QueryForServers();
+                UpdateUntil(finder, () => discovered != null, 5000);
+            }
+            finally
+            {
+                server.Stop();
+            }
+
+            Assert.Same(discovered, Assert.Single(finder.ServerDetails));
+            Assert.Equal("Finder test game", discovered.Name);
+            Assert.StartsWith("Last Stand", discovered.MissionName);
+            Assert.Equal(GameModeType.LastStand, discovered.GameMode);
+            Assert.Equal(0, discovered.ConnectedPlayers);
+            Assert.Equal(4, discovered.MaxPlayers);
+            Assert.True(discovered.IsCompatible);
+            Assert.False(discovered.IsDisabled);
+
+            // Ten seconds after its last answer the server has timed out.
+            UpdateUntil(finder, () => discovered.IsDisabled, 15000);
+            Assert.False(discovered.HasDiscovered);
+        }
+
+        private static void UpdateUntil(ServerFinder finder, Func<bool> condition, int timeoutMilliseconds)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(clock.ElapsedMilliseconds < timeoutMilliseconds, "Timed out");
+                Thread.Sleep(5);
+                finder.Update();
             }
         }
 

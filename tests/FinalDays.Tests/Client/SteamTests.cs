@@ -1,5 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using FinalDays.Client;
@@ -84,6 +87,36 @@ namespace FinalDays.Tests.Client
             Assert.False(request.HasFailed);
             Assert.Empty(request.Entries);
             Assert.Equal(-1, request.HighlightRow);
+        }
+
+        [Fact]
+        public void MyRankingRequest_ReturnsTheEntriesAroundTheUser_InRankOrder()
+        {
+            string board = "TEST-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            // Twenty other players' scores, 2000 down to 100, as Steam's servers would hold them.
+            SteamApiHelper.Shutdown();
+            string path = Path.Combine(Environment.GetEnvironmentVariable("FINALDAYS_STEAM_STANDIN_DIR"), "userdata.json");
+            JsonObject data = File.Exists(path) ? JsonNode.Parse(File.ReadAllText(path)).AsObject() : new JsonObject();
+            var others = new JsonArray();
+            for (int i = 0; i < 20; i++)
+            {
+                others.Add(new JsonObject { ["SteamId"] = 76561197960300000UL + (ulong)i, ["Score"] = 2000 - i * 100 });
+            }
+            data["Leaderboards"] ??= new JsonArray();
+            data["Leaderboards"].AsArray().Add(new JsonObject { ["Name"] = board, ["SortMethod"] = 2, ["DisplayType"] = 1, ["Entries"] = others });
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, data.ToJsonString());
+            Assert.True(SteamApiHelper.Init());
+
+            Assert.True(Pump(SteamLeaderboardHelper.UploadScoreAsync(new BestScore(board, 1050, new int[0]))));
+            SteamLeaderboardRequest request = SteamLeaderboardRequest.CreateMyRankingRequest(board, -7, 7);
+            PumpUntil(() => request.HasCompleted);
+
+            Assert.False(request.HasFailed);
+            Assert.Equal(Enumerable.Range(4, 15), request.Entries.Select(entry => entry.GlobalRanking));
+            Assert.Equal(new[] { 1700, 1600, 1500, 1400, 1300, 1200, 1100, 1050, 1000, 900, 800, 700, 600, 500, 400 },
+                request.Entries.Select(entry => entry.Score));
+            Assert.Equal(7, request.HighlightRow);
         }
 
         [Fact]
