@@ -44,11 +44,11 @@ namespace FinalDays.Tests.Client
         {
             RawSpriteFont font = _content.ReadRawSpriteFont("Fonts\\Normal_Medium");
 
-            // Normal_Medium.spritefont: characters 32 to 126, default '?', spacing 0.
-            Assert.Equal(Enumerable.Range(32, 95).Select(c => (char)c), font.Characters);
-            Assert.Equal(95, font.GlyphBounds.Count);
-            Assert.Equal(95, font.Cropping.Count);
-            Assert.Equal(95, font.Kerning.Count);
+            // Normal_Medium.spritefont: characters 32 to 126 and eight others, default '?', spacing 0.
+            Assert.Equal(Enumerable.Range(32, 95).Select(c => (char)c).Concat("±µ»←↑→↓∞"), font.Characters);
+            Assert.Equal(103, font.GlyphBounds.Count);
+            Assert.Equal(103, font.Cropping.Count);
+            Assert.Equal(103, font.Kerning.Count);
             Assert.Equal('?', font.DefaultCharacter);
             Assert.Equal(0f, font.Spacing);
             Assert.True(font.LineSpacing > 0);
