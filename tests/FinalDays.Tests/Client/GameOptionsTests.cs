@@ -1,10 +1,14 @@
+using System;
 using System.Linq;
+using System.Reflection;
 using FinalDays.Client;
 using FinalDays.Client.Models;
+using FinalDays.Client.Models.Screens;
 using FinalDays.Client.Services.ConfigRepository;
 using FinalDays.Client.Services.Input;
 using FinalDays.Client.Services.ScreenManagement.Menus;
 using FinalDays.Common.Definitions;
+using FinalDays.Common.Models.Missions;
 using FinalDays.Common.Services.Input;
 using FinalDays.Common.Services.ProgressRepository;
 using Microsoft.Xna.Framework;
@@ -37,6 +41,18 @@ namespace FinalDays.Tests.Client
 
             Assert.Equal(32, GameOptions.Uuid.Length);
             Assert.Equal(GameOptions.Uuid, new Settings().Uuid);
+        }
+
+        [Fact]
+        public void Matchmaking_InItsAnyMode_HostsTheFirstCampaignNotFinished()
+        {
+            var matchmaking = new MatchmakingMenuScreen();
+
+            object mission = typeof(MatchmakingMenuScreen)
+                .GetMethod("GetPreferredMission", BindingFlags.Instance | BindingFlags.NonPublic, Type.EmptyTypes)
+                .Invoke(matchmaking, null);
+
+            Assert.Same(MissionDetails.RendezvousCampaignMissionDetail, mission);
         }
 
         [Fact]

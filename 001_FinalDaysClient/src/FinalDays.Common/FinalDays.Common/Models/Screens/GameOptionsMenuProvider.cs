@@ -187,7 +187,7 @@ namespace FinalDays.Client.Models.Screens
         {
             // Insert an 'any' option at the start of the match modes
             var anyModeOption = new MenuOption<GameModeType>(
-                GameModeType.None,
+                GameModeType.Any,
                 "Any",
                 "Join any game",
                 true,
