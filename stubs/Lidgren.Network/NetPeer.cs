@@ -294,8 +294,6 @@ namespace Lidgren.Network
                     };
                 }
             }
-            connection.Statistics.SentMessages++;
-            Statistics.SentMessages++;
         }
 
         private static bool IsReliable(NetDeliveryMethod method) =>
@@ -699,8 +697,6 @@ namespace Lidgren.Network
 
         private void EnqueueData(NetIncomingMessage msg)
         {
-            msg.SenderConnection.Statistics.ReceivedMessages++;
-            Statistics.ReceivedMessages++;
             Enqueue(msg);
         }
 

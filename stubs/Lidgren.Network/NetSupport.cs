@@ -56,33 +56,18 @@ namespace Lidgren.Network
         }
     }
 
-    /// <summary>Datagram and byte counters for a whole peer.</summary>
+    /// <summary>Datagram, byte and resend counters for a whole peer.</summary>
     public class NetPeerStatistics
     {
         public long SentBytes { get; internal set; }
         public long ReceivedBytes { get; internal set; }
         public long SentPackets { get; internal set; }
         public long ReceivedPackets { get; internal set; }
-        public long SentMessages { get; internal set; }
-        public long ReceivedMessages { get; internal set; }
         public long ResentMessages { get; internal set; }
-
-        public override string ToString() =>
-            $"Sent {SentBytes} bytes in {SentPackets} packets, received {ReceivedBytes} bytes in {ReceivedPackets} packets, {ResentMessages} resends";
     }
 
-    /// <summary>Datagram and byte counters for one connection.</summary>
-    public class NetConnectionStatistics
+    /// <summary>The same counters for one connection.</summary>
+    public class NetConnectionStatistics : NetPeerStatistics
     {
-        public long SentBytes { get; internal set; }
-        public long ReceivedBytes { get; internal set; }
-        public long SentPackets { get; internal set; }
-        public long ReceivedPackets { get; internal set; }
-        public long SentMessages { get; internal set; }
-        public long ReceivedMessages { get; internal set; }
-        public long ResentMessages { get; internal set; }
-
-        public override string ToString() =>
-            $"Sent {SentBytes} bytes in {SentPackets} packets, received {ReceivedBytes} bytes in {ReceivedPackets} packets, {ResentMessages} resends";
     }
 }
