@@ -11,3 +11,4 @@ if ! command -v mgcb >/dev/null; then
     export PATH="/tmp/finaldays-mgcb:$PATH"
 fi
 mgcb /@:Content.mgcb /rebuild
+(cd ../../003_FinalDaysServer/ContentSource && mgcb /@:Content.mgcb /rebuild)

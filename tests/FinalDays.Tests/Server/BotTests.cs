@@ -85,6 +85,14 @@ namespace FinalDays.Tests.Server
         }
 
         [Fact]
+        public void DedicatedServerStartedWithAutomaticBotsFillsTheGameUpToFourPlayers()
+        {
+            StartServer(FinalDays.Server.Program.ParseArguments(new[] { "-map", "LS-Compound", "-bots", "-1" }).Bots);
+
+            WaitUntil(() => _server.Bots == 4);
+        }
+
+        [Fact]
         public void BotsAllLeadWhenAskedToEvenWithAHuman()
         {
             StartServer(3, areBotsAllLeaders: true);

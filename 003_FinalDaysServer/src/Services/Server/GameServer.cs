@@ -106,7 +106,7 @@ namespace FinalDays.Server.Services.Server
         }
 
         /// <summary>
-        /// Called by the server thread after every tick (the world viewer draws with it).
+        /// Called after every tick, on the thread that ticks (the world viewer draws with it).
         /// </summary>
         public Action DrawHook { get; set; }
 
@@ -127,9 +127,9 @@ namespace FinalDays.Server.Services.Server
         #region Running
 
         /// <summary>
-        /// Opens the network port and starts the server thread.
+        /// Opens the network port and starts the server thread, unless the caller ticks the server on its own thread.
         /// </summary>
-        public void Start()
+        public void Start(bool isTickedByCaller = false)
         {
             var config = new NetPeerConfiguration(AppIdentifier)
             {
@@ -167,8 +167,11 @@ namespace FinalDays.Server.Services.Server
             }
 
             _isRunning = true;
-            _thread = new Thread(Run) { Name = "GameServer", IsBackground = true };
-            _thread.Start();
+            if (!isTickedByCaller)
+            {
+                _thread = new Thread(Run) { Name = "GameServer", IsBackground = true };
+                _thread.Start();
+            }
         }
 
         /// <summary>
@@ -201,15 +204,8 @@ namespace FinalDays.Server.Services.Server
 
             while (_isRunning)
             {
-                try
+                if (!TryTick())
                 {
-                    Tick();
-                }
-                catch (Exception e)
-                {
-                    Logger.Instance.Error("Server tick failed!\r\n" + Logger.FormatExceptionForLog(e));
-                    _isRunning = false;
-                    NetServer.Shutdown("Server error");
                     return;
                 }
 
@@ -224,6 +220,25 @@ namespace FinalDays.Server.Services.Server
                     // Too far behind: don't try to catch up
                     ticks = (long)(stopwatch.Elapsed.TotalSeconds / secondsPerTick);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Runs one tick; a tick that fails stops the server.
+        /// </summary>
+        internal bool TryTick()
+        {
+            try
+            {
+                Tick();
+                return true;
+            }
+            catch (Exception e)
+            {
+                Logger.Instance.Error("Server tick failed!\r\n" + Logger.FormatExceptionForLog(e));
+                _isRunning = false;
+                NetServer.Shutdown("Server error");
+                return false;
             }
         }
 
