@@ -4,9 +4,12 @@ using FinalDays.Client.Services.Audio;
 using FinalDays.Client.Services.Input;
 using FinalDays.Client.Services.ScreenManagement;
 using FinalDays.Client.Services.World;
+using FinalDays.Common.Helpers;
+using FinalDays.Common.Services.Input;
 using FinalDays.Common.Services.Logging;
 using FinalDays.Server.Services.Server;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 
 namespace FinalDays.Client.Models.Screens
 {
@@ -131,6 +134,12 @@ namespace FinalDays.Client.Models.Screens
         {
             if (_worldManager == null || _hasDisconnected)
             {
+                return;
+            }
+
+            if (GlobalOptions.IsDevMode && InputHandler.WasKeyPressed(Keys.F2))
+            {
+                ScreenManager.AddScreen(new DebugMenuScreen(), ControllingPlayer);
                 return;
             }
 
