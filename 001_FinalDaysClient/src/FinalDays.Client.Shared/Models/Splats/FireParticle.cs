@@ -52,6 +52,7 @@ namespace FinalDays.Client.Models.Splats
     {
       this._owner = owner;
       this._position = this._owner?.Body.Position ?? position;
+      this.SimPosition = this._position;
 
       this._rotation = BaseRotation + MyRandom.Instance.NextSingleInclusive(-(float)(Math.PI / 4), (float)(Math.PI / 4));
 
