@@ -509,7 +509,21 @@ namespace Lidgren.Network
                         if (connection != null && connection.Status == NetConnectionStatus.Connected)
                         {
                             double sentAt = packet.ReadDouble();
-                            if (sentAt <= now && sentAt > now - 60) connection.AddRoundtripSample(now - sentAt);
+                            if (sentAt <= now && sentAt > now - 60)
+                            {
+                                connection.AddRoundtripSample(now - sentAt);
+                                if (Configuration.IsMessageTypeEnabled(NetIncomingMessageType.ConnectionLatencyUpdated))
+                                {
+                                    var latency = new NetBuffer(4);
+                                    latency.Write(connection.AverageRoundtripTime);
+                                    Enqueue(new NetIncomingMessage(NetIncomingMessageType.ConnectionLatencyUpdated, latency.Data, latency.LengthBits)
+                                    {
+                                        SenderConnection = connection,
+                                        SenderEndPoint = sender,
+                                        ReceiveTime = now
+                                    });
+                                }
+                            }
                         }
                         break;
                     case PacketKind.DiscoveryRequest:

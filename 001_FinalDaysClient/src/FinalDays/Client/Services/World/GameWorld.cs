@@ -124,7 +124,9 @@ namespace FinalDays.Client.Services.World
             WorldManager = worldManager;
             _playerName = playerName;
 
-            Client = new NetClient(new NetPeerConfiguration("FinalDays"));
+            NetPeerConfiguration config = new NetPeerConfiguration("FinalDays");
+            config.EnableMessageType(NetIncomingMessageType.ConnectionLatencyUpdated);
+            Client = new NetClient(config);
             Client.Start();
             NetworkGroupId = networkGroupId ?? Client.UniqueIdentifier;
 
