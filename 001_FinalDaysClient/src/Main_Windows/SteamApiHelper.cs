@@ -573,6 +573,9 @@ namespace FinalDays.Client
 
                 if(_isInitialised)
                 {
+                    if(_areStatsDirty || _areAchievementsDirty)
+                        StoreStats();
+
                     SteamLeaderboardHelper.Shutdown();
                     SteamControllerHelper.Shutdown();
 
