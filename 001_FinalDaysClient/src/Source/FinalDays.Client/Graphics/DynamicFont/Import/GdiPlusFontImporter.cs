@@ -93,7 +93,7 @@ namespace FinalDays.Client.Graphics.DynamicFont.Import
                                 outlineAlpha = Math.Max(outlineAlpha, Coverage(coverage, width, height, x - border + dx, y - border + dy) / 255f);
                             }
                         }
-                        float alpha = glyphAlpha + outlineAlpha * (1f - glyphAlpha);
+                        float alpha = border > 0 ? glyphAlpha + outlineAlpha * (1f - glyphAlpha) : glyphAlpha;
                         bitmap.SetPixel(x, y, new Color(glyphAlpha, glyphAlpha, glyphAlpha, alpha));
                     }
                 }
