@@ -60,7 +60,14 @@ namespace FinalDays.Common.Services.Network
             var payload = new MemoryStream();
             using (var deflate = new DeflateStream(new MemoryStream(compressed), CompressionMode.Decompress))
             {
-                deflate.CopyTo(payload);
+                long remaining = ((long)payloadBits + 7) / 8;
+                var buffer = new byte[4096];
+                int read;
+                while (remaining > 0 && (read = deflate.Read(buffer, 0, (int)System.Math.Min(buffer.Length, remaining))) > 0)
+                {
+                    payload.Write(buffer, 0, read);
+                    remaining -= read;
+                }
             }
             if (payload.Length * 8 < payloadBits)
             {
