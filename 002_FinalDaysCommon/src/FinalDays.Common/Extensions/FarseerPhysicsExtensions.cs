@@ -214,7 +214,7 @@ namespace FinalDays.Common.Extensions
 			Single translationLength = translation.Length();
 			Single speed = landingSpeed * 0.016666668f;
 			Single dampingFactor = 1.0f / (1.0f - 0.016666668f * body.LinearDamping);
-			while (translationLength > 0.0f)
+			while (translationLength > 0.0f && speed > 0.0f)
 			{
 				translationLength -= speed;
 				speed *= dampingFactor;
