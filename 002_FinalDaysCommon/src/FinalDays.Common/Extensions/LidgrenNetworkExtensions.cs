@@ -281,7 +281,7 @@ namespace FinalDays.Common.Extensions
             int codeSizeIndex = 0;
             int useBits = 0;
 
-            while (value >= (1 << remainingBits))
+            while (value >= (1UL << remainingBits))
             {
                 codeSizeIndex = Math.Min(codeSizeIndex + 1, codeSizes.Length - 1);
                 remainingBits += codeSizes[codeSizeIndex];
@@ -290,6 +290,7 @@ namespace FinalDays.Common.Extensions
             }
 
             msg.Write(false); // Unused/Use bit
+            remainingBits = Math.Min(remainingBits, 32);
             msg.Write(value, remainingBits);
 
             return useBits + 1 + remainingBits;
@@ -313,7 +314,7 @@ namespace FinalDays.Common.Extensions
                 remainingBits += codeSizes[codeSizeIndex];
             }
 
-            return msg.ReadUInt32(remainingBits);
+            return msg.ReadUInt32(Math.Min(remainingBits, 32));
         }
         #endregion
 
