@@ -44,6 +44,7 @@ namespace FinalDays.Common.Services.Map
             Lights = new List<LightSource>();
             Sensors = new List<SensorDetail>();
             Objects = new List<ObjectDetail>();
+            Properties = new Dictionary<string, string>();
         }
 
         private MapDetail(MapDetail mapDetail)
