@@ -74,8 +74,8 @@ namespace FinalDays.Common.Services.Input {
         private static KeyboardState _keyboardState;
         private static KeyboardState _lastKeyboardState;
 
-        private static string _inputtedText;
-        private static string _newInputtedText;
+        private static string _inputtedText = "";
+        private static string _newInputtedText = "";
 
         // for key repeating
         private static bool _isHoldingKeys;
