@@ -1032,7 +1032,7 @@ namespace FinalDays.Server.Models.GameObjects
             if (packet?.IsThrown == true)
             {
                 _objectToThrow = DraggedObject as GameObject;
-                StartShove(packet.ServerTickId);
+                StartShove(Math.Max(Server.TickManager.GetTickAge(packet.ServerTickId) - 1, 0) / 60f);
             }
 
             DraggedObject.Dragger = null;
