@@ -158,7 +158,14 @@ namespace FinalDays.Server.Services.Network
 
             if (discoverTasks.Count > 0)
             {
-                await System.Threading.Tasks.Task.WhenAll(discoverTasks);
+                try
+                {
+                    await System.Threading.Tasks.Task.WhenAll(discoverTasks);
+                }
+                catch (Exception ex)
+                {
+                    LogWarn($"Discovery failed on one or more interfaces! Details:\n{Logger.FormatExceptionForLog(ex)}");
+                }
             }
 
             if (!IsAvailable)
