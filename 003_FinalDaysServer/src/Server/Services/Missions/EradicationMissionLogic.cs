@@ -209,7 +209,7 @@ namespace FinalDays.Server.Services.Missions
             if (WaveMajor > 10)
             {
                 // Add on a few extra for Section 11+
-                baseCount += (WaveMajor - 10) * 0.00174f;
+                baseCount += mapCellCount * (WaveMajor - 10) * 0.00174f;
             }
 
             var baseEnemyMultiplier = GetBaseEnemyMultiplier(2.25f + (1.75f * stageScaleFactor));
