@@ -139,6 +139,24 @@ namespace FinalDays.Tests.Server
         }
 
         [Fact]
+        public void CurlyBracesInANameAChatLineOrAGoodbyeLeaveTheServerRunning()
+        {
+            var leaving = StartClient(IPAddress.Loopback);
+            var staying = StartClient(IPAddress.Loopback);
+            foreach (var client in new[] { leaving, staying })
+            {
+                client.Connect("127.0.0.1", _server.Port, new HailMessage("{P}", PerkType.Normal, false, 1).CreateMessage(client));
+                WaitFor(client, m => IsStatus(m, NetConnectionStatus.Connected));
+            }
+
+            var reader = new ServerPacketReader(staying);
+            Send(leaving, new ClientChatMessagePacket("hello {0}"));
+            WaitFor(staying, m => m.MessageType == NetIncomingMessageType.Data && reader.Read(m) is ChatMessagesPacket chat && chat.Messages.Any(c => c.Message == "hello {0}"));
+            leaving.Shutdown("bye {");
+            WaitFor(staying, m => m.MessageType == NetIncomingMessageType.Data && reader.Read(m) is ChatMessagesPacket chat && chat.Messages.Any(c => c.Message.EndsWith("has left the game.")));
+        }
+
+        [Fact]
         public void AdminCommandIsObeyedFromLoopbackAndRefusedFromAnotherAddress()
         {
             bool wasDevMode = GlobalOptions.IsDevMode;

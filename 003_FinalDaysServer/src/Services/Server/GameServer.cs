@@ -506,7 +506,7 @@ namespace FinalDays.Server.Services.Server
                 return;
             }
 
-            Logger.LogSensitiveValues(LogLevel.Info, BuildNetworkLogMessage(connection, "{0} connected as " + player.Name), connection.RemoteEndPoint);
+            Logger.LogSensitiveValues(LogLevel.Info, BuildNetworkLogMessage(connection, "{0} connected as " + player.Name.Replace("{", "{{").Replace("}", "}}")), connection.RemoteEndPoint);
             player.ConnectedToServer();
             player.VitalsChanged += OnPlayerVitalsChanged;
             _netPlayers.Add(player);
@@ -520,7 +520,7 @@ namespace FinalDays.Server.Services.Server
                 return;
             }
 
-            Logger.LogSensitiveValues(LogLevel.Info, BuildNetworkLogMessage(connection, "{0} disconnected: " + reason), connection.RemoteEndPoint);
+            Logger.LogSensitiveValues(LogLevel.Info, BuildNetworkLogMessage(connection, "{0} disconnected: " + (reason ?? "").Replace("{", "{{").Replace("}", "}}")), connection.RemoteEndPoint);
             player.VitalsChanged -= OnPlayerVitalsChanged;
             player.Remove();
             SendMessageToAllPlayers(player.Name + " has left the game.", ChatMessageType.ServerMessage);
@@ -562,7 +562,7 @@ namespace FinalDays.Server.Services.Server
 
         internal void BroadcastPlayerChatMessage(NetPlayer player, string message)
         {
-            Logger.LogSensitiveValues(LogLevel.Info, "Chat: {0}: " + message, player.Name);
+            Logger.LogSensitiveValues(LogLevel.Info, "Chat: {0}: " + (message ?? "").Replace("{", "{{").Replace("}", "}}"), player.Name);
             ChatMessageBroadcast?.Invoke(this, new ChatMessageBroadcastEventArgs(new ChatMessageSubpacket(player, message), player));
         }
 
