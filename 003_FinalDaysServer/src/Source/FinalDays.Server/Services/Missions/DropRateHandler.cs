@@ -81,6 +81,16 @@ namespace FinalDays.Server.Services.Missions
                         $"StartStage={dropRate.StartStage}, TargetValue={dropRate.TargetValue}, TargetRate={targetRate}, " +
                         $"isAvailable={dropRate.ActualRate <= targetRate}");
                 }
+
+                // Fall back to every unlocked drop, or to every drop when none is unlocked yet
+                availableDrops = _dropRates.Values
+                    .Where(r => r.StartStage <= _stageManager.StageNumber)
+                    .ToList();
+                if (availableDrops.Count == 0)
+                {
+                    availableDrops = _dropRates.Values.ToList();
+                    totalTargetValue = availableDrops.Sum(r => r.TargetValue);
+                }
             }
 
             float totalAvailableRate = availableDrops.Sum(r => r.GetTargetRate(totalTargetValue));
