@@ -94,13 +94,13 @@ namespace FinalDays.Server.Services.Maps.Generation {
 
         private Vector2 GetRotatedPosition(Vector2 position, bool isRotated) {
             if ((isRotated && Orientation == OrientationType.Rotate90) || (!isRotated && Orientation == OrientationType.Rotate270)) {
-                return new Vector2(position.Y, Prefab.Height - 1 - position.X);
+                return new Vector2(position.Y, (isRotated ? Prefab.Height : Prefab.Width) - 1 - position.X);
             }
             if (Orientation == OrientationType.Rotate180) {
                 return new Vector2(Prefab.Width - 1 - position.X, Prefab.Height - 1 - position.Y);
             }
             if ((isRotated && Orientation == OrientationType.Rotate270) || (!isRotated && Orientation == OrientationType.Rotate90)) {
-                return new Vector2(Prefab.Width - 1 - position.Y, position.X);
+                return new Vector2((isRotated ? Prefab.Width : Prefab.Height) - 1 - position.Y, position.X);
             }
             return position;
         }
