@@ -12,13 +12,13 @@ namespace FarseerPhysics.Common
         internal const int VelocityIterations = 8;
         internal const int PositionIterations = 3;
         internal const float LinearSlop = 0.005f;
-        internal const float AngularSlop = 2f / 180f * 3.14159265f;
+        internal const float AngularSlop = 2f / 180f * System.MathF.PI;
         internal const float Baumgarte = 0.2f;
         internal const float MaxLinearCorrection = 0.2f;
-        internal const float MaxAngularCorrection = 8f / 180f * 3.14159265f;
+        internal const float MaxAngularCorrection = 8f / 180f * System.MathF.PI;
         internal const float VelocityThreshold = 1f;
         internal const float MaxTranslation = 2f;
-        internal const float MaxRotation = 0.5f * 3.14159265f;
+        internal const float MaxRotation = 0.5f * System.MathF.PI;
         internal const float AabbMargin = 0.1f;
         internal const float DefaultFriction = 0.2f;
     }

@@ -320,10 +320,9 @@ namespace FarseerPhysics.Dynamics
             foreach (var body in _movingBodies)
             {
                 Vector2 translation = dt * body.V;
-                float maxTranslation = Settings.MaxTranslation;
-                if (translation.LengthSquared() > maxTranslation * maxTranslation)
+                if (translation.LengthSquared() > Settings.MaxTranslation * Settings.MaxTranslation)
                 {
-                    body.V *= maxTranslation / translation.Length();
+                    body.V *= Settings.MaxTranslation / translation.Length();
                     translation = dt * body.V;
                 }
                 float rotation = dt * body.W;

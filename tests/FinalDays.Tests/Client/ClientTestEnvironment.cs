@@ -35,8 +35,7 @@ namespace FinalDays.Tests.Client
             {
                 dataHome = Path.Combine(Path.GetTempPath(), "finaldays-clienttests-" + Guid.NewGuid().ToString("N"));
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-                string created = dataHome;
-                AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(created, true);
+                AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(dataHome, true);
             }
             // The settings file is only placed where the folder already exists (as the log folder makes it in the game).
             Directory.CreateDirectory(dataHome);

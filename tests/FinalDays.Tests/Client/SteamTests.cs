@@ -103,7 +103,7 @@ namespace FinalDays.Tests.Client
                 others.Add(new JsonObject { ["SteamId"] = 76561197960300000UL + (ulong)i, ["Score"] = 2000 - i * 100 });
             }
             data["Leaderboards"] ??= new JsonArray();
-            data["Leaderboards"].AsArray().Add(new JsonObject { ["Name"] = board, ["SortMethod"] = 2, ["DisplayType"] = 1, ["Entries"] = others });
+            data["Leaderboards"].AsArray().Add(new JsonObject { ["Name"] = board, ["SortMethod"] = (int)ELeaderboardSortMethod.k_ELeaderboardSortMethodDescending, ["DisplayType"] = (int)ELeaderboardDisplayType.k_ELeaderboardDisplayTypeNumeric, ["Entries"] = others });
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, data.ToJsonString());
             Assert.True(SteamApiHelper.Init());

@@ -192,8 +192,7 @@ namespace FarseerPhysics.Dynamics.Contacts
         private static float InverseMass(Body a, Body b, Vector2 rA, Vector2 rB, Vector2 direction)
         {
             float crossA = MathUtils.Cross(rA, direction), crossB = MathUtils.Cross(rB, direction);
-            float k = a.InvMass + b.InvMass + a.InvI * crossA * crossA + b.InvI * crossB * crossB;
-            return k;
+            return a.InvMass + b.InvMass + a.InvI * crossA * crossA + b.InvI * crossB * crossB;
         }
 
         private static Vector2 RelativeVelocity(Body a, Body b, Vector2 rA, Vector2 rB)
