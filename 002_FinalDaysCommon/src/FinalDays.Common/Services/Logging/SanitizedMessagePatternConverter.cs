@@ -4,33 +4,17 @@ using log4net.Layout.Pattern;
 
 namespace FinalDays.Common.Services.Logging
 {
-    public class ShorthandLevelPatternConverter : PatternLayoutConverter
+    public class SanitizedMessagePatternConverter : PatternLayoutConverter
     {
         protected override void Convert(TextWriter writer, LoggingEvent loggingEvent)
         {
-            if (loggingEvent.Level == Level.Debug)
+            if (loggingEvent.MessageObject is SensitiveMessage sensitiveMessage)
             {
-                writer.Write("DBG");
-            }
-            else if (loggingEvent.Level == Level.Info)
-            {
-                writer.Write("INF");
-            }
-            else if (loggingEvent.Level == Level.Warn)
-            {
-                writer.Write("WRN");
-            }
-            else if (loggingEvent.Level == Level.Error)
-            {
-                writer.Write("ERR");
-            }
-            else if (loggingEvent.Level == Level.Fatal)
-            {
-                writer.Write("FTL");
+                writer.Write(sensitiveMessage.ToSanitizedString());
             }
             else
             {
-                writer.Write(loggingEvent.Level.DisplayName);
+                loggingEvent.WriteRenderedMessage(writer);
             }
         }
     }
