@@ -1,10 +1,11 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Client
 {
     public class AltAttackPacket : IPacket
     {        
-        public byte PacketTypeId => 5;
+        public byte PacketTypeId => (byte)ClientPacketType.AltAttack;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
 

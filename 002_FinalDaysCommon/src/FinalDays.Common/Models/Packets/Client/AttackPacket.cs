@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
@@ -8,7 +9,7 @@ namespace FinalDays.Common.Models.Packets.Client
 {
     public class AttackPacket : IPacket
     {
-        public byte PacketTypeId => 2;
+        public byte PacketTypeId => (byte)ClientPacketType.Attack;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
 

@@ -1,10 +1,11 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Client
 {
     public class ClientChatMessagePacket : IPacket
     {
-        public byte PacketTypeId => 3;
+        public byte PacketTypeId => (byte)ClientPacketType.ChatMessage;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
         public int SequenceChannel => 0;
 

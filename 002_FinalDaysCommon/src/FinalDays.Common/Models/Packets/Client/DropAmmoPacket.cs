@@ -1,3 +1,4 @@
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Models.GameObjects;
 using Lidgren.Network;
@@ -7,7 +8,7 @@ namespace FinalDays.Common.Models.Packets.Client
 {
     public class DropAmmoPacket : IPacket
     {
-        public byte PacketTypeId => 12;
+        public byte PacketTypeId => (byte)ClientPacketType.DropAmmo;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
 

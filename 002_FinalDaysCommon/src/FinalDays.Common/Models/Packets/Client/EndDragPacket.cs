@@ -1,10 +1,11 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Client
 {
     public class EndDragPacket : IPacket
     {
-        public byte PacketTypeId => 11;
+        public byte PacketTypeId => (byte)ClientPacketType.EndDrag;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
 

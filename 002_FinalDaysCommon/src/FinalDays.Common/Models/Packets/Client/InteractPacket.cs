@@ -1,3 +1,4 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Client
@@ -6,7 +7,7 @@ namespace FinalDays.Common.Models.Packets.Client
     {
         public const int MapInteractId = int.MaxValue;
 
-        public byte PacketTypeId => 7;
+        public byte PacketTypeId => (byte)ClientPacketType.Interact;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
 

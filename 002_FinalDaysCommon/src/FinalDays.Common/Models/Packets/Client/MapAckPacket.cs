@@ -1,10 +1,11 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Client
 {
     public class MapAckPacket : IPacket
     {
-        public byte PacketTypeId => 14;
+        public byte PacketTypeId => (byte)ClientPacketType.MapAck;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
 

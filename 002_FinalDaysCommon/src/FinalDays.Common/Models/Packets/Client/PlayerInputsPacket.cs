@@ -13,7 +13,7 @@ namespace FinalDays.Common.Models.Packets.Client
     {
         public const int InputHistorySize = 8;
 
-        public byte PacketTypeId => 0;
+        public byte PacketTypeId => (byte)ClientPacketType.Input;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.Unreliable;
         public int SequenceChannel => 0;
 

@@ -1,3 +1,4 @@
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Models.GameObjects;
 using Lidgren.Network;
 
@@ -5,7 +6,7 @@ namespace FinalDays.Common.Models.Packets.Client
 {
     public class ReloadPacket : IPacket
     {
-        public byte PacketTypeId => 4;
+        public byte PacketTypeId => (byte)ClientPacketType.Reload;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
 

@@ -1,10 +1,11 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Client
 {
     public class RequestDragPacket : IPacket
     {
-        public byte PacketTypeId => 10;
+        public byte PacketTypeId => (byte)ClientPacketType.RequestDrag;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
 

@@ -1,10 +1,11 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Client
 {
     public class RequestRespawnPacket : IPacket
     {
-        public byte PacketTypeId => 8;
+        public byte PacketTypeId => (byte)ClientPacketType.RequestRespawn;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
 

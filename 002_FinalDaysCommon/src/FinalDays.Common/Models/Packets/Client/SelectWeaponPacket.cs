@@ -1,3 +1,4 @@
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Models.GameObjects;
 using Lidgren.Network;
 
@@ -5,7 +6,7 @@ namespace FinalDays.Common.Models.Packets.Client
 {
     public class SelectWeaponPacket : IPacket
     {                
-        public byte PacketTypeId => 6;
+        public byte PacketTypeId => (byte)ClientPacketType.SelectWeapon;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
 

@@ -1,10 +1,11 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Client
 {
     public class SteamAuthPacket : IPacket
     {
-        public byte PacketTypeId => 9;
+        public byte PacketTypeId => (byte)ClientPacketType.SteamAuth;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
 

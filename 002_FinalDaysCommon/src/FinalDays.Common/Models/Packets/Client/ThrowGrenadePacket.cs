@@ -1,3 +1,4 @@
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
@@ -6,7 +7,7 @@ namespace FinalDays.Common.Models.Packets.Client
 {
     public class ThrowGrenadePacket : IPacket
     {
-        public byte PacketTypeId => 13;
+        public byte PacketTypeId => (byte)ClientPacketType.ThrowGrenade;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
 

@@ -1,3 +1,4 @@
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using Lidgren.Network;
 using Microsoft.Xna.Framework;
@@ -6,7 +7,7 @@ namespace FinalDays.Common.Models.Packets.Server
 {
     public class ApplyKnockbackPacket : IPacket
     {
-        public byte PacketTypeId => 27;
+        public byte PacketTypeId => (byte)ServerPacketType.ApplyKnockback;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
 

@@ -1,10 +1,11 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
     public class CanRespawnPacket : IPacket
     {
-        public byte PacketTypeId => 22;
+        public byte PacketTypeId => (byte)ServerPacketType.CanRespawn;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
 

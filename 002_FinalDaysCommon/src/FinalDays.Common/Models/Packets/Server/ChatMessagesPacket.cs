@@ -16,7 +16,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.ChatMessages;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => 0;
+        public int SequenceChannel => (int)ServerOrderedChannel.Chat;
 
         public IList<ChatMessageSubpacket> Messages { get; }
         private readonly INetCompression _netCompression;

@@ -1,12 +1,13 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
     public class DisableAllPlayersPacket : IPacket
     {
-        public byte PacketTypeId => 32;
+        public byte PacketTypeId => (byte)ServerPacketType.DisableAllPlayers;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => 1;
+        public int SequenceChannel => (int)ServerOrderedChannel.StageEvents;
 
         public DisableAllPlayersPacket()
         {

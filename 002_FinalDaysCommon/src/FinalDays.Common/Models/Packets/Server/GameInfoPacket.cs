@@ -6,9 +6,9 @@ namespace FinalDays.Common.Models.Packets.Server
 {
     public class GameInfoPacket : IPacket
     {
-        public byte PacketTypeId => 13;
+        public byte PacketTypeId => (byte)ServerPacketType.GameInfo;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => 1;
+        public int SequenceChannel => (int)ServerOrderedChannel.StageEvents;
         public GameModeType GameMode { get; }
         public DifficultyType Difficulty { get; }
         public string Id { get; }

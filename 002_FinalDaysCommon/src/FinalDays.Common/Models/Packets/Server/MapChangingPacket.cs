@@ -1,12 +1,13 @@
+using FinalDays.Common.Definitions;
 using Lidgren.Network;
 
 namespace FinalDays.Common.Models.Packets.Server
 {
     public class MapChangingPacket : IPacket
     {
-        public byte PacketTypeId => 31;
+        public byte PacketTypeId => (byte)ServerPacketType.MapChanging;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableOrdered;
-        public int SequenceChannel => 1;
+        public int SequenceChannel => (int)ServerOrderedChannel.StageEvents;
 
         public MapChangingPacket()
         {

@@ -9,7 +9,7 @@ namespace FinalDays.Common.Models.Packets.Server
 {
     public class ObjectStatesPacket : IPacket
     {
-        public byte PacketTypeId => 15;
+        public byte PacketTypeId => (byte)ServerPacketType.ObjectStates;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
 

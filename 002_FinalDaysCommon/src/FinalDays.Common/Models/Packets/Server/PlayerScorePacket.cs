@@ -7,9 +7,9 @@ namespace FinalDays.Common.Models.Packets.Server
 {
     public class PlayerScorePacket : IPacket
     {
-        public byte PacketTypeId => 28;
+        public byte PacketTypeId => (byte)ServerPacketType.PlayerScore;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableSequenced;
-        public int SequenceChannel => 6;
+        public int SequenceChannel => (int)ServerSequencedChannel.PlayerScore;
 
         public int Score { get; }
 

@@ -24,7 +24,7 @@ namespace FinalDays.Common.Models.Packets.Server
 
         public int SequenceChannel
         {
-            get { return 1; }
+            get { return (int)ServerSequencedChannel.PlayerStats; }
         }
 
         public IList<PlayerStatSubpacket> PlayerStats { get; }

@@ -10,7 +10,7 @@ namespace FinalDays.Common.Models.Packets.Server
     {
         public byte PacketTypeId => (byte)ServerPacketType.PlayerVitals;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableSequenced;
-        public int SequenceChannel => 0;
+        public int SequenceChannel => (int)ServerSequencedChannel.PlayerVitals;
 
         // Should all be bytes; no need for floating point
         public int Health { get; }

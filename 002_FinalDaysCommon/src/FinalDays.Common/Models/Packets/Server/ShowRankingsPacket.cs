@@ -17,7 +17,7 @@ namespace FinalDays.Common.Models.Packets.Server
 
         public int SequenceChannel
         {
-            get { return 5; }
+            get { return (int)ServerSequencedChannel.ShowRankings; }
         }
 
         public RankingsType Type { get; }

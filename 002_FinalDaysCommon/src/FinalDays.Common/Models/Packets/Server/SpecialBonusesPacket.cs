@@ -5,7 +5,7 @@ namespace FinalDays.Common.Models.Packets.Server
 {
     public class SpecialBonusesPacket : IPacket
     {
-        public byte PacketTypeId => 29;
+        public byte PacketTypeId => (byte)ServerPacketType.SpecialBonuses;
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
         public int SurvivorBonus { get; }

@@ -18,7 +18,7 @@ namespace FinalDays.Common.Models.Packets.Server
 
         public int SequenceChannel
         {
-            get { return 1; }
+            get { return (int)ServerOrderedChannel.StageEvents; }
         }
 
         public StageDetailType Type { get; private set; }

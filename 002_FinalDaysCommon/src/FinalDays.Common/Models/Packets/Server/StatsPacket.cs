@@ -8,7 +8,7 @@ namespace FinalDays.Common.Models.Packets.Server
 {
     public class StatsPacket : IPacket
     {
-        public byte PacketTypeId => 30;
+        public byte PacketTypeId => (byte)ServerPacketType.Stats;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.ReliableUnordered;
         public int SequenceChannel => 0;
