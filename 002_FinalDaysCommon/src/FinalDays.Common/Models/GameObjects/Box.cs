@@ -28,7 +28,7 @@ namespace FinalDays.Common.Models.GameObjects
             this.Body.LinearDamping = 5;
             this.Body.AngularDamping = 5;
 
-            this.Body.CollisionCategories = Category.Cat6;
+            this.Body.CollisionCategories = CollisionCategory.Objects;
 
             this.Health = 100;
         }

@@ -19,7 +19,7 @@ namespace FinalDays.Common.Models.GameObjects
             Body.CreateFixture(Shape, this);
             Body.LinearDamping = 5f;
             Body.AngularDamping = 5f;
-            Body.CollisionCategories = Category.Cat6;
+            Body.CollisionCategories = CollisionCategory.Objects;
         }
 
         public override ObjectType ObjectType => ObjectType.BurningBarrel;

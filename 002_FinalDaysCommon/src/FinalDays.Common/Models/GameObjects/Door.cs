@@ -44,8 +44,8 @@ namespace FinalDays.Common.Models.GameObjects
             this.Body.LinearDamping = 5;
             this.Body.AngularDamping = 5;
 
-            this.Body.CollisionCategories = Category.Cat4;
-            this.Body.CollidesWith = ~(Category.Cat31 | Category.Cat4);
+            this.Body.CollisionCategories = CollisionCategory.Doors;
+            this.Body.CollidesWith = ~(CollisionCategory.Walls | CollisionCategory.Doors);
 
             this.Joint = JointFactory.CreatePrismaticJoint(physicsWorld, wall, this.Body, Vector2.Zero, axis, false);
             this.Joint.LimitEnabled = true;

@@ -9,8 +9,8 @@ namespace FinalDays.Common.Models.GameObjects
 {
     public class Grenade : GameObject
     {
-        protected const Category DefaultCollidesWith = Category.Cat31 | Category.Cat4;
-        protected const Category CollidesWithWhenLanded = Category.Cat31 | Category.Cat6 | Category.Cat4;
+        protected const Category DefaultCollidesWith = CollisionCategory.Walls | CollisionCategory.Doors;
+        protected const Category CollidesWithWhenLanded = CollisionCategory.Walls | CollisionCategory.Objects | CollisionCategory.Doors;
 
         public const float StartingBeepInterval = 1;
 
@@ -32,7 +32,7 @@ namespace FinalDays.Common.Models.GameObjects
             this.Body.AngularDamping = 5;
             this.Body.Restitution = 0.5f;
 
-            this.Body.CollisionCategories = Category.Cat8;
+            this.Body.CollisionCategories = CollisionCategory.Grenades;
             this.Body.CollidesWith = DefaultCollidesWith;
         }
         

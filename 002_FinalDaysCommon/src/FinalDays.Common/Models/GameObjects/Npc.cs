@@ -35,8 +35,8 @@ namespace FinalDays.Common.Models.GameObjects
             this.Body.LinearDamping = 5;
             this.Body.AngularDamping = 5;
 
-            this.Body.CollisionCategories = Category.Cat3;
-            this.Body.CollidesWith = ~Category.Cat30;
+            this.Body.CollisionCategories = CollisionCategory.NPCs;
+            this.Body.CollidesWith = ~CollisionCategory.MaskWalls;
 
             this._creationTime = DateTime.UtcNow;
         }

@@ -15,8 +15,8 @@ namespace FinalDays.Common.Models.GameObjects
     {
         public const float Radius = 12f / 32;
 
-        protected const Category DefaultCollidesWith = ~(Category.Cat3 | Category.Cat4);
-        protected const Category CollidesWithWhenThrown = Category.Cat31 | Category.Cat4;
+        protected const Category DefaultCollidesWith = ~(CollisionCategory.NPCs | CollisionCategory.Doors);
+        protected const Category CollidesWithWhenThrown = CollisionCategory.Walls | CollisionCategory.Doors;
 
         public override ObjectType ObjectType => ObjectType.PowerUp;
 
@@ -40,7 +40,7 @@ namespace FinalDays.Common.Models.GameObjects
             this.Body.Restitution = 0.5f;
             this.Body.FixedRotation = true;
 
-            this.Body.CollisionCategories = Category.Cat2;
+            this.Body.CollisionCategories = CollisionCategory.Items;
             this.Body.CollidesWith = DefaultCollidesWith;
 
             this.Body.OnCollision += this.OnCollision;

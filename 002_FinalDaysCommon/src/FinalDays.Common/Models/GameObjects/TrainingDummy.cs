@@ -8,11 +8,11 @@ namespace FinalDays.Common.Models.GameObjects
 {
     public abstract class TrainingDummy : GameObject, IShootable, ITargetable
     {
-        private const int CircleCount = 8;
+        private const int EllipseEdgeCount = 8;
 
         public override ObjectType ObjectType => ObjectType.TrainingDummy;
 
-        private static readonly Shape Shape = new PolygonShape(PolygonTools.CreateEllipse(15.5f / 32, 8.5f / 32, CircleCount), density: 9);
+        private static readonly Shape Shape = new PolygonShape(PolygonTools.CreateEllipse(15.5f / 32, 8.5f / 32, EllipseEdgeCount), density: 9);
 
         protected TrainingDummy(World physicsWorld, Vector2 position, float rotation)
             : base(physicsWorld)
@@ -23,7 +23,7 @@ namespace FinalDays.Common.Models.GameObjects
             this.Body.LinearDamping = 5;
             this.Body.AngularDamping = 5;
 
-            this.Body.CollisionCategories = Category.Cat6;
+            this.Body.CollisionCategories = CollisionCategory.Objects;
         }
     }
 }

@@ -1,4 +1,5 @@
 using FarseerPhysics.Dynamics;
+using FinalDays.Common.Definitions;
 using Microsoft.Xna.Framework;
 
 namespace FinalDays.Common.Models.MapTiles
@@ -9,7 +10,7 @@ namespace FinalDays.Common.Models.MapTiles
     public class CollidableTile : PhysicsTile, ILightOccluder, ISoundOccluder, IShootable
     {
         public CollidableTile(byte tileId, World physicsWorld, Vector2 position, bool willCreateBody) 
-            : base(tileId, physicsWorld, position, Category.Cat31, willCreateBody)
+            : base(tileId, physicsWorld, position, CollisionCategory.Walls, willCreateBody)
         {
             // DO NOTHING
         }

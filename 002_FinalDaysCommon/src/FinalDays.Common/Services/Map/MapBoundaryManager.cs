@@ -1,5 +1,6 @@
 using FarseerPhysics.Dynamics;
 using FarseerPhysics.Factories;
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Models;
 using Microsoft.Xna.Framework;
@@ -37,7 +38,7 @@ namespace FinalDays.Common.Services.Map
         {
             var dimensions = lowerRight - upperLeft;
             var body = BodyFactory.CreateRectangle(_physicsWorld, dimensions.X, dimensions.Y, BoundaryWidth, upperLeft + dimensions / 2f, 0f, BodyType.Static, null);
-            body.CollisionCategories = Category.Cat31;
+            body.CollisionCategories = CollisionCategory.Walls;
             return body;
         }
 

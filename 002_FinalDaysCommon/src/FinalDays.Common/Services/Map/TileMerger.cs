@@ -3,6 +3,7 @@ using System.Diagnostics;
 using FarseerPhysics.Collision.Shapes;
 using FarseerPhysics.Common;
 using FarseerPhysics.Dynamics;
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Models;
 using FinalDays.Common.Models.MapTiles;
 using Microsoft.Xna.Framework;
@@ -142,7 +143,7 @@ namespace FinalDays.Common.Services.Map
                 0f, BodyType.Static, firstTile);
             var shapeVertices = PolygonTools.CreateRectangle(width / 2f, height / 2f);
             body.CreateFixture(new PolygonShape(shapeVertices, 1f), firstTile);
-            body.CollisionCategories = firstTile is MaskTile ? Category.Cat30 : Category.Cat31;
+            body.CollisionCategories = firstTile is MaskTile ? CollisionCategory.MaskWalls : CollisionCategory.Walls;
 
             for (int y = yStart; y <= yEnd; y++)
             {
