@@ -477,21 +477,21 @@ namespace FinalDays.Common.Extensions
 
 		public static IPAddress GetNetworkAddress(this IPAddress address, IPAddress subnetMask)
 		{
-			byte[] ipAdressBytes = address.GetAddressBytes();
+			byte[] ipAddressBytes = address.GetAddressBytes();
 			byte[] subnetMaskBytes = subnetMask.GetAddressBytes();
 
-			if (ipAdressBytes.Length != subnetMaskBytes.Length)
+			if (ipAddressBytes.Length != subnetMaskBytes.Length)
 			{
 				throw new ArgumentException("Lengths of IP address and subnet mask do not match.");
 			}
 
-			var broadcastAddress = new byte[ipAdressBytes.Length];
-			for (int i = 0; i < broadcastAddress.Length; i++)
+			var networkAddressBytes = new byte[ipAddressBytes.Length];
+			for (int i = 0; i < networkAddressBytes.Length; i++)
 			{
-				broadcastAddress[i] = (byte)(ipAdressBytes[i] & subnetMaskBytes[i]);
+				networkAddressBytes[i] = (byte)(ipAddressBytes[i] & subnetMaskBytes[i]);
 			}
 
-			return new IPAddress(broadcastAddress);
+			return new IPAddress(networkAddressBytes);
 		}
 
 		public static bool IsInSameSubnet(this IPAddress address2, IPAddress address, IPAddress subnetMask)

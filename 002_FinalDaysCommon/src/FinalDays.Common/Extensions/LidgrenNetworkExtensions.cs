@@ -222,9 +222,9 @@ namespace FinalDays.Common.Extensions
         {
             using (var outputStream = new MemoryStream())
             {
-                using (var gzip = new DeflateStream(outputStream, CompressionMode.Compress))
+                using (var deflate = new DeflateStream(outputStream, CompressionMode.Compress))
                 {
-                    gzip.Write(input, 0, input.Length);
+                    deflate.Write(input, 0, input.Length);
                 }
 
                 return outputStream.ToArray();
@@ -237,9 +237,9 @@ namespace FinalDays.Common.Extensions
             {
                 using (var inputStream = new MemoryStream(input))
                 {
-                    using (var gzip = new DeflateStream(inputStream, CompressionMode.Decompress))
+                    using (var deflate = new DeflateStream(inputStream, CompressionMode.Decompress))
                     {
-                        gzip.CopyTo(outputStream);
+                        deflate.CopyTo(outputStream);
                     }
                 }
 
@@ -337,7 +337,7 @@ namespace FinalDays.Common.Extensions
             var b = msg.ReadRangedFloatingPoint(0, 1, bitsPerChannel);
             var a = includeAlpha ? msg.ReadRangedFloatingPoint(0, 1, bitsPerChannel) : 1.0;
 
-            return new Color((float) r, (float) g, (float) b, (float) a);
+            return new Color(r, g, b, (float) a);
         }
         #endregion
 

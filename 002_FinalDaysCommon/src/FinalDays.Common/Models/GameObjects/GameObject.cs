@@ -125,9 +125,7 @@ namespace FinalDays.Common.Models.GameObjects
         public float RelativeAngleTo(Vector2 position)
         {
             float absoluteAngle = (position - this.Body.Position).VectorToAngle();
-            float relativeAngle = MathHelper.WrapAngle(absoluteAngle - this.Body.Rotation);
-
-            return relativeAngle;
+            return MathHelper.WrapAngle(absoluteAngle - this.Body.Rotation);
         }
         
         public float DistanceTo(GameObject otherObject)

@@ -310,10 +310,10 @@ namespace FinalDays.Common.Models.GameObjects
       return SeparateFrom(gameObject, diff, initialDistance, targetDistance);
     }
 
-    protected float SeparateFrom(GameObject gameObject, Vector2 diff, float intialDistance, float targetDistance)
+    protected float SeparateFrom(GameObject gameObject, Vector2 diff, float initialDistance, float targetDistance)
     {
       var magnitude = diff.Length();
-      var distance = intialDistance;
+      var distance = initialDistance;
 
       Logger.Instance.Debug($"Player.SeparateFrom: Initial distance = {distance} (target = {targetDistance})");
       while (Math.Abs(distance - targetDistance) >= 0.001f)
@@ -335,7 +335,7 @@ namespace FinalDays.Common.Models.GameObjects
     private bool CanPickUpWeapon(WeaponType type)
     {
       var slot = AmmoInventory[AmmoSlots[type]];
-      if (AmmoInventory.TotalClips < BaseShoveDamage)
+      if (AmmoInventory.TotalClips < AmmoInventory.MaxTotalClips)
       {
         //Allowed to pick up weapons of any type if inventory is below a certain size
         if (slot != null)

@@ -24,14 +24,13 @@ namespace FinalDays.Common.Models.Missions
         public static LastStandMissionDetail Create(string name, string map,
             string size = "Small", AchievementType? survivorAchievement = null, string lockedMessage = null)
         {
-            var detail = new LastStandMissionDetail(name)
+            return new LastStandMissionDetail(name)
             {
                 Map = map,
                 Description = "Map Size: " + size,
                 SurvivorAchievement = survivorAchievement,
                 LockedMessage = lockedMessage,
             };
-            return detail;
         }
     }
 

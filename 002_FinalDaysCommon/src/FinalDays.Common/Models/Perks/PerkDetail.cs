@@ -1,3 +1,4 @@
+using FinalDays.Common.Models.GameObjects;
 using FinalDays.Common.Models.Weapons;
 using System.Collections.Generic;
 
@@ -107,9 +108,9 @@ namespace FinalDays.Common.Models.Perks
             StartingArmour = 0;
             StartingClips = 3;
 
-            ShoveForce = 15f;
-            ShoveDamage = 10;
-            ShoveStunDuration = 1.0f;
+            ShoveForce = Player.BaseShoveForce;
+            ShoveDamage = Player.BaseShoveDamage;
+            ShoveStunDuration = Player.BaseShoveStunDuration;
         }
 
         public static PerkDetail CreateNormal()

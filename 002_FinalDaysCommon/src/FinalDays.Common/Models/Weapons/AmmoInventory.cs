@@ -34,7 +34,7 @@ namespace FinalDays.Common.Models.Weapons
 
         public AmmoInventory()
         {
-            Slots = new AmmoSlot[8];
+            Slots = new AmmoSlot[WeaponDetails.TotalWeapons];
             Slots[0] = new AmmoSlot(this, WeaponType.Standard);
 
             _lastTotalClips = 0;

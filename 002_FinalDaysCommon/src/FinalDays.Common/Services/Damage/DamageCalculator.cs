@@ -14,8 +14,7 @@ namespace FinalDays.Common.Services.Damage
         {
             float hitDamageCurve = MathF.Pow(weapon.DamageCurveValue, hitDistance - 0.05f - weapon.DamageCurveOffset);
             hitDamageCurve = MathHelper.Clamp(hitDamageCurve, 0f, 1f);
-            int damage = System.Convert.ToInt32(weapon.BaseDamage + weapon.AdditionalDamage * hitDamageCurve);
-            return damage;
+            return System.Convert.ToInt32(weapon.BaseDamage + weapon.AdditionalDamage * hitDamageCurve);
         }
     }
 }

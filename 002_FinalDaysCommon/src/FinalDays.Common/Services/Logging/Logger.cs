@@ -114,10 +114,10 @@ namespace FinalDays.Common.Services.Logging
 			string[] statsFiles = Directory.GetFiles(LogsFolder, "ConnectionStats_*.*");
 			foreach (string fileName in statsFiles)
 			{
-				string fnwe = Path.GetFileNameWithoutExtension(fileName);
-				if (fnwe.Length >= 30)	// Just in case other characters are later added after the timestamp
+				string nameWithoutExtension = Path.GetFileNameWithoutExtension(fileName);
+				if (nameWithoutExtension.Length >= 30)	// Just in case other characters are later added after the timestamp
 				{
-					string timestamp = fnwe.Substring(16, 14);
+					string timestamp = nameWithoutExtension.Substring(16, 14);
 					DateTime dateTime;
 					if (DateTime.TryParseExact(timestamp, "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out dateTime))
 					{

@@ -97,15 +97,15 @@ namespace FinalDays.Common.Services.Map
                 if (tmxMap.Width > 255 || tmxMap.Height > 255)
                     throw new ContentLoadException("Map is too large! Max is 255x255.");
 
-                if (tmxMap.Layers.Count < 2 || !tmxMap.Layers.Contains("Special"))
+                if (tmxMap.Layers.Count < 2 || !tmxMap.Layers.Contains(TmxHelper.SpecialLayerId))
                     throw new ContentLoadException("Map is missing required layers! At least 'Terrain' and 'Special' must be present.");
             }
 
             var mapDetail = new MapDetail(assetName, tmxMap.Width, tmxMap.Height);
 
             var tileLayer = tmxMap.Layers[0];
-            var upperLayer = tmxMap.Layers.Contains("Upper") ? tmxMap.Layers["Upper"] : null;
-            var specialLayer = tmxMap.Layers["Special"];
+            var upperLayer = tmxMap.Layers.Contains(TmxHelper.UpperLayerId) ? tmxMap.Layers[TmxHelper.UpperLayerId] : null;
+            var specialLayer = tmxMap.Layers[TmxHelper.SpecialLayerId];
 
             for (var y = 0; y < mapDetail.Height; y++)
             {
@@ -122,23 +122,23 @@ namespace FinalDays.Common.Services.Map
 
             mapDetail.Properties = tmxMap.Properties;
 
-            if (tmxMap.ObjectGroups.Contains("Lighting"))
+            if (tmxMap.ObjectGroups.Contains(TmxHelper.LightingLayerId))
             {
                 mapDetail.AmbientLightLevel = tmxMap.BackgroundColor.R / 255f;
                 mapDetail.Lights = TmxHelper.GetLightsFromTmxMap(tmxMap, MyRandom.Instance).ToList();
             }
 
-            if (tmxMap.ObjectGroups.Contains("Sensors"))
+            if (tmxMap.ObjectGroups.Contains(TmxHelper.SensorsLayerId))
             {
-                foreach (var tmxSensor in tmxMap.ObjectGroups["Sensors"].Objects)
+                foreach (var tmxSensor in tmxMap.ObjectGroups[TmxHelper.SensorsLayerId].Objects)
                 {
                     mapDetail.Sensors.Add(new SensorDetail(tmxSensor, tmxMap));
                 }
             }
 
-            if (tmxMap.ObjectGroups.Contains("Objects"))
+            if (tmxMap.ObjectGroups.Contains(TmxHelper.ObjectsLayerId))
             {
-                foreach (var tmxObject in tmxMap.ObjectGroups["Objects"].Objects)
+                foreach (var tmxObject in tmxMap.ObjectGroups[TmxHelper.ObjectsLayerId].Objects)
                 {
                     ObjectDetail objectDetail;
                     if (ObjectDetail.TryCreate(tmxObject, tmxMap, out objectDetail))

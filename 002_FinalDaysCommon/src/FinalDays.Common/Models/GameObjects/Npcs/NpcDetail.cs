@@ -746,7 +746,7 @@ namespace FinalDays.Common.Models.GameObjects.Npcs
 				SecondsToBuildUp = 0.75f,
 				BuildUpSpeed = 0f,
 				Duration = 0.35f,
-				Speed = MiniBossBaseDropChance,
+				Speed = 10f,
 				KnockbackForce = 30f,
 				DamageMultiplier = 1.25f,
 				SecondsBetweenCharges = 5f,

@@ -101,10 +101,10 @@ namespace FinalDays.Common.Models.Packets.Client
         public NetOutgoingMessage CreateMessage(NetClient client)
         {
             var sizeBytes = 1 + (1 + DesiredPlayerName.Length) + 1 + 1 + 8;
-            var hm = client.CreateMessage(sizeBytes);
-            hm.Write(ProtocolVersion);
-            hm.Write(DesiredPlayerName);
-            hm.Write((byte)_perkType);
+            var message = client.CreateMessage(sizeBytes);
+            message.Write(ProtocolVersion);
+            message.Write(DesiredPlayerName);
+            message.Write((byte)_perkType);
 
             var flagByte = (byte) 0;
             if (_isDemo)
@@ -115,9 +115,9 @@ namespace FinalDays.Common.Models.Packets.Client
             {
                 flagByte |= (byte) FlagBits.IsSteamUser;
             }
-            hm.Write(flagByte);
-            hm.Write(NetworkGroupId);
-            return hm;
+            message.Write(flagByte);
+            message.Write(NetworkGroupId);
+            return message;
         }
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using FinalDays.Common.Definitions;
 using FinalDays.Common.Extensions;
 using FinalDays.Common.Models.GameObjects;
 using Lidgren.Network;
@@ -12,7 +13,7 @@ namespace FinalDays.Common.Models.Packets.Common
     {
         private readonly List<PhysicsUpdateSubpacket> _updatePool;
         
-        public byte PacketTypeId => 1;
+        public byte PacketTypeId => (byte)CommonPacketType.PhysicsUpdates;
 
         public NetDeliveryMethod DeliveryMethod => NetDeliveryMethod.Unreliable;
 
@@ -87,27 +88,27 @@ namespace FinalDays.Common.Models.Packets.Common
         
         private int FindIndexOfUpdateClosestToAllOtherUpdates()
         {
-            float leastDistanceSq = float.MaxValue;
+            float leastTotalDistance = float.MaxValue;
             int bestIdx = -1;
 
             for (int i = 0; i < PhysicsUpdates.Count; ++i)
             {
                 var updateA = PhysicsUpdates[i].PhysicsDetail;
-                float distanceSq = 0.0f;
+                float totalDistance = 0.0f;
 
                 for (int j = 0; j < PhysicsUpdates.Count; ++j)
                 {
                     if (j != i)
                     {
                         var updateB = PhysicsUpdates[j].PhysicsDetail;
-                        distanceSq += Math.Abs(updateA.Position.X - updateB.Position.X) +
+                        totalDistance += Math.Abs(updateA.Position.X - updateB.Position.X) +
                                       Math.Abs(updateA.Position.Y - updateB.Position.Y);
                     }
                 }
 
-                if (distanceSq < leastDistanceSq)
+                if (totalDistance < leastTotalDistance)
                 {
-                    leastDistanceSq = distanceSq;
+                    leastTotalDistance = totalDistance;
                     bestIdx = i;
                 }
             }
