@@ -81,10 +81,10 @@ namespace FinalDays.Client
             {
                 Logger.Instance.Debug("Setting window resolution: " + GameOptions.ScreenWidth + 'x' + GameOptions.ScreenHeight);
 
-                if (GameOptions.ScreenWidth < 480 || GameOptions.ScreenHeight < 360)
+                if (GameOptions.ScreenWidth < GameOptions.MinScreenWidth || GameOptions.ScreenHeight < GameOptions.MinScreenHeight)
                 {
-                    GameOptions.ScreenWidth = 480;
-                    GameOptions.ScreenHeight = 360;
+                    GameOptions.ScreenWidth = GameOptions.MinScreenWidth;
+                    GameOptions.ScreenHeight = GameOptions.MinScreenHeight;
                     Logger.Instance.Debug("Resolution too low! Forcing to " + GameOptions.ScreenWidth + 'x' + GameOptions.ScreenHeight);
                 }
 
@@ -215,7 +215,7 @@ namespace FinalDays.Client
             GameOptions.ScreenHeight = Convert.ToInt32(desktopResolution.Height / GameOptions.RawScreenScale);
 
             Logger.Instance.Debug("Fullscreen resolution: " + GameOptions.ScreenWidth + 'x' + GameOptions.ScreenHeight + " (x" + GameOptions.RawScreenScale.ToString("0.00") + ")");
-            if (GameOptions.ScreenWidth < 480 || GameOptions.ScreenHeight < 360)
+            if (GameOptions.ScreenWidth < GameOptions.MinScreenWidth || GameOptions.ScreenHeight < GameOptions.MinScreenHeight)
             {
                 var bestMatch = ResolutionHelper.GetSoftFullScreenResolutions(desktopResolution).OrderBy(r => r.Width * r.Height).FirstOrDefault() ?? new ResolutionOption(desktopResolution);
                 Logger.Instance.Debug("Fullscreen resolution too low! Using lowest allowed: " + bestMatch.Width + 'x' + bestMatch.Height + " (x" + bestMatch.Scale.ToString("0.00") + ")");

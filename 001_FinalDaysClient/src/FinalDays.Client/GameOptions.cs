@@ -121,7 +121,7 @@ namespace FinalDays.Client
             get { return _soundVolume; }
             set
             {
-                _soundVolume = MyMath.Clamp(value, 0, 10);
+                _soundVolume = MyMath.Clamp(value, 0, AudioHelper.MaxLevel);
                 Logger.Instance.Debug(string.Format("Setting sound volume to: {0}", _soundVolume));
                 ApplySoundVolume(_soundVolume);
             }
@@ -133,7 +133,7 @@ namespace FinalDays.Client
             get { return _musicVolume; }
             set
             {
-                _musicVolume = MyMath.Clamp(value, 0, 10);
+                _musicVolume = MyMath.Clamp(value, 0, AudioHelper.MaxLevel);
                 Logger.Instance.Debug(string.Format("Setting music volume to: {0}", _musicVolume));
                 ApplyMusicVolume(_musicVolume);
             }

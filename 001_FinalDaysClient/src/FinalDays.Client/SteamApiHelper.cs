@@ -109,7 +109,7 @@ namespace FinalDays.Client
             _getAuthSessionTicketResponse = Steamworks.Callback<Steamworks.GetAuthSessionTicketResponse_t>.Create(
                 OnGetAuthSessionTicketResponse);
             _personaStateChange = Steamworks.Callback<Steamworks.PersonaStateChange_t>.Create(
-                OnPersonaStageChange);
+                OnPersonaStateChange);
             _userStatsReceived = Steamworks.Callback<Steamworks.UserStatsReceived_t>.Create(
                 OnUserStatsReceived);
             _userStatsStored = Steamworks.Callback<Steamworks.UserStatsStored_t>.Create(
@@ -443,7 +443,7 @@ namespace FinalDays.Client
             ServerJoinRequested?.Invoke(null, callback.m_rgchServer);
         }
 
-        static void OnPersonaStageChange(Steamworks.PersonaStateChange_t param)
+        static void OnPersonaStateChange(Steamworks.PersonaStateChange_t param)
         {
             PersonaStateChanged?.Invoke(null, param);
         }

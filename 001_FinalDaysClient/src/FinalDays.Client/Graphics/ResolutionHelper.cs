@@ -61,7 +61,7 @@ namespace FinalDays.Client.Graphics
             var width = System.Convert.ToInt32(currentDisplayMode.Width / scale);
             var height = System.Convert.ToInt32(currentDisplayMode.Height / scale);
 
-            if (width < 480 || height < 360) // user interface is too small
+            if (width < GameOptions.MinScreenWidth || height < GameOptions.MinScreenHeight) // user interface is too small
             {
                 return false;
             }

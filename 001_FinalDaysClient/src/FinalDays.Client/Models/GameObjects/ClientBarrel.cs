@@ -105,7 +105,7 @@ namespace FinalDays.Client.Models.GameObjects
             {
                 _explosionCountdown--;
 
-                float alpha = (75 - _explosionCountdown) / 75f;
+                float alpha = (IgnitedCountdown - _explosionCountdown) / (float)IgnitedCountdown;
                 float radius = StartingFireRadius + (EndingFireRadius - StartingFireRadius) * alpha;
                 _fireSplat.UpdateRadius(radius);
             }
@@ -131,7 +131,7 @@ namespace FinalDays.Client.Models.GameObjects
                     if (_fireSplat != null)
                         return;
 
-                    _explosionCountdown = 75;
+                    _explosionCountdown = IgnitedCountdown;
                     _fireSplat = _gameWorld.Map.SplatPool.CreateFire(this, 0, StartingFireRadius);
                     _gameWorld.Map.AirSplats.Add(_fireSplat);
                     break;

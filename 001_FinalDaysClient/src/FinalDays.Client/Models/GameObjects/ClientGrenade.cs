@@ -72,7 +72,7 @@ namespace FinalDays.Client.Models.GameObjects
         public override void Update()
         {
             if (!_gameWorld.IsPaused)
-                NextBeepDueIn -= 1f / 60f;
+                NextBeepDueIn -= ClientConstants.DeltaTime;
 
             base.Update();
 

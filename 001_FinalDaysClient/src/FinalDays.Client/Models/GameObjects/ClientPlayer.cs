@@ -476,7 +476,7 @@ namespace FinalDays.Client.Models.GameObjects
             // is buggered and you can spawn too quickly as a result.
             if (!_gameWorld.IsPaused)
             {
-                CanSpawnIn = Math.Max(CanSpawnIn - 1f / 60f, 0);
+                CanSpawnIn = Math.Max(CanSpawnIn - ClientConstants.DeltaTime, 0);
             }
 
             PhysicsCorrector.ApplyCorrection();
@@ -486,7 +486,7 @@ namespace FinalDays.Client.Models.GameObjects
 
             if (_invincibleFor > 0 && !_gameWorld.IsPaused)
             {
-                _invincibleFor = Math.Max(_invincibleFor - 1f / 60f, 0);
+                _invincibleFor = Math.Max(_invincibleFor - ClientConstants.DeltaTime, 0);
             }
         }
 
@@ -853,7 +853,7 @@ namespace FinalDays.Client.Models.GameObjects
             if (!packet.WasActive)
             {
                 var str = (ReferenceEquals(this, _gameWorld.LocalPlayer) ? "You have" : $"{Name} has") + " spawned.";
-                _gameWorld.AddChatMessage(str, 15, Color.White);
+                _gameWorld.AddChatMessage(str, Services.Chat.ChatMessage.TrivialMessageDuration, Color.White);
             }
         }
 
@@ -896,8 +896,8 @@ namespace FinalDays.Client.Models.GameObjects
             colours = new[] { LegColors[0], LegColors[1], bloodTint };
             CreateGib("Player/Gibs/leg", colours, GibSplat.GetRandomLimbGibOffset(MyRandom.Instance.NextSingle() * MathHelper.PiOver2, Body.Rotation, 1f));
 
-            var spublight = _gameWorld.Map.LightPool.CreateFadeLightRenderer(Body.Position, 2f, FlashlightRenderer.FlashlightColor, 3.0f, 2.0f);
-            _gameWorld.Map.Lights.Add(spublight);
+            var deathLight = _gameWorld.Map.LightPool.CreateFadeLightRenderer(Body.Position, 2f, FlashlightRenderer.FlashlightColor, 3.0f, 2.0f);
+            _gameWorld.Map.Lights.Add(deathLight);
 
             DisplayKillMessage();
         }

@@ -261,7 +261,7 @@ namespace FinalDays.Client.Models.GameObjects
                 BulletFireDetail fireDetail = _bulletHitCalculator.FireBullet(AimingAngleVariation);
 
                 CollisionDetail collisionDetail = fireDetail.CollisionDetail;
-                bool isHonest = collisionDetail != null;
+                bool hasEnd = collisionDetail != null;
                 Vector2 stopPosition = fireDetail.StopPosition;
 
                 if (CurrentWeapon.Detail.IsExplosive)
@@ -273,7 +273,7 @@ namespace FinalDays.Client.Models.GameObjects
                     }
 
                     collisionDetails.Add(collisionDetail);
-                    isHonest = false; // Void detail
+                    hasEnd = false; // Void detail
                 }
                 else if (collisionDetail?.CollidedWith != null)
                 {
@@ -285,7 +285,7 @@ namespace FinalDays.Client.Models.GameObjects
                         int particleCount = MathHelper.Clamp(DamageCalculator.Calculate(CurrentWeapon.Detail, collisionDetail.HitDistance) / 20, 1, 8);
                         _gameWorld.WorldManager.PlaySharedBloodSprayEffect(collisionDetail.HitPoint, collisionDetail.Angle, particleCount);
 
-                        isHonest = false; // Void detail
+                        hasEnd = false; // Void detail
 
                         // Shorten the bullet track length as the bullet is considered as
                         // "stopped" by a hostile entity or an obstruction
@@ -295,7 +295,7 @@ namespace FinalDays.Client.Models.GameObjects
 
                 // Create the bullet trail
                 var ammoDetail = _gameWorld.LocalPlayer.CurrentWeapon.Detail;
-                var bulletTrail = _gameWorld.Map.SplatPool.CreateBulletTrail(fireDetail.StartPosition, stopPosition, fireDetail.Angle, ammoDetail, isHonest);
+                var bulletTrail = _gameWorld.Map.SplatPool.CreateBulletTrail(fireDetail.StartPosition, stopPosition, fireDetail.Angle, ammoDetail, hasEnd);
                 _gameWorld.Map.AirSplats.Add(bulletTrail);
             }
 
@@ -333,7 +333,7 @@ namespace FinalDays.Client.Models.GameObjects
         private void StartShove()
         {
             _isShoving = true;
-            _shoveFinishTime = DateTime.UtcNow.AddSeconds(0.4f);
+            _shoveFinishTime = DateTime.UtcNow.AddSeconds(TotalShoveDuration);
 
             if (_isReloading)
             {
@@ -723,7 +723,7 @@ namespace FinalDays.Client.Models.GameObjects
             {
                 if (!_gameWorld.IsPaused)
                 {
-                    _reloadElapsed += 1f / 60;
+                    _reloadElapsed += ClientConstants.DeltaTime;
                 }
 
                 if (_reloadElapsed >= ReloadDuration)
@@ -855,8 +855,7 @@ namespace FinalDays.Client.Models.GameObjects
                 return DraggedObject;
             }
 
-            var gameObject = _interactableObjectFinder.FindClosest();
-            return gameObject;
+            return _interactableObjectFinder.FindClosest();
         }
 
         public void Interact(GameObject interactObject)

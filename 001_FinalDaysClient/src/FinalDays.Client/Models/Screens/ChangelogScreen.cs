@@ -161,7 +161,7 @@ namespace FinalDays.Client.Models.Screens
 
             const int STARTING_OFFSET = 120;
             const int TEXT_PADDING = 10;
-            const int EXTRA_VERTICES = 2;   // 1 at the top, 1 at the bottom
+            const int EXTRA_LINES = 2;   // 1 at the top, 1 at the bottom
 
             int creditsHeight = _creditsRectangle.Height;
             var font = ContentProvider.SmallFontWithOutline;
@@ -170,10 +170,10 @@ namespace FinalDays.Client.Models.Screens
             _position = MathHelper.Clamp(_position, 0, maximumOffset - 1);
 
             int y = TEXT_PADDING - _position / 2;
-            int verticesLost = y > -lineHeight ? 0 : -y / lineHeight;
-            y += verticesLost * lineHeight;
+            int hiddenLineCount = y > -lineHeight ? 0 : -y / lineHeight;
+            y += hiddenLineCount * lineHeight;
 
-            int visibleLines = creditsHeight / lineHeight + EXTRA_VERTICES;
+            int visibleLines = creditsHeight / lineHeight + EXTRA_LINES;
 
             spriteBatch.Begin();
             spriteBatch.Draw(ContentProvider.BlankTexture, _creditsRectangle, Color.Black * (0.5f * TransitionAlpha));
@@ -183,7 +183,7 @@ namespace FinalDays.Client.Models.Screens
             spriteBatch.Begin(blendState: BlendState.AlphaBlend, rasterizerState: RasterizerStateExt.ScissorTestEnabled);
 
             y += STARTING_OFFSET;
-            foreach (var text in _textLines.Skip(verticesLost).Take(visibleLines))
+            foreach (var text in _textLines.Skip(hiddenLineCount).Take(visibleLines))
             {
                 var textColor = text.Length >= 2 && text[0] == 'v' ? Color.Gold : Color.White;    // Check if it's a version (starts with 'v')
                 spriteBatch.DrawStringWithShadow(font, text, new Vector2(_creditsRectangle.Left + TEXT_PADDING, y), textColor * TransitionAlpha);

@@ -306,7 +306,7 @@ namespace FinalDays.Client.Models.Screens
             }
 
             // Difficulty mismatch is undesired
-            var diffDiff = (int)Math.Abs(serverDetail.Difficulty.Value - _gameOptionsMenuProvider.SelectedDifficulty);
+            var diffDiff = Math.Abs(serverDetail.Difficulty.Value - _gameOptionsMenuProvider.SelectedDifficulty);
             if (diffDiff > 1) return false;
             score += diffDiff * 20;
 

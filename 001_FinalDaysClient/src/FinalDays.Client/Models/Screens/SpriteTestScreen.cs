@@ -85,8 +85,7 @@ namespace FinalDays.Client.Models.Screens
 
         private SpriteLayers GetLayersFor(string prefix, string frame = "idle")
         {
-            SpriteLayers layers = ContentProvider.SpriteSheet.FindLayersFor($"{_npcDetail.SpriteName}/{prefix}/{frame}");
-            return layers;
+            return ContentProvider.SpriteSheet.FindLayersFor($"{_npcDetail.SpriteName}/{prefix}/{frame}");
         }
 
         private void DrawPlayer()
@@ -118,8 +117,7 @@ namespace FinalDays.Client.Models.Screens
 
         private SpriteLayers GetPlayerLayersFor(string prefix, string frame = "idle")
         {
-            SpriteLayers layers = ContentProvider.SpriteSheet.FindLayersFor($"Player/{prefix}/{frame}");
-            return layers;
+            return ContentProvider.SpriteSheet.FindLayersFor($"Player/{prefix}/{frame}");
         }
     }
 }

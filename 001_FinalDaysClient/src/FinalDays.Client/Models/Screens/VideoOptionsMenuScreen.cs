@@ -206,7 +206,7 @@ namespace FinalDays.Client.Models.Screens
                 }
 
                 _resolutions = availableResolutions
-                    .Where(r => r.Width >= 480 && r.Height >= 360)
+                    .Where(r => r.Width >= GameOptions.MinScreenWidth && r.Height >= GameOptions.MinScreenHeight)
                     .Where(r => r.Width <= maxWidth && r.Height <= maxHeight)
                     .Distinct()
                     .OrderBy(r => MyMath.RoundTo(r.Width / (float)r.Height, 0.01f))

@@ -106,7 +106,7 @@ namespace FinalDays.Client.Models.Splats
 			if (!this.IsActive)
 				return;
 
-			int frame = Convert.ToInt32(this.Age / (1 / 60f));
+			int frame = Convert.ToInt32(this.Age / ClientConstants.DeltaTime);
 
 			if (frame >= 3)
 			{

@@ -86,7 +86,7 @@ namespace FinalDays.Client.Models.Splats
 			if (this._isMoving)
 			{
 				float elapsedTime = (float)(this._gameWorld.TotalGameTime - this._lastDrawTime).TotalSeconds;
-				elapsedTime /= (1 / 60f); // Target 60fps
+				elapsedTime /= ClientConstants.DeltaTime; // Target 60fps
 
 				float drag = MathF.Pow(0.9f, elapsedTime);
 

@@ -78,7 +78,7 @@ namespace FinalDays.Client.Models.Splats
 
             _nextAddTime = RoughTimerHelper.GetTimestamp() + RoughTimerHelper.ConvertFromSeconds(delay);
             if (lifetime > 0)
-                _deathTime = _nextAddTime + (long)RoughTimerHelper.ConvertFromSeconds(lifetime);
+                _deathTime = _nextAddTime + RoughTimerHelper.ConvertFromSeconds(lifetime);
             else
                 _deathTime = null;
 
@@ -90,14 +90,14 @@ namespace FinalDays.Client.Models.Splats
             if (_deathTime == null)
                 return;
 
-            var newDeathtime = RoughTimerHelper.GetTimestamp() + (long)RoughTimerHelper.ConvertFromSeconds(lifetime);
+            var newDeathtime = RoughTimerHelper.GetTimestamp() + RoughTimerHelper.ConvertFromSeconds(lifetime);
             if (newDeathtime > _deathTime)
                 _deathTime = newDeathtime;
         }
 
         public void ForceLifetime(float lifetime)
         {
-            _deathTime = RoughTimerHelper.GetTimestamp() + (long)RoughTimerHelper.ConvertFromSeconds(lifetime);
+            _deathTime = RoughTimerHelper.GetTimestamp() + RoughTimerHelper.ConvertFromSeconds(lifetime);
         }
 
         public void UpdateRadius(float radius)

@@ -61,11 +61,11 @@ namespace FinalDays.Client.Services.Input
             if (WasSpecificActionJustPressed(action))
                 return true;
 
-            ActionInputType[] likedActions;
-            if (!_linkedActions.TryGetValue(action, out likedActions))
+            ActionInputType[] linkedActions;
+            if (!_linkedActions.TryGetValue(action, out linkedActions))
                 return false;
 
-            foreach (var linkedAction in likedActions)
+            foreach (var linkedAction in linkedActions)
             {
                 if (WasSpecificActionJustPressed(linkedAction))
                     return true;
@@ -96,11 +96,11 @@ namespace FinalDays.Client.Services.Input
             if (IsSpecificActionPressed(action))
                 return true;
 
-            ActionInputType[] likedActions;
-            if (!_linkedActions.TryGetValue(action, out likedActions))
+            ActionInputType[] linkedActions;
+            if (!_linkedActions.TryGetValue(action, out linkedActions))
                 return false;
 
-            foreach (var linkedAction in likedActions)
+            foreach (var linkedAction in linkedActions)
             {
                 if (IsSpecificActionPressed(linkedAction))
                     return true;
@@ -228,9 +228,9 @@ namespace FinalDays.Client.Services.Input
             if (ActionInputs.TryGetValue(action, out actionCode))
                 return actionCode;
 
-            ActionInputType[] likedActions;
-            if (_linkedActions.TryGetValue(action, out likedActions))
-                return ActionInputs[likedActions[0]];
+            ActionInputType[] linkedActions;
+            if (_linkedActions.TryGetValue(action, out linkedActions))
+                return ActionInputs[linkedActions[0]];
             
             return 0;
         }

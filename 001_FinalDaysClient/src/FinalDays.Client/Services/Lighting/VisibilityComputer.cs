@@ -238,30 +238,30 @@ namespace FinalDays.Client.Services.Lighting
         {
             var p1 = _origin + MyMath.FastSinCosVector(angle1, 1);
             var p2 = _origin + MyMath.FastSinCosVector(angle2, 1);
-            var pRef = VectorMath.LineLineIntersection(segment.P1.Position, segment.P2.Position, _origin, p1);
-            var offsetVector = VectorMath.LineLineIntersection(segment.P1.Position, segment.P2.Position, _origin, p2);
+            var segmentStart = VectorMath.LineLineIntersection(segment.P1.Position, segment.P2.Position, _origin, p1);
+            var segmentEnd = VectorMath.LineLineIntersection(segment.P1.Position, segment.P2.Position, _origin, p2);
 
-            destination.AddFanTriangle(pRef, offsetVector);
+            destination.AddFanTriangle(segmentStart, segmentEnd);
         }
 
         private void AddShadowPolygon(IndexedVertexList destination, float angle1, float angle2, OccluderSegment segment)
         {
             var p1 = _origin + MyMath.FastSinCosVector(angle1, _radius);
             var p2 = _origin + MyMath.FastSinCosVector(angle2, _radius);
-            var pRef = VectorMath.LineLineIntersection(segment.P1.Position, segment.P2.Position, _origin, p1);
-            var offsetVector = VectorMath.LineLineIntersection(segment.P1.Position, segment.P2.Position, _origin, p2);
+            var segmentStart = VectorMath.LineLineIntersection(segment.P1.Position, segment.P2.Position, _origin, p1);
+            var segmentEnd = VectorMath.LineLineIntersection(segment.P1.Position, segment.P2.Position, _origin, p2);
 
             var angle = MathHelper.WrapAngle(angle2 - angle1);
             if (Math.Abs(angle) <= MathHelper.PiOver2)
             {
-                destination.AddQuad(pRef, p1, p2, offsetVector);
+                destination.AddQuad(segmentStart, p1, p2, segmentEnd);
                 return;
             }
 
             var midAngle = angle1 + angle / 2;
             var mid = _origin + MyMath.FastSinCosVector(midAngle, _radius);
 
-            destination.AddPentagon(pRef, p1, mid, p2, offsetVector);
+            destination.AddPentagon(segmentStart, p1, mid, p2, segmentEnd);
         }
     }
 }

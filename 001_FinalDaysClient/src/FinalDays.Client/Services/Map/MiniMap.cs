@@ -336,7 +336,7 @@ namespace FinalDays.Client.Services.Map
         {
             UpdatePolygons(origin, maxDistance);
 
-            primitiveBatch.DrawCircle(origin + _centre, maxDistance * 3, Color.Gray * (0.4f * alpha));
+            primitiveBatch.DrawCircle(origin + _centre, maxDistance * MiniMap.Scale, Color.Gray * (0.4f * alpha));
             primitiveBatch.DrawSolidPolygon(_vertices, RangeColor * (0.2f * alpha), false);
             primitiveBatch.DrawPolygon(_outline, RangeColor * (0.4f * alpha), true);
         }
@@ -348,7 +348,7 @@ namespace FinalDays.Client.Services.Map
             _vertices[0] = centre;
             for (var i = 0; i < RangePoints; i++)
             {
-                _vertices[i + 1] = centre + RangeUnitVectors[i] * (Math.Min(_distances[i], maxDistance) * 3f);
+                _vertices[i + 1] = centre + RangeUnitVectors[i] * (Math.Min(_distances[i], maxDistance) * MiniMap.Scale);
                 _outline[i] = _vertices[i + 1];
             }
             _vertices[RangePoints + 1] = _vertices[1];

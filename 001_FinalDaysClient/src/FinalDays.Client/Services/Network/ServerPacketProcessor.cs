@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using FinalDays.Client.Models.GameObjects;
 using FinalDays.Client.Models.Splats;
 using FinalDays.Client.Services.Audio;
+using FinalDays.Client.Services.Chat;
 using FinalDays.Client.Services.Score;
 using FinalDays.Client.Services.World;
 using FinalDays.Common.Definitions;
@@ -275,7 +276,7 @@ namespace FinalDays.Client.Services.Network
                     if (player != null)
                         _gameWorld.AddPlayerChatMessage(player, subpacket.Message);
                     else
-                        _gameWorld.AddChatMessage($"[{subpacket.PlayerId}]: {subpacket.Message}", 30, Color.Orange);
+                        _gameWorld.AddChatMessage($"[{subpacket.PlayerId}]: {subpacket.Message}", ChatMessage.NormalMessageDuration, Color.Orange);
                     break;
                 default:
                     _gameWorld.AddChatMessage(subpacket.Message, subpacket.MessageType);

@@ -173,7 +173,7 @@ namespace FinalDays.Client.Services.Score
             var columns = isRanking
                 ? (_gameWorld.IsSinglePlayer
                     ? new[] { scoreColumn, killsColumn, shotsColumn, missesColumn, accuracyColumn }
-                    : new[] { positionColumn, nameColumn, scoreColumn, killsColumn, assistsColumn, deathsColumn, accuracyColumn }) as TextColumnView[]
+                    : new[] { positionColumn, nameColumn, scoreColumn, killsColumn, assistsColumn, deathsColumn, accuracyColumn })
                 : _gameWorld.IsSinglePlayer ? new[] { killsColumn, shotsColumn, missesColumn, accuracyColumn }
                 : _gameWorld.IsPrivateGame ? new[] { nameColumn, scoreColumn, healthColumn, armourColumn, clipsColumn }
                 : new[] { nameColumn, scoreColumn, healthColumn, armourColumn, clipsColumn, pingColumn };

@@ -393,7 +393,7 @@ namespace FinalDays.Client.Services.ScreenManagement.Menus
         protected void AlignEntriesToBottom()
         {
             EntriesStartPosition.Y = ScreenManager.ScaledRenderTarget.Height // float-int precision error not an issue
-                - GetEntriesHeight() - 15;
+                - GetEntriesHeight() - ScreenMargin;
         }
 
         protected float GetEntriesHeight()
