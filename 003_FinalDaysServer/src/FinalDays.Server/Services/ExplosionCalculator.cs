@@ -306,7 +306,7 @@ namespace FinalDays.Server.Services
                 return;
 
             Vector2 centeredPosition = explosionDetail.Position + new Vector2(0.5f, 0.5f);
-            float radius = Math.Max((float)explosionDetail.MinRadius - 0.5f, 0);
+            float radius = Math.Max(explosionDetail.MinRadius - 0.5f, 0);
 
             int top = (int)(centeredPosition.Y - radius);
             int bottom = (int)(centeredPosition.Y + radius);

@@ -90,10 +90,10 @@ namespace FinalDays.Server.Models.GameObjects
             get
             {
                 if (PingTracker.SampleCount == 0)
-                    return ushort.MaxValue >> 2;
+                    return PingUnavailable;
 
                 int ping = Math.Min(Convert.ToInt32(PingTracker.Average), ushort.MaxValue >> 2);
-                if (ping < 0) ping = ushort.MaxValue >> 2;
+                if (ping < 0) ping = PingUnavailable;
                 return ping;
             }
             set { }
@@ -145,9 +145,9 @@ namespace FinalDays.Server.Models.GameObjects
             _upSpeedMeasurer.Measure(stats.SentBytes, stats.SentPackets);
             _lossMeasurer.Measure(LostTicks, TotalTicks);
 
-            long gResendsCount = stats.ResentMessages;
-            long diffResends = gResendsCount - _lastResendsCount;
-            _lastResendsCount = gResendsCount;
+            long resendsCount = stats.ResentMessages;
+            long diffResends = resendsCount - _lastResendsCount;
+            _lastResendsCount = resendsCount;
 
             string line =
                 $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}," +
@@ -284,7 +284,7 @@ namespace FinalDays.Server.Models.GameObjects
                 return;
 
             const float maxRewind = 0.167f;
-            float seconds = (Server.TickManager.GetTickAge(packet.ServerTickId) - 2) * 0.016666668f;
+            float seconds = (Server.TickManager.GetTickAge(packet.ServerTickId) - 2) * (1f / GameServer.Framerate);
             seconds = MathHelper.Clamp(seconds, 0, maxRewind);
 
             StartShove(seconds);

@@ -45,8 +45,8 @@ namespace FinalDays.Server.Models.GameObjects
         {
             if (!_server.IsPaused)
             {
-                NextBeepDueIn -= 0.016666668f;
-                _remainingLife -= 0.016666668f;
+                NextBeepDueIn -= 1f / GameServer.Framerate;
+                _remainingLife -= 1f / GameServer.Framerate;
             }
             base.Update();
 

@@ -146,7 +146,7 @@ namespace FinalDays.Server.Models.GameObjects
 
         protected const int ArmourPowerUpIncrement = 10;
 
-        public override int Ping { get => 0x3FFF; set { } }
+        public override int Ping { get => PingUnavailable; set { } }
 
         public override int Jitter { get => 0; set { } }
 
@@ -560,10 +560,10 @@ namespace FinalDays.Server.Models.GameObjects
             if (!Server.IsPaused)
             {
                 if (_canSpawnIn > 0f)
-                    _canSpawnIn = Math.Max(_canSpawnIn - (1f / 60f), 0f);
+                    _canSpawnIn = Math.Max(_canSpawnIn - (1f / GameServer.Framerate), 0f);
 
                 if (_invincibleFor > 0f)
-                    _invincibleFor = Math.Max(_invincibleFor - (1f / 60f), 0f);
+                    _invincibleFor = Math.Max(_invincibleFor - (1f / GameServer.Framerate), 0f);
             }
 
             if (PlayerState == PlayerState.RespawnDelay && _canSpawnIn <= 0f)
@@ -765,8 +765,8 @@ namespace FinalDays.Server.Models.GameObjects
             IsShoving = true;
 
             _hasShoved = false;
-            _shoveExecuteTime = DateTime.UtcNow.AddSeconds(0.167f - roundTripTime);
-            _shoveFinishTime = DateTime.UtcNow.AddSeconds(0.4f - roundTripTime);
+            _shoveExecuteTime = DateTime.UtcNow.AddSeconds(ShoveDelay - roundTripTime);
+            _shoveFinishTime = DateTime.UtcNow.AddSeconds(TotalShoveDuration - roundTripTime);
 
             Server.GameObjects.NotifyOfStateChange(this, ObjectState.PlayerShoved);
         }
@@ -1032,7 +1032,7 @@ namespace FinalDays.Server.Models.GameObjects
             if (packet?.IsThrown == true)
             {
                 _objectToThrow = DraggedObject as GameObject;
-                StartShove(Math.Max(Server.TickManager.GetTickAge(packet.ServerTickId) - 1, 0) / 60f);
+                StartShove(Math.Max(Server.TickManager.GetTickAge(packet.ServerTickId) - 1, 0) / (float)GameServer.Framerate);
             }
 
             DraggedObject.Dragger = null;

@@ -103,7 +103,7 @@ namespace FinalDays.Server.Services.Bot
         public void SendPacket(IPacket packet)
         {
             NetOutgoingMessage msg = _client.CreateMessage(1 + packet.RequiredCapacity);
-            msg.Write((byte)packet.PacketTypeId);
+            msg.Write(packet.PacketTypeId);
             packet.Write(msg);
 
             _client.SendMessage(msg, packet.DeliveryMethod, packet.SequenceChannel);

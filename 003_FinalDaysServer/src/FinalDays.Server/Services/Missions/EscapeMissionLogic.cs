@@ -354,7 +354,7 @@ namespace FinalDays.Server.Services.Missions
 
         public override int GetTotalEnemies(int totalPlayers)
         {
-            var powerUps = StageManager.DifficultyMultiplier;
+            var difficultyMultiplier = StageManager.DifficultyMultiplier;
 
             var scalingModifier = GetStageScaleFactor();
 
@@ -364,7 +364,7 @@ namespace FinalDays.Server.Services.Missions
             var playerMultiplier = GetPlayersMultiplier(totalPlayers);
 
             // Finally do calculations and send the result.
-            return Convert.ToInt32(enemyAmount * powerUps * baseEnemyMultiplier * playerMultiplier);
+            return Convert.ToInt32(enemyAmount * difficultyMultiplier * baseEnemyMultiplier * playerMultiplier);
         }
 
 

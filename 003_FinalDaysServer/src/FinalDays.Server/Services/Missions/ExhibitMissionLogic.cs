@@ -7,15 +7,15 @@ namespace FinalDays.Server.Services.Missions
 {
     internal sealed class ExhibitMissionLogic : LastStandBaseMissionLogic
     {
-        private readonly ExhibitMissionDetail _missonDetail;
+        private readonly ExhibitMissionDetail _missionDetail;
         public override DropRateHandler CustomEnemyDropHandler { get; }
 
         private int _mapIndex = 0;
 
-        public ExhibitMissionLogic(StageManager stageManager, ExhibitMissionDetail missonDetail)
-            : base(stageManager, missonDetail.Maps[0])
+        public ExhibitMissionLogic(StageManager stageManager, ExhibitMissionDetail missionDetail)
+            : base(stageManager, missionDetail.Maps[0])
         {
-            _missonDetail = missonDetail;
+            _missionDetail = missionDetail;
 
             CustomEnemyDropHandler = new DropRateHandler(StageManager);
             CustomEnemyDropHandler.Add(PowerUpType.RapidFire, 100, 1);
@@ -45,8 +45,8 @@ namespace FinalDays.Server.Services.Missions
 
         private void CycleToNextMap()
         {
-            _mapIndex = (_mapIndex + 1) % _missonDetail.Maps.Count;
-            MapFile = _missonDetail.Maps[_mapIndex];
+            _mapIndex = (_mapIndex + 1) % _missionDetail.Maps.Count;
+            MapFile = _missionDetail.Maps[_mapIndex];
         }
     }
 }

@@ -221,7 +221,7 @@ namespace FinalDays.Server.Services.Missions
 
         public override int GetTotalEnemies(int totalPlayers)
         {
-            var powerUps = StageManager.DifficultyMultiplier;
+            var difficultyMultiplier = StageManager.DifficultyMultiplier;
 
             var baseProgress = MathF.Pow(Math.Min(WaveMajor - 1, 6) / 6f, 1.5f);
 
@@ -235,7 +235,7 @@ namespace FinalDays.Server.Services.Missions
             var baseEnemyMultiplier = GetBaseEnemyMultiplier(2.25f + 1.75f * baseProgress);
             var playerMultiplier = GetPlayersMultiplier(totalPlayers);
 
-            return Convert.ToInt32(scalingModifier * powerUps * baseEnemyMultiplier * playerMultiplier);
+            return Convert.ToInt32(scalingModifier * difficultyMultiplier * baseEnemyMultiplier * playerMultiplier);
         }
 
         public override void SpawnObjects()

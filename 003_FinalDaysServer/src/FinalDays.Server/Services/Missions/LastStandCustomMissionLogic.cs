@@ -21,7 +21,7 @@ namespace FinalDays.Server.Services.Missions
         {
             if (_missionDetail.MapDetail == null)
             {
-                throw new ArgumentNullException($"Custom map '{((LastStandMissionDetail)_missionDetail).Map}' has not been pre-loaded!");
+                throw new ArgumentNullException($"Custom map '{_missionDetail.Map}' has not been pre-loaded!");
             }
 
             var mapLoader = MapLoader.FromDetail(_missionDetail.MapDetail, GetMapName());

@@ -179,12 +179,12 @@ namespace FinalDays.Server.Services.Missions
 
 		public virtual void InitiateRankingsIfApplicable()
 		{
-			StageManager.InitiateRankings(RankingsType.Normal, 2.5f);
+			StageManager.InitiateRankings(RankingsType.Normal, StageManager.DefaultDelayUntilRankings);
 		}
 
 		public virtual float GetDelayUntilNextStage()
 		{
-			return 7.5f;
+			return StageManager.DefaultDelayUntilNextStage;
 		}
 	}
 }

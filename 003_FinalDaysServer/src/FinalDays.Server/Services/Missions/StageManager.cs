@@ -331,8 +331,8 @@ namespace FinalDays.Server.Services.Missions
                 return;
             }
 
-            _nextEnragementDueIn -= 1 / 60f;
-            _nextNoKillEnragementDueIn -= 1 / 60f;
+            _nextEnragementDueIn -= 1f / GameServer.Framerate;
+            _nextNoKillEnragementDueIn -= 1f / GameServer.Framerate;
 
             if (enemiesRemaining != 1 &&
                 _nextEnragementDueIn > 0 &&
@@ -503,10 +503,8 @@ namespace FinalDays.Server.Services.Missions
 
         private float GetEnemyTypeChance(int startStage, int peakStage)
         {
-            var value = MathHelper.Clamp((float) (StageNumber - (startStage - 1)) / (peakStage - (startStage - 1)),
+            return MathHelper.Clamp((float) (StageNumber - (startStage - 1)) / (peakStage - (startStage - 1)),
                 0, 1);
-
-            return value;
         }
 
         private void DespawnEnemies()

@@ -145,7 +145,7 @@ namespace FinalDays.Server.Services.Network
     private void ProcessInteract(InteractPacket packet,
                                  NetPlayer player)
     {
-      if (packet.ObjectId == int.MaxValue)
+      if (packet.ObjectId == InteractPacket.MapInteractId)
       {
         _server.StageManager.Interact(player);
 

@@ -105,9 +105,9 @@ namespace FinalDays.Server.Services.Network
             _server = server;
             _player = player;
 
-            var framePlayers = _server.NetPlayers.Count(p => p.NetworkUpdateManager.DoesSendOnOddFrame);
-            var oddPlayers = _server.NetPlayers.Count - framePlayers;
-            DoesSendOnOddFrame = oddPlayers >= framePlayers;
+            var oddFramePlayers = _server.NetPlayers.Count(p => p.NetworkUpdateManager.DoesSendOnOddFrame);
+            var evenFramePlayers = _server.NetPlayers.Count - oddFramePlayers;
+            DoesSendOnOddFrame = evenFramePlayers >= oddFramePlayers;
 
             _objectNetworkUpdates = _server.GameObjects.Where(o => !o.IsRemoved).Select(o => new ObjectNetworkUpdate(o, _player)).ToList(); //Initialise with a snapshot of the current objects
             _server.GameObjects.ObjectAdded += ObjectAdded;     //Subscribe to updates

@@ -76,7 +76,7 @@ namespace FinalDays.Server.Services.Network
         private bool _hasInitiated;
 
         private string _serviceUrl;
-        private string _fullServiveType;
+        private string _fullServiceType;
 
         public bool IsAvailable { get; private set; }
 
@@ -264,7 +264,7 @@ namespace FinalDays.Server.Services.Network
                 }
 
                 _serviceUrl = controlUrl.AbsoluteUri;
-                _fullServiveType = connectionService.FullServiceType;
+                _fullServiceType = connectionService.FullServiceType;
 
                 IsAvailable = true;
             }
@@ -453,7 +453,7 @@ namespace FinalDays.Server.Services.Network
             try
             {
                 var actionTask = System.Threading.Tasks.Task.Run(() =>
-                    PerformUpnpActionAsync(_serviceUrl, _fullServiveType, "AddPortMapping", argumentData));
+                    PerformUpnpActionAsync(_serviceUrl, _fullServiceType, "AddPortMapping", argumentData));
 
                 var result = actionTask.Result;
 
@@ -488,7 +488,7 @@ namespace FinalDays.Server.Services.Network
             try
             {
                 var actionTask = System.Threading.Tasks.Task.Run(() =>
-                    PerformUpnpActionAsync(_serviceUrl, _fullServiveType, "DeletePortMapping", argumentData));
+                    PerformUpnpActionAsync(_serviceUrl, _fullServiceType, "DeletePortMapping", argumentData));
 
                 var result = actionTask.Result;
 

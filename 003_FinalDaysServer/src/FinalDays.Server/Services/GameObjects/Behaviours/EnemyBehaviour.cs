@@ -233,13 +233,13 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
             _targetPosition = position;
             _isOnMaskTile = _server.MapManager.Map.GetTile(_npc.Body.Position) is MaskTile;
 
-            const float coverRequoeredOffset = 0.25f;
+            const float coverRequiredOffset = 0.25f;
             var rayCast = _server.PhysicsWorld.RayCastToClosest(_npc.Body.Position, _targetPosition, _doesFixtureBlockIdleTargetFunc);
             if (rayCast == null)
                 return;
 
             var offsetDistance = _npc.DistanceTo(rayCast.Value.Point) - _npc.NpcDetail.Radius;
-            if (offsetDistance >= coverRequoeredOffset)
+            if (offsetDistance >= coverRequiredOffset)
             {
                 _targetPosition = _npc.Body.Position + (_targetPosition - _npc.Body.Position).Resized(offsetDistance);
             }
@@ -267,8 +267,7 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
         private static DateTime GetRandomFutureTime(double minSeconds, double maxSeconds)
         {
             var targetSeconds = MyRandom.Instance.NextDoubleInclusive(minSeconds, maxSeconds);
-            var targetTime = DateTime.UtcNow.AddSeconds(targetSeconds);
-            return targetTime;
+            return DateTime.UtcNow.AddSeconds(targetSeconds);
         }
 
         private void SetRandomRotationTarget()
@@ -857,8 +856,8 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
 
         private bool TryFlank(float speed)
         {
-            var flankProperties = _npc.NpcDetail.CanFlank;
-            if (flankProperties && _mode == BehaviourMode.Hunting && _canSeeTargetPlayer && !IsAttacking)
+            var canFlank = _npc.NpcDetail.CanFlank;
+            if (canFlank && _mode == BehaviourMode.Hunting && _canSeeTargetPlayer && !IsAttacking)
             {
                 const float MinDistance = 1; // distance at which npc stops flanking the player and jumps right at them
                 const float MaxDistance = 20; // distance at which npc starts flanking
@@ -876,7 +875,7 @@ namespace FinalDays.Server.Services.GameObjects.Behaviours
                 {
                     var flankingDirection = _isFlankingLeft ? 1 : -1;
                     var lerpAmount = Math.Max(flankingDirection * relativeAngle / angleTolerance, 0); // [0.0, 1.0]
-                    var newAngleDifference = MathHelper.Lerp(MathHelper.Pi / 3, MathHelper.Pi / 6, (float)lerpAmount);
+                    var newAngleDifference = MathHelper.Lerp(MathHelper.Pi / 3, MathHelper.Pi / 6, lerpAmount);
                     var angle = MyMath.VectorToAngle(_targetPosition - _npc.Body.Position) - flankingDirection * newAngleDifference;
 
                     SeekVelocity = MyMath.AngleToVector(angle, speed);

@@ -219,13 +219,12 @@ namespace FinalDays.Server.Services.Maps.Generation
                     if (IsCellUsed(x, y))
                         continue;
 
-                    var radius = lightRadius;
                     var position = new Vector2
                         {
                             X = x * cellSize + cellSize / 2,
                             Y = y * cellSize + cellSize / 2
                         };
-                    AddRandomLight(position, radius);
+                    AddRandomLight(position, lightRadius);
                 }
             }
         }
