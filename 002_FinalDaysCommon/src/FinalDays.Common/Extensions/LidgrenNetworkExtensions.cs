@@ -198,6 +198,8 @@ namespace FinalDays.Common.Extensions
         #endregion
 
         #region Compressed Data
+        private const int MaxDecompressedBytes = 16 * 1024 * 1024;
+
         public static int WriteCompressedBytes(this NetOutgoingMessage msg, byte[] source)
         {
             var compressedBytes = Compress(source);
@@ -239,7 +241,16 @@ namespace FinalDays.Common.Extensions
                 {
                     using (var deflate = new DeflateStream(inputStream, CompressionMode.Decompress))
                     {
-                        deflate.CopyTo(outputStream);
+                        var buffer = new byte[4096];
+                        int read;
+                        while ((read = deflate.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            if (outputStream.Length + read > MaxDecompressedBytes)
+                            {
+                                throw new InvalidDataException("Compressed data inflates past " + MaxDecompressedBytes + " bytes");
+                            }
+                            outputStream.Write(buffer, 0, read);
+                        }
                     }
                 }
 
